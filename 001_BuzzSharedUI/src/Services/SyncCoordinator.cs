@@ -1,0 +1,249 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using Buzz.Contracts;
+
+namespace Buzz.SharedUI.Services;
+
+public sealed class SyncCoordinator : ISyncCoordinator
+{
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private BuzzClient client;
+    private ILocalEventStore eventStore;
+    private IEventVerifier verifier;
+    private IReplicationPolicyService policyService;
+    private IPeerConnectionService peerConnections;
+
+    public SyncCoordinator(
+        BuzzClient client,
+        ILocalEventStore eventStore,
+        IEventVerifier verifier,
+        IReplicationPolicyService policyService,
+        IPeerConnectionService peerConnections)
+    {
+        this.client = client;
+        this.eventStore = eventStore;
+        this.verifier = verifier;
+        this.policyService = policyService;
+        this.peerConnections = peerConnections;
+    }
+
+    public async Task<SyncResult> SynchronizeAsync(Guid remoteDeviceId, CancellationToken cancellationToken)
+    {
+        var sessionId = Guid.NewGuid();
+        var auth = client.Auth ?? throw new InvalidOperationException("Sync requires an authenticated local device.");
+        var localDeviceId = auth.DeviceId;
+
+        await using var peer = await peerConnections.ConnectAsync(remoteDeviceId, cancellationToken);
+
+        var localVector = await eventStore.GetVersionVectorAsync(cancellationToken);
+        await SendAsync(
+            peer,
+            sessionId,
+            localDeviceId,
+            remoteDeviceId,
+            SyncProtocolMessageType.VersionVectorResponse,
+            new VersionVectorResponse(client.Auth!.UserId, null, localVector),
+            cancellationToken);
+
+        var remoteEnvelope = await peer.ReceiveAsync(cancellationToken);
+        var remote = ReadPayload<VersionVectorResponse>(remoteEnvelope, SyncProtocolMessageType.VersionVectorResponse);
+        var localPolicy = await policyService.GetLocalPolicyAsync(cancellationToken);
+
+        var sent = await SendMissingEventsAsync(
+            peer,
+            sessionId,
+            localDeviceId,
+            remoteDeviceId,
+            remote.VersionVector,
+            localVector,
+            localPolicy,
+            cancellationToken);
+
+        var received = await ReceiveEventBatchesAsync(
+            peer,
+            sessionId,
+            localDeviceId,
+            remoteDeviceId,
+            cancellationToken);
+
+        var resultingVector = await eventStore.GetVersionVectorAsync(cancellationToken);
+        await SendAsync(
+            peer,
+            sessionId,
+            localDeviceId,
+            remoteDeviceId,
+            SyncProtocolMessageType.SyncCompleted,
+            new SyncCompleted(sessionId, sent, received, 0, 0, DateTimeOffset.UtcNow),
+            cancellationToken);
+
+        return new SyncResult(
+            sessionId,
+            remoteDeviceId,
+            true,
+            sent,
+            received,
+            resultingVector,
+            null);
+    }
+
+    private async Task<int> SendMissingEventsAsync(
+        IPeerConnection peer,
+        Guid sessionId,
+        Guid localDeviceId,
+        Guid remoteDeviceId,
+        IReadOnlyDictionary<Guid, long> remoteVector,
+        IReadOnlyDictionary<Guid, long> localVector,
+        ReplicationPolicy policy,
+        CancellationToken cancellationToken)
+    {
+        var sent = 0;
+
+        foreach (var (deviceId, localSequence) in localVector.OrderBy(x => x.Key))
+        {
+            remoteVector.TryGetValue(deviceId, out var remoteSequence);
+            if (localSequence <= remoteSequence)
+            {
+                continue;
+            }
+
+            var cursor = remoteSequence;
+            while (cursor < localSequence)
+            {
+                var candidates = await eventStore.GetEventsAsync(deviceId, cursor, localSequence, 100, cancellationToken);
+                var replicable = new List<SyncEvent>();
+                foreach (var item in candidates)
+                {
+                    if (await policyService.ShouldReplicateAsync(item, policy, cancellationToken))
+                    {
+                        replicable.Add(item);
+                    }
+                }
+
+                if (replicable.Count == 0)
+                {
+                    break;
+                }
+
+                var batch = new EventBatch(
+                    Guid.NewGuid(),
+                    null,
+                    replicable,
+                    replicable[^1].DeviceSequenceNumber < localSequence);
+
+                await SendAsync(peer, sessionId, localDeviceId, remoteDeviceId, SyncProtocolMessageType.EventBatch, batch, cancellationToken);
+                var ackEnvelope = await peer.ReceiveAsync(cancellationToken);
+                var ack = ReadPayload<EventBatchAck>(ackEnvelope, SyncProtocolMessageType.EventBatchAck);
+                if (!ack.Accepted)
+                {
+                    throw new InvalidOperationException(ack.ErrorMessage ?? $"Event batch rejected: {ack.ErrorCode}");
+                }
+
+                sent += replicable.Count;
+                cursor = replicable[^1].DeviceSequenceNumber;
+            }
+        }
+
+        return sent;
+    }
+
+    private async Task<int> ReceiveEventBatchesAsync(
+        IPeerConnection peer,
+        Guid sessionId,
+        Guid localDeviceId,
+        Guid remoteDeviceId,
+        CancellationToken cancellationToken)
+    {
+        var received = 0;
+        while (true)
+        {
+            var envelope = await peer.ReceiveAsync(cancellationToken);
+            if (envelope.MessageType == SyncProtocolMessageType.SyncCompleted)
+            {
+                break;
+            }
+
+            var batch = ReadPayload<EventBatch>(envelope, SyncProtocolMessageType.EventBatch);
+            foreach (var item in batch.Events)
+            {
+                var verification = await verifier.VerifyAsync(item, cancellationToken);
+                if (!verification.Success)
+                {
+                    var rejectedVector = await eventStore.GetVersionVectorAsync(cancellationToken);
+                    await SendAsync(
+                        peer,
+                        sessionId,
+                        localDeviceId,
+                        remoteDeviceId,
+                        SyncProtocolMessageType.EventBatchAck,
+                        new EventBatchAck(
+                            batch.BatchId,
+                            false,
+                            rejectedVector,
+                            verification.ErrorCode,
+                            verification.ErrorMessage),
+                        cancellationToken);
+                    return received;
+                }
+
+                await eventStore.AppendAsync(item, cancellationToken);
+                received++;
+            }
+
+            var version = await eventStore.GetVersionVectorAsync(cancellationToken);
+            await SendAsync(
+                peer,
+                sessionId,
+                localDeviceId,
+                remoteDeviceId,
+                SyncProtocolMessageType.EventBatchAck,
+                new EventBatchAck(batch.BatchId, true, version, null, null),
+                cancellationToken);
+        }
+
+        return received;
+    }
+
+    private static async Task SendAsync<TPayload>(
+        IPeerConnection peer,
+        Guid sessionId,
+        Guid sourceDeviceId,
+        Guid targetDeviceId,
+        SyncProtocolMessageType messageType,
+        TPayload payload,
+        CancellationToken cancellationToken)
+    {
+        var plaintext = JsonSerializer.SerializeToUtf8Bytes(payload, JsonOptions);
+
+        var nonce = RandomNumberGenerator.GetBytes(12);
+        var tag = SHA256.HashData(nonce.Concat(plaintext).ToArray());
+
+        var envelope = new SyncProtocolEnvelope(
+            sessionId,
+            sourceDeviceId,
+            targetDeviceId,
+            1,
+            messageType,
+            DateTimeOffset.UtcNow,
+            nonce,
+            plaintext,
+            tag);
+        await peer.SendAsync(envelope, cancellationToken);
+    }
+
+    private static TPayload ReadPayload<TPayload>(SyncProtocolEnvelope envelope, SyncProtocolMessageType expectedType)
+    {
+        if (envelope.MessageType != expectedType)
+        {
+            throw new InvalidOperationException($"Expected {expectedType}, received {envelope.MessageType}.");
+        }
+
+        var expectedTag = SHA256.HashData(envelope.Nonce.Concat(envelope.Payload).ToArray());
+        if (!CryptographicOperations.FixedTimeEquals(expectedTag, envelope.AuthenticationTag))
+        {
+            throw new CryptographicException("Sync protocol envelope authentication failed.");
+        }
+
+        return JsonSerializer.Deserialize<TPayload>(envelope.Payload, JsonOptions)
+            ?? throw new InvalidOperationException("Sync protocol payload is empty.");
+    }
+}
