@@ -79,13 +79,13 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
 
     /// <summary>
     /// Uses the local identity private key against the sender's ratchet public key from the first
-    /// envelope, which matches the initiator's ephemeral-to-identity exchange.
+    /// envelope, which matches the initiator's ephemeral-to-identity exchange. The identity key
+    /// stays this side's ratchet key, since the initiator holds it as the remote ratchet key.
     /// </summary>
     public RatchetSession CreateResponderSession(RatchetIdentity own, RecipientEnvelopeDto firstEnvelope)
     {
         using var localPrivate = ImportPrivate(own.PrivateKeyPkcs8);
         using var remote = ImportPublic(firstEnvelope.SenderRatchetPublicKey);
-        using var ownRatchet = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         var sharedSecret = localPrivate.DeriveKeyMaterial(remote.PublicKey);
         var rootKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, sharedSecret, 32, null, RootInfo);
         // Labels are deliberately crossed relative to the initiator: "initiator-send" becomes this
@@ -99,8 +99,8 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
                 RootKey = Convert.ToBase64String(rootKey),
                 SendingChainKey = Convert.ToBase64String(sendingChain),
                 ReceivingChainKey = Convert.ToBase64String(receivingChain),
-                OwnRatchetPrivateKey = Convert.ToBase64String(ownRatchet.ExportPkcs8PrivateKey()),
-                OwnRatchetPublicKey = Convert.ToBase64String(ownRatchet.ExportSubjectPublicKeyInfo()),
+                OwnRatchetPrivateKey = own.PrivateKeyPkcs8,
+                OwnRatchetPublicKey = own.PublicKeySpki,
                 RemoteRatchetPublicKey = firstEnvelope.SenderRatchetPublicKey,
             };
         }

@@ -11,14 +11,22 @@ public enum BuzzEventLifecycleStatus : short
     Running = 2,
     Ended = 3,
     Archived = 4,
-    Cancelled = 5
+    Cancelled = 5,
+    Draft = Planned,
+    Scheduled = Planned,
+    Visible = Upcoming,
+    Live = Running,
+    Ongoing = Running,
+    Active = Running,
+    Completed = Ended
 }
 
 public enum CommunityEventInviteMode : short
 {
     SelectedMembers = 0,
     AllMembers = 1,
-    AskAllMembers = 2
+    AskAllMembers = 2,
+    AskAll = AskAllMembers
 }
 
 public enum EventResponseStatus : short
@@ -34,7 +42,8 @@ public enum EventTaskStatus : short
     Open = 0,
     InProgress = 1,
     Done = 2,
-    Cancelled = 3
+    Cancelled = 3,
+    Completed = Done
 }
 
 /// <summary>
@@ -48,6 +57,7 @@ public enum WorkspaceControlKind : short
     EventCancelled = 3,
     EventArchived = 4,
     ParticipantResponseChanged = 5,
+    EventCompleted = 6,
     TaskCreated = 10,
     TaskUpdated = 11,
     ChecklistItemCreated = 12,
@@ -56,6 +66,7 @@ public enum WorkspaceControlKind : short
     PollVoted = 21,
     PollClosed = 22,
     ReminderSettingsChanged = 30,
+    RemindersUpdated = ReminderSettingsChanged,
     AttachmentAdded = 40
 }
 

@@ -28,14 +28,3 @@ public sealed record ClientCompatibilityResponse(
     string? Sha256,
     bool Signed,
     string? Message);
-
-/// <summary>
-/// Members keep the default numbering, so NotRequired is zero; reordering them changes serialized
-/// numeric values.
-/// </summary>
-public enum ClientUpdateRequirement
-{
-    NotRequired,
-    Recommended,
-    Required
-}

@@ -3,7 +3,7 @@ namespace Buzz.Contracts;
 public enum ClientUpdateRequirement : short
 {
     None = 0,
-    Optional = 1,
+    Available = 1,
     Required = 2,
     Blocked = 3
 }

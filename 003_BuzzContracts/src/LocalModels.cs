@@ -9,13 +9,15 @@ public enum LocalDeliveryState : short
     Local = 0,
     Sent = 1,
     Delivered = 2,
-    Failed = 3
+    Failed = 3,
+    Pending = Local
 }
 
 public enum LocalMessageDirection : short
 {
     Incoming = 1,
-    Outgoing = 2
+    Outgoing = 2,
+    Outbound = Outgoing
 }
 
 public enum MessageType : short
@@ -29,7 +31,13 @@ public enum MessageType : short
     File = 7,
     Poll = 8,
     Gif = 9,
-    Sticker = 10
+    Sticker = 10,
+    KeyRotation = 11,
+    Audio = Voice,
+    ChatPoll = Poll,
+    Notice = System,
+    Call = System,
+    CallHistory = System
 }
 
 /// <summary>

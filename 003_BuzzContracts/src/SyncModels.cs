@@ -22,7 +22,13 @@ public enum SyncErrorCode : short
     RelayUnavailable = 15,
     PartialReplicationByPolicy = 16,
     ConcurrentEdit = 17,
-    MissingPublicKey = 18
+    MissingPublicKey = 18,
+    MalformedSnapshot = 19,
+    DeviceNotTrusted = UnknownDevice,
+    DeviceRevoked = RevokedDevice,
+    DeviceKeyMissing = MissingPublicKey,
+    ForkedSourceDetected = SequenceConflict,
+    InvalidSyncSignature = InvalidSignature
 }
 
 /// <summary>
@@ -38,6 +44,10 @@ public enum SyncEventType : short
     MessageRead = 5,
     ReactionAdded = 6,
     ReactionRemoved = 7,
+    MessageMarkedUnread = 8,
+    MessageSent = MessageCreated,
+    MessageUpdated = MessageEdited,
+    MessageMarkedRead = MessageRead,
     ConversationCreated = 20,
     ConversationMuted = 21,
     ConversationArchived = 22,
@@ -52,6 +62,7 @@ public enum SyncEventType : short
     DeviceMetadataChanged = 82,
     AttachmentAdded = 100,
     AttachmentRemoved = 101,
+    MediaAttached = AttachmentAdded,
     ProfileChanged = 120,
     BlockAdded = 140,
     BlockRemoved = 141,
@@ -71,7 +82,12 @@ public enum SyncFeature : short
     PairingQr = 5,
     TombstoneAck = 6,
     PartialReplication = 7,
-    KeyRotation = 8
+    KeyRotation = 8,
+    Metadata = 9,
+    RatchetMessages = 10,
+    GroupControl = 11,
+    SenderKeys = 12,
+    Pairing = PairingQr
 }
 
 public enum SyncItemReplicationState : short
