@@ -1,4 +1,3 @@
-using Buzz.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;

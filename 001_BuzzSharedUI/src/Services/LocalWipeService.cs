@@ -23,6 +23,8 @@ public sealed class LocalWipeService(ILocalStore store) : ILocalWipeService
     private static readonly string[] FixedKeys =
     [
         "token", "auth", "identity", "theme",
+        // Device-side sets of the client: archived conversations, acknowledged news.
+        "buzz.conversations.archived", "buzz.news.acknowledged",
         // Local history cache and its randomly generated encryption key.
         "buzz.localhistory.masterkey", "buzz.localhistory.index",
         // Sync event cache and its randomly generated encryption key.

@@ -1,4 +1,3 @@
-using Buzz.Shared;
 using Microsoft.JSInterop;
 using QRCoder;
 using System;

@@ -1,4 +1,3 @@
-using Buzz.Shared;
 using System;
 using System.Threading.Tasks;
 
