@@ -2,7 +2,7 @@ using Buzz.Contracts;
 
 namespace Buzz.SharedUI.Services;
 
-// Sign-up, sign-in, account, profile, user search, contact discovery, invites and blocks.
+// Sign-up, sign-in, account, profile, user search, contact discovery and invites.
 public sealed partial class BuzzClient
 {
     /// <summary>Signs in this device; what follows (pairing check, state, hub) starts from here.</summary>
@@ -50,7 +50,4 @@ public sealed partial class BuzzClient
     public Task<List<PublicProfileDto>> SearchUsersAsync(string query) => throw new NotImplementedException();
     public Task<IReadOnlyList<ContactDiscoveryMatchDto>> DiscoverContactsAsync(IReadOnlyList<string> normalizedPhoneNumbers) => throw new NotImplementedException();
     public Task<InviteDto> CreateInviteAsync(string normalizedPhoneNumber) => throw new NotImplementedException();
-    private Task RefreshBlocksAsync() => Task.CompletedTask;
-    public bool IsUserBlocked(Guid userId) => throw new NotImplementedException();
-    public Task BlockUserAsync(Guid userId, bool blocked) => throw new NotImplementedException();
 }

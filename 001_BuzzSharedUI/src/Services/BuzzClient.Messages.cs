@@ -2,7 +2,7 @@ using Buzz.Contracts;
 
 namespace Buzz.SharedUI.Services;
 
-// Conversations, end-to-end encrypted messages and media, export, calls and meet guests.
+// Conversations, blocks, end-to-end encrypted messages and media, export, calls and meet guests.
 public sealed partial class BuzzClient
 {
     private IReadOnlySet<Guid> archivedConversationIds = new HashSet<Guid>();
@@ -21,6 +21,9 @@ public sealed partial class BuzzClient
     public Task ArchiveConversationAsync(Guid conversationId, bool archived) => throw new NotImplementedException();
     public Task DeleteConversationAsync(Guid conversationId) => throw new NotImplementedException();
     public bool IsConversationBlocked(Guid conversationId) => throw new NotImplementedException();
+    public bool IsUserBlocked(Guid userId) => throw new NotImplementedException();
+    public Task BlockUserAsync(Guid userId, bool blocked) => throw new NotImplementedException();
+    private Task RefreshBlocksAsync() => Task.CompletedTask;
     public Task BlockConversationAsync(Guid conversationId, bool blocked) => throw new NotImplementedException();
     public Task<ConversationSecurityDto> GetConversationSecurityAsync(Guid conversationId) => throw new NotImplementedException();
 
