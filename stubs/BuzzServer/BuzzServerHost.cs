@@ -3,6 +3,7 @@
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Options;
 
 namespace Buzz.Server;
@@ -11,13 +12,21 @@ public static class BuzzServerHost
 {
     public const string Scheme = "Bearer";
 
+    /// <summary>Policy of the routes a device may call before it is approved: its pairing and recovery.</summary>
+    public const string AnyDevice = "AnyDevice";
+
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:5180");
         builder.Services.AddSingleton<ServerState>();
         builder.Services.AddAuthentication(Scheme).AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>(Scheme, null);
-        builder.Services.AddAuthorization();
+        builder.Services.AddAuthorization(o =>
+        {
+            // Every route not marked AnyDevice needs an approved device.
+            o.DefaultPolicy = new AuthorizationPolicyBuilder(Scheme).RequireAuthenticatedUser().RequireClaim("approved").Build();
+            o.AddPolicy(AnyDevice, p => p.AddAuthenticationSchemes(Scheme).RequireAuthenticatedUser());
+        });
         builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 1024 * 1024);
 
         var app = builder.Build();
@@ -42,7 +51,8 @@ public static class BuzzServerHost
 
 /// <summary>
 /// Accepts the tokens handed out at sign-in, from the Authorization header or, for hub
-/// connections, the access_token query value. Tokens of revoked devices no longer count.
+/// connections, the access_token query value. Tokens of revoked devices no longer count; those of
+/// approved devices carry the claim "approved". Each use marks the device as seen.
 /// </summary>
 public sealed class TokenAuthenticationHandler(
     IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder, ServerState state)
@@ -58,6 +68,7 @@ public sealed class TokenAuthenticationHandler(
         var identity = new ClaimsIdentity(
             [new Claim(ClaimTypes.NameIdentifier, session.Value.UserId.ToString()), new Claim("device", session.Value.DeviceId.ToString())],
             BuzzServerHost.Scheme);
+        if (state.TouchDevice(session.Value.DeviceId)) identity.AddClaim(new Claim("approved", "true"));
         return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), BuzzServerHost.Scheme)));
     }
 }
