@@ -20,7 +20,6 @@ public class NewsTests(BuzzServerFixture server) : IClassFixture<BuzzServerFixtu
         await client.AcknowledgeBuzzNewsAsync(mustConfirm);
         await using var restarted = server.NewDevice(device.Store);
         await restarted.Client.InitializeAsync();
-        await restarted.Client.SyncBuzzNewsAsync(true);
         Assert.False(restarted.Client.IsUnacknowledged(mustConfirm));
     }
 }
