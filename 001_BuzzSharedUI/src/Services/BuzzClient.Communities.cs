@@ -46,7 +46,8 @@ public sealed partial class BuzzClient
     }
 
     /// <summary>The events the user created, was invited to, or that belong to one of their communities.</summary>
-    public async Task<IReadOnlyList<EventDto>> GetEventsAsync() => await GetAsync<List<EventDto>>("api/events");
+    /// <summary>A device still waiting for approval sees no events yet.</summary>
+    public async Task<IReadOnlyList<EventDto>> GetEventsAsync() => PairingRequired ? [] : await GetAsync<List<EventDto>>("api/events");
 
     /// <summary>Creates the event; its chat, when asked for, appears after the refresh.</summary>
     public async Task CreateEventAsync(CreateEventRequest request)
@@ -78,7 +79,7 @@ public sealed partial class BuzzClient
     /// </summary>
     public async Task SyncBuzzNewsAsync(bool force = false)
     {
-        if (Auth is null) return;
+        if (Auth is null || PairingRequired) return;
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get,
