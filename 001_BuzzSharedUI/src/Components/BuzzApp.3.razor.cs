@@ -494,7 +494,7 @@ public partial class BuzzApp : IDisposable
         // Start and end are both the current time, so the system message records a call that never
         // connected.
         var data = new CallHistoryPayload(call.Kind is "Videoanruf" or "BuzzMeets", now, now, 0, signal.FromUserId, call.Kind == "BuzzMeets", true);
-        await Client.SendTextAsync(signal.ConversationId, JsonSerializer.Serialize(data), messageType: MessageType.System);
+        await Client.SendTextAsync(signal.ConversationId, JsonSerializer.Serialize(data), type: MessageType.System);
     }
 
     private async Task StopRing()

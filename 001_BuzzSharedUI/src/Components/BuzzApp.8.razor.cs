@@ -1,5 +1,4 @@
 using Buzz.Contracts;
-using Buzz.SharedUI.Meeting;
 using Buzz.SharedUI.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -14,6 +13,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
 
     private enum Page
     {
+        Unlock,
         Chats,
         Contacts,
         Communities,
@@ -109,7 +109,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
         scrollWorkspaceToTop = true;
     }
 
-    private async Task OpenChat(Guid id)
+    private async Task OpenCommunityConversation(Guid id)
     {
         createMenuOpen = false;
         var conversation = Client.Conversations.FirstOrDefault(x => x.Id == id)

@@ -1,6 +1,4 @@
-using Buzz.Client;
 using Buzz.Contracts;
-using Buzz.SharedUI.Composer;
 using Buzz.SharedUI.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.SignalR.Client;

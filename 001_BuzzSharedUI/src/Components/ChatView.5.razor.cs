@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.Http;
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
-using Buzz.SharedUI.Security;
 using Buzz.Crypto;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
@@ -303,7 +302,7 @@ public partial class ChatView : ComponentBase, IDisposable
         if (media is not null)
         {
             await Client.SendMediaAsync(ConversationId, media, MessageType.File);
-            await Client.SendTextAsync(ConversationId, "BuzzMeets-Aufnahme: 7 Tage downloadbar, danach wird der Download entfernt. Der Chat bleibt erhalten.", kind: MessageType.Notice);
+            await Client.SendTextAsync(ConversationId, "BuzzMeets-Aufnahme: 7 Tage downloadbar, danach wird der Download entfernt. Der Chat bleibt erhalten.", type: MessageType.Notice);
             await Load();
         }
     }
@@ -337,7 +336,7 @@ public partial class ChatView : ComponentBase, IDisposable
             string.IsNullOrWhiteSpace(transcript)
                 ? "BuzzMeets-Protokoll: keine Transkription verfügbar."
                 : $"BuzzMeets-Protokoll (7 Tage downloadbar, Chat bleibt erhalten):\n{transcript}",
-            kind: MessageType.Notice);
+            type: MessageType.Notice);
         await Load();
     }
 

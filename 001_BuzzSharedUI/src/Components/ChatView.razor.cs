@@ -54,7 +54,7 @@ public partial class ChatView : ComponentBase, IDisposable
     private int handledParticipantsOpenRequestId;
     private bool composerEmojiOpen;
     private bool sending;
-    private EmojiTab emojiTab = EmojiTab.Gifs;
+    private EmojiTab emojiTab = EmojiTab.Gif;
     private bool pollComposerOpen;
     private bool pollMultiple;
     private Guid? reactionPickerMessageId;
@@ -105,29 +105,14 @@ public partial class ChatView : ComponentBase, IDisposable
     /// </summary>
     private const string ChatPollVotePrefix = "poll:";
     /// <summary>
-    /// Remote URLs are fetched from the hosting services whenever a GIF is shown. MediaUrl and
-    /// PreviewUrl are identical, so the preview loads the full GIF.
+    /// Remote URLs are fetched from the hosting services whenever a GIF is shown; the picker shows
+    /// the full GIF as its preview.
     /// </summary>
     private static readonly GifPayload[] BuiltInGifs =
     [
-        new()
-        {
-            MediaUrl = "https://c.tenor.com/dyeCAd_7aDoAAAAC/tenor.gif",
-            PreviewUrl = "https://c.tenor.com/dyeCAd_7aDoAAAAC/tenor.gif",
-            Title = "Drift away"
-        },
-        new()
-        {
-            MediaUrl = "https://c.tenor.com/9Ol6OriB____oSAd/tenor.gif",
-            PreviewUrl = "https://c.tenor.com/9Ol6OriB____oSAd/tenor.gif",
-            Title = "Confess"
-        },
-        new()
-        {
-            MediaUrl = "https://media.giphy.com/media/3o7TKStw4ZcDushOeA/giphy.gif",
-            PreviewUrl = "https://media.giphy.com/media/3o7TKStw4ZcDushOeA/giphy.gif",
-            Title = "Coffee"
-        }
+        new("https://c.tenor.com/dyeCAd_7aDoAAAAC/tenor.gif", "Drift away"),
+        new("https://c.tenor.com/9Ol6OriB____oSAd/tenor.gif", "Confess"),
+        new("https://media.giphy.com/media/3o7TKStw4ZcDushOeA/giphy.gif", "Coffee")
     ];
 
     /// <summary>
@@ -144,74 +129,47 @@ public partial class ChatView : ComponentBase, IDisposable
     ];
 
     /// <summary>
-    /// Base and text stickers have no PreviewUrl, unlike the generated packs, which set it to their
-    /// MediaUrl.
+    /// Base stickers are art only; text stickers carry their label as a caption drawn over the art.
+    /// Both share the sheet "buzz-pack-01": base in slots 1-8, text in slots 9-16.
     /// </summary>
     private static readonly StickerPayload[] BaseStickers =
     [
-        new() { Id = "built-in-hug", MediaUrl = "asset://sticker/hug", Emoji = "\U0001FAC2", Label = "Hug", Description = "Buzz Hug", Kind = "Base", Series = "Buzz machine" },
-        new() { Id = "built-in-ok", MediaUrl = "asset://sticker/ok", Emoji = "\U0001F44C", Label = "OK", Description = "Buzz OK", Kind = "Base", Series = "Buzz machine" },
-        new() { Id = "built-in-hi", MediaUrl = "asset://sticker/hi", Emoji = "\U0001F44B", Label = "Hi", Description = "Buzz Hi", Kind = "Base", Series = "Buzz machine" },
-        new() { Id = "built-in-checked", MediaUrl = "asset://sticker/checked", Emoji = "✓", Label = "Checked", Description = "Buzz Checked", Kind = "Base", Series = "Buzz machine" },
-        new() { Id = "built-in-wow", MediaUrl = "asset://sticker/wow", Emoji = "\U0001F62E", Label = "Wow", Description = "Buzz Wow", Kind = "Base", Series = "Buzz machine" },
-        new() { Id = "built-in-thanks", MediaUrl = "asset://sticker/thanks", Emoji = "\U0001F64F", Label = "Thanks", Description = "Buzz Thanks", Kind = "Base", Series = "Buzz machine" },
-        new() { Id = "built-in-bye", MediaUrl = "asset://sticker/bye", Emoji = "\U0001F44B", Label = "Bye", Description = "Buzz Bye", Kind = "Base", Series = "Buzz machine" },
-        new() { Id = "built-in-wait", MediaUrl = "asset://sticker/wait", Emoji = "⏳", Label = "Wait", Description = "Buzz Wait", Kind = "Base", Series = "Buzz machine" }
+        new("buzz-01-01", "Hug", "buzz-pack-01"),
+        new("buzz-01-02", "OK", "buzz-pack-01"),
+        new("buzz-01-03", "Hi", "buzz-pack-01"),
+        new("buzz-01-04", "Checked", "buzz-pack-01"),
+        new("buzz-01-05", "Wow", "buzz-pack-01"),
+        new("buzz-01-06", "Thanks", "buzz-pack-01"),
+        new("buzz-01-07", "Bye", "buzz-pack-01"),
+        new("buzz-01-08", "Wait", "buzz-pack-01")
     ];
 
     private static readonly StickerPayload[] TextStickers =
     [
-        new() { Id = "built-in-dump", MediaUrl = "asset://sticker/dump", Emoji = "❌", Label = "Dump", Description = "Buzz Dump", Kind = "Text", Series = "Buzz machine" },
-        new() { Id = "built-in-nuh-uh", MediaUrl = "asset://sticker/nuh-uh", Emoji = "❌", Label = "Nuh-uh", Description = "Buzz Nuh-uh", Kind = "Text", Series = "Buzz machine" },
-        new() { Id = "built-in-yeah", MediaUrl = "asset://sticker/yeah", Emoji = "✓", Label = "Yeah", Description = "Buzz Yeah", Kind = "Text", Series = "Buzz machine" },
-        new() { Id = "built-in-whoa", MediaUrl = "asset://sticker/whoa", Emoji = "\U0001F62E", Label = "Whoa", Description = "Buzz Whoa", Kind = "Text", Series = "Buzz machine" },
-        new() { Id = "built-in-nu-uh", MediaUrl = "asset://sticker/nu-uh", Emoji = "❌", Label = "Nu-Uh", Description = "Buzz Nu-Uh", Kind = "Text", Series = "Buzz machine" },
-        new() { Id = "built-in-whoops", MediaUrl = "asset://sticker/whoops", Emoji = "!", Label = "Whoops", Description = "Buzz Whoops", Kind = "Text", Series = "Buzz machine" },
-        new() { Id = "built-in-cool", MediaUrl = "asset://sticker/cool", Emoji = "✓", Label = "Cool", Description = "Buzz Cool", Kind = "Text", Series = "Buzz machine" },
-        new() { Id = "built-in-duh", MediaUrl = "asset://sticker/duh", Emoji = "?", Label = "Duh", Description = "Buzz Duh", Kind = "Text", Series = "Buzz machine" }
+        PhraseSticker(1, 9, "Dump"),
+        PhraseSticker(1, 10, "Nuh-uh"),
+        PhraseSticker(1, 11, "Yeah"),
+        PhraseSticker(1, 12, "Whoa"),
+        PhraseSticker(1, 13, "Nu-Uh"),
+        PhraseSticker(1, 14, "Whoops"),
+        PhraseSticker(1, 15, "Cool"),
+        PhraseSticker(1, 16, "Duh")
     ];
 
     /// <summary>
     /// Order here is base, text, the hug pack from StickerLabels row 0, then the meet series from
     /// rows 1 to 4. The meet series index restarts at 0 after Skip(1), so StickerLabels row 1
-    /// becomes series 0 and gets ids such as "built-in-meet-0-3". The hug pack and the base
-    /// stickers both produce a "Hug" label but differ in Id and MediaUrl.
+    /// becomes series 0 and sheet "buzz-pack-03", e.g. "buzz-03-04" for its fourth sticker. The hug
+    /// pack and the base stickers both produce a "Hug" label but sit on different sheets.
     /// </summary>
     private static readonly StickerPayload[] BuiltInStickers =
     [
         .. BaseStickers,
         .. TextStickers,
-        .. StickerLabels[0].Select((label, index) => new StickerPayload
-        {
-            Id = $"built-in-hug-pack-{index}",
-            MediaUrl = $"asset://sticker/hug/{index}",
-            PreviewUrl = $"asset://sticker/hug/{index}",
-            Emoji = label switch
-            {
-                "Hug" => "\U0001FAC2",
-                "OK" => "\U0001F44C",
-                "Hi" or "Bye" => "\U0001F44B",
-                "Checked" => "✓",
-                "Wow" => "\U0001F62E",
-                "Thanks" => "\U0001F64F",
-                _ => "⏳"
-            },
-            Label = label,
-            Description = $"Buzz {label}",
-            Kind = "Base",
-            Series = "Buzz machine"
-        }),
-        .. StickerLabels.Skip(1).SelectMany((row, series) => row.Select((label, index) => new StickerPayload
-        {
-            Id = $"built-in-meet-{series}-{index}",
-            MediaUrl = $"asset://meet/{series}/{index}",
-            PreviewUrl = $"asset://meet/{series}/{index}",
-                Emoji = "Meet",
-                Label = label,
-                Description = $"Meet {label}",
-                Kind = "Meet",
-                Series = MeetSeriesLabel(series)
-            }))
+        .. StickerLabels[0].Select((label, index) => new StickerPayload(
+            $"buzz-02-{index + 1:D2}", label, "buzz-pack-02")),
+        .. StickerLabels.Skip(1).SelectMany((row, series) => row.Select((label, index) => new StickerPayload(
+            $"buzz-{series + 3:D2}-{index + 1:D2}", label, $"buzz-pack-{series + 3:D2}")))
     ];
     /// <summary>
     /// Static arrays are initialized in textual order, so ReactionEmojis and ComposerEmojis must
@@ -285,6 +243,6 @@ public partial class ChatView : ComponentBase, IDisposable
     /// with "🙁".
     /// </summary>
     private static readonly BuzzEmoji[] BuzzEmojis =
-        BuzzEmojiLabels.SelectMany((row, rowIndex) => row.Select((label, index) => new BuzzEmoji(label, BuzzEmojiValues[rowIndex][index])))
+        BuzzEmojiLabels.SelectMany((row, rowIndex) => row.Select((label, index) => new BuzzEmoji(BuzzEmojiValues[rowIndex][index], label, $"buzz-emoji-{rowIndex + 1:D2}", index + 1)))
             .ToArray();
 }

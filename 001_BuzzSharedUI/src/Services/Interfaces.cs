@@ -28,7 +28,7 @@ public interface IDeviceTrustService
 {
     Task<bool> IsTrustedAsync(Guid deviceId, CancellationToken cancellationToken);
     Task<bool> IsRevokedAsync(Guid deviceId, CancellationToken cancellationToken);
-    Task<DevicePublicKey> GetPublicKeyAsync(Guid deviceId, CancellationToken cancellationToken);
+    Task<DevicePublicKey?> GetPublicKeyAsync(Guid deviceId, CancellationToken cancellationToken);
 }
 /// <summary>
 /// Checks an incoming event before it is accepted.
@@ -148,7 +148,7 @@ public interface ILocalMessageStore
 public interface IEncryptedWorkspaceStore
 {
     Task SaveAsync(LocalWorkspaceSnapshot snapshot);
-    Task<LocalWorkspaceSnapshot> GetAsync(Guid workspaceId);
+    Task<LocalWorkspaceSnapshot?> GetAsync(Guid workspaceId);
     Task<IReadOnlyList<LocalWorkspaceSnapshot>> GetAllAsync();
 }
 /// <summary>

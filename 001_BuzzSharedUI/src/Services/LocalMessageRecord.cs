@@ -14,4 +14,5 @@ public sealed record LocalMessageRecord(
     DateTimeOffset CreatedUtc,
     string PlainText,
     LocalMessageDirection Direction,
-    LocalDeliveryState DeliveryState);
+    LocalDeliveryState DeliveryState,
+    string? ErrorMessage = null);
