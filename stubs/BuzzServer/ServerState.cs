@@ -67,7 +67,7 @@ public sealed partial class ServerState
         var title = conversation.Kind == ConversationKind.Direct
             ? conversation.Members.Where(x => x != forUserId).Select(x => Users.TryGetValue(x, out var peer) ? peer.DisplayName : null).FirstOrDefault() ?? conversation.Title
             : conversation.Title;
-        return new ConversationDto(conversation.Id, title, conversation.AvatarMediaId, 0, null, conversation.LastActivityUtc,
+        return new ConversationDto(conversation.Id, title, conversation.AvatarMediaId, UnreadCount(conversation.Id, forUserId), null, conversation.LastActivityUtc,
             conversation.IsGroup, conversation.CommunityId, conversation.Kind, conversation.Description);
     }
 

@@ -186,7 +186,7 @@ public sealed partial class BuzzClient : IAsyncDisposable
             .Build();
         connection.On<MessageAvailableEvent>(BuzzEvents.MessageAvailable, _ => DrainPendingAsync());
         connection.On<CallSignalEvent>(BuzzEvents.CallSignal, signal => RaiseAsync(CallSignalReceived, signal));
-        connection.On<DeliveryChangedEvent>(BuzzEvents.DeliveryChanged, e => localMessages.UpdateDeliveryStateAsync(e.MessageId, e.State));
+        connection.On<DeliveryChangedEvent>(BuzzEvents.DeliveryChanged, OnDeliveryChangedAsync);
         connection.On(BuzzEvents.ProfileChanged, RefreshAsync);
         connection.On<DeviceRevokedNotice>(BuzzEvents.DeviceRevoked, async notice =>
         {
@@ -255,13 +255,13 @@ public sealed partial class BuzzClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Sends with the bearer token that the session set on the shared HttpClient. A failure throws BuzzApiException carrying the server's
-    /// text and the status; a 401 also ends the session on this device.
+    /// Sends with the bearer token that the session set on the shared HttpClient, a body as JSON unless it is HttpContent already.
+    /// A failure throws BuzzApiException carrying the server's text and the status; a 401 also ends the session on this device.
     /// </summary>
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string url, object? body = null)
     {
         using var request = new HttpRequestMessage(method, url);
-        if (body is not null) request.Content = JsonContent.Create(body, body.GetType());
+        if (body is not null) request.Content = body as HttpContent ?? JsonContent.Create(body, body.GetType());
         var response = await http.SendAsync(request);
         if (response.IsSuccessStatusCode) return response;
         var text = (await response.Content.ReadAsStringAsync()).Trim().Trim('"').Trim();

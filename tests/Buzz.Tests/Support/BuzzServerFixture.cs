@@ -59,8 +59,9 @@ public sealed class TestDevice : IAsyncDisposable
     {
         Store = store;
         Messages = new EncryptedLocalMessageStore(store);
+        Http = new HttpClient { BaseAddress = baseAddress };
         Client = new BuzzClient(
-            new HttpClient { BaseAddress = baseAddress },
+            Http,
             store,
             new RatchetSessionCrypto(),
             new RatchetSessionStore(store),
@@ -71,6 +72,8 @@ public sealed class TestDevice : IAsyncDisposable
     }
 
     public MemoryStore Store { get; }
+    /// <summary>The HttpClient the client shares with services such as EncryptedWorkspaceService.</summary>
+    public HttpClient Http { get; }
     public EncryptedLocalMessageStore Messages { get; }
     public BuzzClient Client { get; }
     public string Email { get; set; } = "";
