@@ -213,6 +213,7 @@ public sealed partial class BuzzClient
                     var message = await GetAsync<MessageEnvelopeDto>($"api/conversations/{pending.ConversationId}/messages/{pending.MessageId}/envelope");
                     if (await ReceiveAsync(message) is not { } record) continue;
                     if (record.Direction == LocalMessageDirection.Incoming && record.ConversationId != activeConversationId) await MarkUnreadAsync(record);
+                    else if (Conversations.All(x => x.Id != record.ConversationId)) await RefreshAsync();
                     affected.Add(record.ConversationId);
                 }
 
