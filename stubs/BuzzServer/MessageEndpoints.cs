@@ -1,7 +1,6 @@
 // Stand-in of the Buzz server (not the real server): conversations, encrypted envelopes per
 // recipient device, blocks, media blobs, call infrastructure, meet guests and encrypted workspaces.
 using System.Security.Claims;
-using System.Security.Cryptography;
 using Buzz.Contracts;
 using Microsoft.AspNetCore.SignalR;
 
@@ -156,7 +155,7 @@ public static class MessageEndpoints
             {
                 if (state.MemberConversation(id, userId) is not { } conversation) return NotFound();
                 var devices = state.MemberDevices(conversation).Select(x => new DeviceSecurityDto(
-                    x.Id, x.Name, x.Platform, x.PublicKey, Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(x.PublicKey))),
+                    x.Id, x.Name, x.Platform, x.PublicKey, ServerState.Fingerprint(x.PublicKey),
                     x.LastSeenUtc, x.Id == deviceId, x.Revoked)).ToList();
                 return Results.Ok(new ConversationSecurityDto(id, "", devices));
             }
