@@ -19,7 +19,7 @@ namespace Buzz.SharedUI.Services;
 // number is the check out of band. Plaintext is kept only on the devices.
 public sealed partial class BuzzClient
 {
-    /// <summary>Tries to decrypt a queued envelope before a note takes its place and the queue moves on.</summary>
+    /// <summary>How often a queued envelope is tried before a note takes its place and the queue moves on.</summary>
     private const int MaxDecryptAttempts = 3;
 
     private IReadOnlySet<Guid> archivedConversationIds = new HashSet<Guid>();
