@@ -162,7 +162,8 @@ public static class DeviceEndpoints
         });
 
         // Both lists hold the account's approved devices, revoked ones included; devices that
-        // still wait for approval are in neither. Online: seen in the last five minutes.
+        // still wait for approval are in neither. Online: connected to the sync relay, with the
+        // features and protocol version it announced there.
         api.MapGet("/devices", (ClaimsPrincipal principal, ServerState state) =>
         {
             var (userId, deviceId) = principal.Caller();
@@ -178,9 +179,14 @@ public static class DeviceEndpoints
             var userId = principal.Caller().UserId;
             lock (state.Sync)
             {
-                return AccountDevices(state, userId).Select(x => new DeviceDirectoryEntryDto(
-                    userId, x.Id, x.Name, x.Platform, x.SigningPublicKey ?? "", x.RegisteredUtc, x.LastSeenUtc,
-                    !x.Revoked && x.LastSeenUtc > DateTimeOffset.UtcNow.AddMinutes(-5), 1, null, x.Revoked, x.RevokedUtc, x.SignedGrant, [])).ToList();
+                return AccountDevices(state, userId).Select(x =>
+                {
+                    var presence = state.SyncPresence.Values.Where(p => p.DeviceId == x.Id).ToList();
+                    return new DeviceDirectoryEntryDto(
+                        userId, x.Id, x.Name, x.Platform, x.SigningPublicKey ?? "", x.RegisteredUtc, x.LastSeenUtc,
+                        !x.Revoked && presence.Count > 0, presence.Select(p => p.ProtocolVersion).DefaultIfEmpty(1).Max(), null, x.Revoked, x.RevokedUtc,
+                        x.SignedGrant, presence.SelectMany(p => p.Features).ToHashSet());
+                }).ToList();
             }
         });
 

@@ -42,6 +42,9 @@ public partial class BuzzApp : ComponentBase, IDisposable
     [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private BuzzClient Client { get; set; } = default!;
     [Inject] private ThemeService Theme { get; set; } = default!;
+    // Created with the app, so that it records this device's actions and answers the syncs of the
+    // account's other devices from the start of the session.
+    [Inject] private ISyncCoordinator SyncCoordinator { get; set; } = default!;
 
     private sealed partial record IncomingCall(CallSignalEvent Signal, string Title, string Kind, string CallerName);
 

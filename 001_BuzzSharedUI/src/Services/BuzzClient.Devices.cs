@@ -117,5 +117,9 @@ public sealed partial class BuzzClient
     public Task<PilotStatusDto?> GetPilotStatusAsync() => GetOrNullAsync<PilotStatusDto>("api/pilot/status");
 
     /// <summary>The server ends the device's sessions and tells it to wipe itself.</summary>
-    public Task RevokeDeviceAsync(Guid deviceId) => PostAsync($"api/devices/{deviceId}/revoke");
+    public async Task RevokeDeviceAsync(Guid deviceId)
+    {
+        await PostAsync($"api/devices/{deviceId}/revoke");
+        await RecordAsync(SyncEventType.DeviceRevoked, null, deviceId);
+    }
 }

@@ -61,12 +61,14 @@ public sealed partial class BuzzClient
     /// <summary>Best effort: the mark goes at once; the server's read marker may fail quietly.</summary>
     public async Task MarkConversationReadAsync(Guid conversationId)
     {
+        var unread = UnreadConversationIds.Contains(conversationId) || Conversations.Any(x => x.Id == conversationId && x.UnreadCount > 0);
         UnreadConversationIds = UnreadConversationIds.Where(x => x != conversationId).ToHashSet();
         Conversations = Conversations.Select(x => x.Id == conversationId ? x with { UnreadCount = 0 } : x).ToList();
         await platform.SetUnreadAsync(Conversations.Sum(x => x.UnreadCount));
         RaiseChanged();
         try { using var _ = await SendAsync(HttpMethod.Post, $"api/conversations/{conversationId}/read"); }
         catch (HttpRequestException) { }
+        if (unread) await RecordAsync(SyncEventType.MessageMarkedRead, conversationId, null);
     }
 
     /// <summary>Archiving is kept on this device only.</summary>
@@ -78,6 +80,7 @@ public sealed partial class BuzzClient
         archivedConversationIds = set;
         await SaveSetAsync("buzz.conversations.archived", set);
         RaiseChanged();
+        await RecordAsync(SyncEventType.ConversationArchived, conversationId, null, payload: JsonSerializer.SerializeToUtf8Bytes(archived));
     }
 
     /// <summary>Leaves the conversation; its history on this device stays (the local store cannot delete).</summary>
@@ -165,6 +168,7 @@ public sealed partial class BuzzClient
             await localMessages.SaveAsync(new LocalMessageRecord(sent.MessageId, conversationId, auth.UserId, type, replyToMessageId,
                 sent.CreatedUtc, text, LocalMessageDirection.Outgoing, LocalDeliveryState.Sent));
             RaiseChanged();
+            await RecordAsync(SyncEventType.MessageSent, conversationId, sent.MessageId);
             return sent.MessageId;
         }
         finally
@@ -174,8 +178,12 @@ public sealed partial class BuzzClient
     }
 
     /// <summary>A reaction or poll vote ("poll:{optionId:N}") is an encrypted message of its own.</summary>
-    public Task SendReactionAsync(Guid conversationId, Guid messageId, string emoji) =>
-        SendTextAsync(conversationId, JsonSerializer.Serialize(new ReactionPayload(messageId, emoji, false)), type: MessageType.Reaction);
+    public async Task SendReactionAsync(Guid conversationId, Guid messageId, string emoji)
+    {
+        var reaction = JsonSerializer.Serialize(new ReactionPayload(messageId, emoji, false));
+        var reactionMessageId = await SendTextAsync(conversationId, reaction, type: MessageType.Reaction);
+        await RecordAsync(SyncEventType.ReactionAdded, conversationId, messageId, reactionMessageId, Encoding.UTF8.GetBytes(reaction));
+    }
 
     /// <summary>Every conversation with its decrypted messages from this device, as unencrypted JSON.</summary>
     public async Task<byte[]> ExportConversationsAsync()
@@ -364,6 +372,7 @@ public sealed partial class BuzzClient
     {
         var payload = await UploadEncryptedAsync(media);
         await SendTextAsync(conversationId, JsonSerializer.Serialize(payload), type: type, mediaObjectIds: [payload.MediaId]);
+        await RecordAsync(SyncEventType.MediaAttached, conversationId, payload.MediaId);
     }
 
     public async Task SendMediaDeckAsync(Guid conversationId, IReadOnlyList<CapturedMedia> media, MessageType type)
@@ -371,6 +380,7 @@ public sealed partial class BuzzClient
         var items = new List<MediaMessagePayload>();
         foreach (var item in media) items.Add(await UploadEncryptedAsync(item));
         await SendTextAsync(conversationId, JsonSerializer.Serialize(new MediaDeckPayload(items)), type: type, mediaObjectIds: items.Select(x => x.MediaId).ToList());
+        foreach (var item in items) await RecordAsync(SyncEventType.MediaAttached, conversationId, item.MediaId);
     }
 
     private async Task<MediaMessagePayload> UploadEncryptedAsync(CapturedMedia media)

@@ -53,6 +53,17 @@ public sealed partial class BuzzClient : IAsyncDisposable
 
     public event Func<CallSignalEvent, Task>? CallSignalReceived;
 
+    /// <summary>Raised with true once the session of an approved device has started, with false when a session ends.</summary>
+    public event Func<bool, Task>? SessionChanged;
+
+    /// <summary>
+    /// Raised after an action of this device that the account's other devices learn of by sync: its
+    /// type, ids and payload, for the sync coordinator to sign and record. The payload holds only
+    /// what the ids do not say and nothing secret, unencrypted: no key of the other devices could
+    /// open it, and they read only the ids.
+    /// </summary>
+    public event Func<SyncEvent, Task>? LocalSyncEvent;
+
     public AuthResponse? Auth { get; private set; }
     public RatchetIdentity? Identity { get; private set; }
     public PublicProfileDto? Profile { get; private set; }
@@ -142,6 +153,8 @@ public sealed partial class BuzzClient : IAsyncDisposable
         {
             await PostAsync("api/devices/current/push-token", new PushTokenRequest(platform.Platform, pushToken));
         }
+
+        await RaiseAsync(SessionChanged, true);
     }
 
     private async Task<RatchetIdentity> LoadOrCreateIdentityAsync()
@@ -235,6 +248,12 @@ public sealed partial class BuzzClient : IAsyncDisposable
         }
     }
 
+    private Task RecordAsync(SyncEventType type, Guid? conversationId, Guid? entityId, Guid? correlationId = null, byte[]? payload = null) =>
+        RaiseAsync(LocalSyncEvent, new SyncEvent
+        {
+            EventType = type, ConversationId = conversationId, EntityId = entityId, CorrelationId = correlationId, EncryptedPayload = payload ?? []
+        });
+
     private Task<T> GetAsync<T>(string url) => SendAsync<T>(HttpMethod.Get, url);
 
     /// <summary>A 404 answers null instead of throwing.</summary>
@@ -299,6 +318,7 @@ public sealed partial class BuzzClient : IAsyncDisposable
     private async Task ClearSessionAsync()
     {
         await StopHubAsync();
+        await RaiseAsync(SessionChanged, false);
         await SetSessionAsync(null);
         Profile = null;
         Conversations = [];

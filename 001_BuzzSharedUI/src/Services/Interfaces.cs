@@ -68,6 +68,11 @@ public interface IPeerConnection : IAsyncDisposable
 public interface IPeerConnectionService
 {
     Task<IPeerConnection> ConnectAsync(Guid remoteDeviceId, CancellationToken cancellationToken);
+    /// <summary>
+    /// Hands the first frame of each session another device opens with this one to answer, until
+    /// the result is disposed.
+    /// </summary>
+    Task<IAsyncDisposable> ListenAsync(Func<SyncProtocolEnvelope, Task> answer, CancellationToken cancellationToken);
 }
 /// <summary>
 /// Implementations decide per event whether it is replicated under the given policy.

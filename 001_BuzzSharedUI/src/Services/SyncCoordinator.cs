@@ -12,19 +12,39 @@ public sealed class SyncCoordinator : ISyncCoordinator
     private IEventVerifier verifier;
     private IReplicationPolicyService policyService;
     private IPeerConnectionService peerConnections;
+    private ISyncEventFactory eventFactory;
+    private IAsyncDisposable? listener;
 
+    /// <summary>
+    /// Records this device's actions as signed events and, while a session runs, answers the syncs
+    /// that the account's other devices open with this one.
+    /// </summary>
     public SyncCoordinator(
         BuzzClient client,
         ILocalEventStore eventStore,
         IEventVerifier verifier,
         IReplicationPolicyService policyService,
-        IPeerConnectionService peerConnections)
+        IPeerConnectionService peerConnections,
+        ISyncEventFactory eventFactory)
     {
         this.client = client;
         this.eventStore = eventStore;
         this.verifier = verifier;
         this.policyService = policyService;
         this.peerConnections = peerConnections;
+        this.eventFactory = eventFactory;
+        client.LocalSyncEvent += RecordAsync;
+        client.SessionChanged += ListenAsync;
+    }
+
+    private async Task RecordAsync(SyncEvent action) =>
+        await eventStore.AppendAsync(await eventFactory.CreateAsync(action.EventType, action.EncryptedPayload, action.ConversationId,
+            action.EntityId, action.CausationEventId, action.CorrelationId, action.IsTombstone, CancellationToken.None), CancellationToken.None);
+
+    private async Task ListenAsync(bool running)
+    {
+        if (listener is not null) await listener.DisposeAsync();
+        listener = running ? await peerConnections.ListenAsync(opening => AnswerAsync(opening, CancellationToken.None), CancellationToken.None) : null;
     }
 
     public async Task<SyncResult> SynchronizeAsync(Guid remoteDeviceId, CancellationToken cancellationToken)
@@ -64,6 +84,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
             sessionId,
             localDeviceId,
             remoteDeviceId,
+            null,
             cancellationToken);
 
         var resultingVector = await eventStore.GetVersionVectorAsync(cancellationToken);
@@ -84,6 +105,58 @@ public sealed class SyncCoordinator : ISyncCoordinator
             received,
             resultingVector,
             null);
+    }
+
+    /// <summary>
+    /// The other side of SynchronizeAsync, for a session another device of the account opened:
+    /// answers its vector with this device's, takes its batches, sends what it lacks and closes
+    /// with SyncCompleted.
+    /// </summary>
+    private async Task AnswerAsync(SyncProtocolEnvelope opening, CancellationToken cancellationToken)
+    {
+        var auth = client.Auth ?? throw new InvalidOperationException("Sync requires an authenticated local device.");
+        var (sessionId, remoteDeviceId) = (opening.SessionId, opening.SourceDeviceId);
+        var remote = ReadPayload<VersionVectorResponse>(opening, SyncProtocolMessageType.VersionVectorResponse);
+        await using var peer = await peerConnections.ConnectAsync(remoteDeviceId, cancellationToken);
+
+        var localVector = await eventStore.GetVersionVectorAsync(cancellationToken);
+        await SendAsync(
+            peer,
+            sessionId,
+            auth.DeviceId,
+            remoteDeviceId,
+            SyncProtocolMessageType.VersionVectorResponse,
+            new VersionVectorResponse(auth.UserId, null, localVector),
+            cancellationToken);
+
+        // The initiator sends each device it holds more of, the last batch of each without HasMore.
+        var received = await ReceiveEventBatchesAsync(
+            peer,
+            sessionId,
+            auth.DeviceId,
+            remoteDeviceId,
+            remote.VersionVector.Count(x => x.Value > localVector.GetValueOrDefault(x.Key)),
+            cancellationToken);
+
+        var sent = await SendMissingEventsAsync(
+            peer,
+            sessionId,
+            auth.DeviceId,
+            remoteDeviceId,
+            remote.VersionVector,
+            localVector,
+            await policyService.GetLocalPolicyAsync(cancellationToken),
+            cancellationToken);
+
+        await SendAsync(
+            peer,
+            sessionId,
+            auth.DeviceId,
+            remoteDeviceId,
+            SyncProtocolMessageType.SyncCompleted,
+            new SyncCompleted(sessionId, sent, received, 0, 0, DateTimeOffset.UtcNow),
+            cancellationToken);
+        ReadPayload<SyncCompleted>(await peer.ReceiveAsync(cancellationToken), SyncProtocolMessageType.SyncCompleted);
     }
 
     private async Task<int> SendMissingEventsAsync(
@@ -119,16 +192,12 @@ public sealed class SyncCoordinator : ISyncCoordinator
                     }
                 }
 
-                if (replicable.Count == 0)
-                {
-                    break;
-                }
-
+                // When the policy holds back the rest, an empty batch without HasMore closes the device.
                 var batch = new EventBatch(
                     Guid.NewGuid(),
                     null,
                     replicable,
-                    replicable[^1].DeviceSequenceNumber < localSequence);
+                    replicable.Count > 0 && replicable[^1].DeviceSequenceNumber < localSequence);
 
                 await SendAsync(peer, sessionId, localDeviceId, remoteDeviceId, SyncProtocolMessageType.EventBatch, batch, cancellationToken);
                 var ackEnvelope = await peer.ReceiveAsync(cancellationToken);
@@ -136,6 +205,11 @@ public sealed class SyncCoordinator : ISyncCoordinator
                 if (!ack.Accepted)
                 {
                     throw new InvalidOperationException(ack.ErrorMessage ?? $"Event batch rejected: {ack.ErrorCode}");
+                }
+
+                if (replicable.Count == 0)
+                {
+                    break;
                 }
 
                 sent += replicable.Count;
@@ -146,15 +220,20 @@ public sealed class SyncCoordinator : ISyncCoordinator
         return sent;
     }
 
+    /// <summary>
+    /// Takes batches until SyncCompleted or, when devices is given, until that many devices have
+    /// sent their last batch.
+    /// </summary>
     private async Task<int> ReceiveEventBatchesAsync(
         IPeerConnection peer,
         Guid sessionId,
         Guid localDeviceId,
         Guid remoteDeviceId,
+        int? devices,
         CancellationToken cancellationToken)
     {
         var received = 0;
-        while (true)
+        while (devices != 0)
         {
             var envelope = await peer.ReceiveAsync(cancellationToken);
             if (envelope.MessageType == SyncProtocolMessageType.SyncCompleted)
@@ -198,6 +277,10 @@ public sealed class SyncCoordinator : ISyncCoordinator
                 SyncProtocolMessageType.EventBatchAck,
                 new EventBatchAck(batch.BatchId, true, version, null, null),
                 cancellationToken);
+            if (!batch.HasMore)
+            {
+                devices--;
+            }
         }
 
         return received;

@@ -8,4 +8,9 @@ public sealed class UnavailablePeerConnectionService : IPeerConnectionService
     {
         throw new InvalidOperationException("No peer transport is connected. WebRTC DataChannel or relay transport must be provided by the host app.");
     }
+
+    public Task<IAsyncDisposable> ListenAsync(Func<SyncProtocolEnvelope, Task> answer, CancellationToken cancellationToken)
+    {
+        throw new InvalidOperationException("No peer transport is connected. WebRTC DataChannel or relay transport must be provided by the host app.");
+    }
 }
