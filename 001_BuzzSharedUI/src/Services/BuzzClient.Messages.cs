@@ -180,9 +180,8 @@ public sealed partial class BuzzClient
     /// <summary>A reaction or poll vote ("poll:{optionId:N}") is an encrypted message of its own.</summary>
     public async Task SendReactionAsync(Guid conversationId, Guid messageId, string emoji)
     {
-        var reaction = JsonSerializer.Serialize(new ReactionPayload(messageId, emoji, false));
-        var reactionMessageId = await SendTextAsync(conversationId, reaction, type: MessageType.Reaction);
-        await RecordAsync(SyncEventType.ReactionAdded, conversationId, messageId, reactionMessageId, Encoding.UTF8.GetBytes(reaction));
+        var reactionId = await SendTextAsync(conversationId, JsonSerializer.Serialize(new ReactionPayload(messageId, emoji, false)), type: MessageType.Reaction);
+        await RecordAsync(SyncEventType.ReactionAdded, conversationId, messageId, correlationId: reactionId);
     }
 
     /// <summary>Every conversation with its decrypted messages from this device, as unencrypted JSON.</summary>

@@ -58,9 +58,9 @@ public sealed partial class BuzzClient : IAsyncDisposable
 
     /// <summary>
     /// Raised after an action of this device that the account's other devices learn of by sync: its
-    /// type, ids and payload, for the sync coordinator to sign and record. The payload holds only
-    /// what the ids do not say and nothing secret, unencrypted: no key of the other devices could
-    /// open it, and they read only the ids.
+    /// type, ids and payload, for the sync coordinator to sign and record. The payload is plain and
+    /// holds only what the ids do not say, never message content: no key of the other devices could
+    /// open an encrypted one, and they read only the ids.
     /// </summary>
     public event Func<SyncEvent, Task>? LocalSyncEvent;
 
