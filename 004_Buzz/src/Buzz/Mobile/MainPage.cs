@@ -1,0 +1,19 @@
+using Microsoft.AspNetCore.Components.WebView.Maui;
+using Microsoft.Maui.Controls;
+
+namespace Buzz.Mobile;
+
+/// <summary>The page is the web view: the host page with the app's screens at #app.</summary>
+public class MainPage : ContentPage
+{
+    public MainPage()
+    {
+        var webView = new BlazorWebView { HostPage = "wwwroot/index.html" };
+        webView.RootComponents.Add(new RootComponent
+        {
+            Selector = "#app",
+            ComponentType = Type.GetType("Buzz.SharedUI.Components.BuzzApp, Buzz.SharedUI", throwOnError: true),
+        });
+        Content = webView;
+    }
+}
