@@ -64,8 +64,14 @@ namespace Buzz.HostStandIn
                 (BlazorWebView)((ContentPage)((Microsoft.Maui.Controls.Application)services.GetRequiredService<IApplication>()).OpenWindow().Page).Content!);
             // Photos, videos and voice notes come from the page as base64 results of JS calls, far
             // above the default 32 KB; capture waits for the user, longer than the default minute.
+            // Like a web view, a page that is gone takes its components with it at once: none is
+            // kept for a reconnect, where it would still hear the app's shared services.
             builder.Services.AddRazorComponents()
-                .AddInteractiveServerComponents(o => o.JSInteropDefaultCallTimeout = TimeSpan.FromMinutes(10))
+                .AddInteractiveServerComponents(o =>
+                {
+                    o.JSInteropDefaultCallTimeout = TimeSpan.FromMinutes(10);
+                    o.DisconnectedCircuitMaxRetained = 0;
+                })
                 .AddHubOptions(o => o.MaximumReceiveMessageSize = 64 * 1024 * 1024);
 
             var app = builder.Build();
