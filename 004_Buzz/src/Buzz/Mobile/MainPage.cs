@@ -12,7 +12,7 @@ public class MainPage : ContentPage
         webView.RootComponents.Add(new RootComponent
         {
             Selector = "#app",
-            ComponentType = Type.GetType("Buzz.SharedUI.Components.BuzzApp, Buzz.SharedUI", throwOnError: true),
+            ComponentType = typeof(Buzz.SharedUI.Components.BuzzApp),
         });
         Content = webView;
     }
