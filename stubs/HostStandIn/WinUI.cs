@@ -12,7 +12,7 @@ namespace Microsoft.UI.Xaml
     {
         protected Application() => Current = this;
 
-        public static Application? Current { get; private set; }
+        internal static Application? Current { get; private set; }
 
         /// <summary>Runs the callback, which creates the app, then launches the app.</summary>
         public static void Start(ApplicationInitializationCallback callback)
@@ -34,11 +34,7 @@ namespace Microsoft.UI.Xaml.Markup
 {
     public interface IXamlType;
 
-    public struct XmlnsDefinition
-    {
-        public string XmlNamespace;
-        public string Namespace;
-    }
+    public struct XmlnsDefinition;
 
     public interface IXamlMetadataProvider
     {

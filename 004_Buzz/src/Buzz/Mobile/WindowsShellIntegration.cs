@@ -6,10 +6,10 @@ namespace Buzz.Mobile;
 /// </summary>
 public static class WindowsShellIntegration
 {
-    public static int UnreadCount { get; private set; }
+    private static int unread;
 
-    public static void SetUnread(int count) => UnreadCount = count;
+    public static void SetUnread(int count) => unread = count;
 
     public static void ShowNotification(string title, string body) =>
-        Console.WriteLine($"SHELL {title}: {body} ({UnreadCount} ungelesen)");
+        Console.WriteLine($"SHELL {title}: {body} ({unread} ungelesen)");
 }
