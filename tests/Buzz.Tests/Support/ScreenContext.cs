@@ -19,12 +19,23 @@ public sealed class ScreenContext : BunitContext
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddSingleton(device.Client);
         Services.AddSingleton<ILocalStore>(device.Store);
+        Services.AddSingleton(device.Http);
         Services.AddSingleton<ThemeService>();
         Services.AddSingleton<AppBackNavigation>();
         Services.AddSingleton<IPairingQrCodeService, QrCoderPairingQrCodeService>();
         Services.AddScoped<IPairingQrScanner, BrowserPairingQrScanner>();
         Services.AddSingleton<IPlatformNotifications, NullPlatformNotifications>();
         Services.AddSingleton<IStartupLaunchService, NullStartupLaunchService>();
+        Services.AddSingleton<ISyncCoordinator, SyncCoordinator>();
+        Services.AddSingleton<ILocalEventStore, EncryptedLocalEventStore>();
+        Services.AddSingleton<IEventVerifier, EventVerifier>();
+        Services.AddSingleton<IDeviceTrustService, DeviceTrustService>();
+        Services.AddSingleton<IEventProjector, EventProjector>();
+        Services.AddSingleton<ITombstoneService, TombstoneService>();
+        Services.AddSingleton<ISyncSecurityLog, LocalSyncSecurityLog>();
+        Services.AddSingleton<IReplicationPolicyService, ReplicationPolicyService>();
+        Services.AddSingleton<IPeerConnectionService, SignalRRelayPeerConnectionService>();
+        Services.AddSingleton<IDeviceSigningKeyStore, DeviceSigningKeyStore>();
     }
 
     public TestDevice Device { get; }
