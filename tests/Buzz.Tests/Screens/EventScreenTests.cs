@@ -1,0 +1,33 @@
+using Buzz.SharedUI.Components;
+using Buzz.Tests.Support;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+
+namespace Buzz.Tests.Screens;
+
+public class EventScreenTests(BuzzServerFixture server) : IClassFixture<BuzzServerFixture>
+{
+    [Fact]
+    public async Task An_event_with_an_invited_contact_is_created_and_opens_in_its_workspace()
+    {
+        await using var anna = await server.SignedInUserAsync("Anna");
+        await using var ben = await server.SignedInUserAsync("Ben");
+        await using var screen = new ScreenContext(anna);
+        var planner = screen.Render<EventPlannerView>();
+
+        await planner.ClickAsync("＋");
+        await planner.Find("input[placeholder='Titel']").ChangeAsync(new ChangeEventArgs { Value = "Sommerfest" });
+        await planner.Find("input[placeholder='Ort']").ChangeAsync(new ChangeEventArgs { Value = "Stadtpark" });
+        await planner.TypeAsync("Buzz Kontakte suchen", ben.Email);
+        await planner.Find("input[placeholder='Buzz Kontakte suchen']").KeyUpAsync(new KeyboardEventArgs());
+        await planner.Find(".event-contact input").ChangeAsync(new ChangeEventArgs { Value = true });
+        await planner.ClickAsync("Event verschlüsselt erstellen");
+
+        Assert.Equal("Sommerfest", Assert.Single(await ben.Client.GetEventsAsync()).Title);
+        await planner.Find(".event-card").ClickAsync(new MouseEventArgs());
+        Assert.Equal("Sommerfest", planner.Find(".event-workspace h1").TextContent);
+        Assert.Contains("Ort: Stadtpark", planner.Find(".event-overview-card").TextContent);
+        Assert.Contains("Ben", planner.FindAll(".event-member-strip span").Select(x => x.TextContent));
+    }
+}
