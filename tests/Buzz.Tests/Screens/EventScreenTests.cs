@@ -17,17 +17,17 @@ public class EventScreenTests(BuzzServerFixture server) : IClassFixture<BuzzServ
         var planner = screen.Render<EventPlannerView>();
 
         await planner.ClickAsync("＋");
-        await planner.Find("input[placeholder='Titel']").ChangeAsync(new ChangeEventArgs { Value = "Sommerfest" });
-        await planner.Find("input[placeholder='Ort']").ChangeAsync(new ChangeEventArgs { Value = "Stadtpark" });
+        await planner.ActAsync("input[placeholder='Titel']", x => x.ChangeAsync(new ChangeEventArgs { Value = "Sommerfest" }));
+        await planner.ActAsync("input[placeholder='Ort']", x => x.ChangeAsync(new ChangeEventArgs { Value = "Stadtpark" }));
         await planner.TypeAsync("Buzz Kontakte suchen", ben.Email);
-        await planner.Find("input[placeholder='Buzz Kontakte suchen']").KeyUpAsync(new KeyboardEventArgs());
-        await planner.Find(".event-contact input").ChangeAsync(new ChangeEventArgs { Value = true });
+        await planner.ActAsync("input[placeholder='Buzz Kontakte suchen']", x => x.KeyUpAsync(new KeyboardEventArgs()));
+        await planner.ActAsync(".event-contact input", x => x.ChangeAsync(new ChangeEventArgs { Value = true }));
         await planner.ClickAsync("Event verschlüsselt erstellen");
 
         Assert.Equal("Sommerfest", Assert.Single(await ben.Client.GetEventsAsync()).Title);
-        await planner.Find(".event-card").ClickAsync(new MouseEventArgs());
+        await planner.ActAsync(".event-card", x => x.ClickAsync(new MouseEventArgs()));
         Assert.Equal("Sommerfest", planner.Find(".event-workspace h1").TextContent);
         Assert.Contains("Ort: Stadtpark", planner.Find(".event-overview-card").TextContent);
-        Assert.Contains("Ben", planner.FindAll(".event-member-strip span").Select(x => x.TextContent));
+        planner.WaitForAssertion(() => Assert.Contains("Ben", planner.FindAll(".event-member-strip span").Select(x => x.TextContent)));
     }
 }

@@ -16,6 +16,8 @@ public sealed class ScreenContext : BunitContext
     public ScreenContext(TestDevice device)
     {
         Device = device;
+        // Screens load from the server stand-in while the other test classes run beside them.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddSingleton(device.Client);
         Services.AddSingleton<ILocalStore>(device.Store);
@@ -36,6 +38,9 @@ public sealed class ScreenContext : BunitContext
         Services.AddSingleton<IReplicationPolicyService, ReplicationPolicyService>();
         Services.AddSingleton<IPeerConnectionService, SignalRRelayPeerConnectionService>();
         Services.AddSingleton<IDeviceSigningKeyStore, DeviceSigningKeyStore>();
+        Services.AddScoped<IMediaCaptureService, TempCapture>(); // TEMP
+        Services.AddScoped<IWebRtcService, TempRtc>(); // TEMP
+        Services.AddSingleton<IMediaViewer, TempViewer>(); // TEMP
     }
 
     public TestDevice Device { get; }
@@ -48,8 +53,15 @@ public static class ScreenExtensions
         screen.FindAll("button").Single(x => x.TextContent.Trim() == text);
 
     public static Task ClickAsync<T>(this IRenderedComponent<T> screen, string buttonText) where T : IComponent =>
-        screen.Button(buttonText).ClickAsync(new MouseEventArgs());
+        screen.InvokeAsync(() => screen.Button(buttonText).ClickAsync(new MouseEventArgs()));
 
     public static Task TypeAsync<T>(this IRenderedComponent<T> screen, string placeholder, string value) where T : IComponent =>
-        screen.Find($"input[placeholder='{placeholder}']").InputAsync(new ChangeEventArgs { Value = value });
+        screen.ActAsync($"[placeholder='{placeholder}']", x => x.InputAsync(new ChangeEventArgs { Value = value }));
+
+    /// <summary>
+    /// Finds the element and acts on it on the renderer's thread, so a render from the client's events
+    /// can't come in between and take the element's handler away.
+    /// </summary>
+    public static Task ActAsync<T>(this IRenderedComponent<T> screen, string selector, Func<IElement, Task> act) where T : IComponent =>
+        screen.InvokeAsync(() => act(screen.Find(selector)));
 }
