@@ -19,11 +19,12 @@ public class SecurityScreenTests(BuzzServerFixture server) : IClassFixture<BuzzS
 
         var payload = second.Client.PairingPayload!;
 
-        await security.Find("input[placeholder='12345678']").ChangeAsync(new ChangeEventArgs { Value = payload.ManualPairingCode });
+        await security.ActAsync("input[placeholder='12345678']", x => x.ChangeAsync(new ChangeEventArgs { Value = payload.ManualPairingCode }));
         await security.ClickAsync("Code prüfen");
         lock (server.State.Sync) Assert.Equal(server.State.Devices[payload.NewDeviceId].Name, security.Find(".pairing-review strong").TextContent);
         await security.ClickAsync("Code bestätigen");
 
+        Assert.Equal("Gerät per Code freigegeben. Die erste Synchronisation kann starten.", security.Find(".pairing-status").TextContent);
         Assert.Equal(2, security.FindAll("article.security-device").Count);
         Assert.True(await second.Client.CompletePairingAsync());
     }
