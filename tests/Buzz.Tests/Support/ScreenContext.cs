@@ -1,4 +1,5 @@
 using AngleSharp.Dom;
+using Buzz.Mobile;
 using Buzz.SharedUI.Services;
 using Bunit;
 using Microsoft.AspNetCore.Components;
@@ -9,7 +10,7 @@ namespace Buzz.Tests.Support;
 
 /// <summary>
 /// Renders screens as the app joins them: the device's real BuzzClient against the server stand-in,
-/// the real services of Buzz.SharedUI, and bUnit's JS interop in loose mode in place of the scripts.
+/// the services MauiProgram registers, and bUnit's JS interop in loose mode in place of the scripts.
 /// </summary>
 public sealed class ScreenContext : BunitContext
 {
@@ -19,28 +20,12 @@ public sealed class ScreenContext : BunitContext
         // Screens load from the server stand-in while the other test classes run beside them.
         DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // The program's own registrations. The device's client and storage take the place of the
+        // process-wide ones (BUZZ_SERVER_URL, MauiStore), so two users can run in one process.
+        foreach (var service in MauiProgram.CreateMauiApp().ServiceDescriptors) Services.Add(service);
+        Services.AddSingleton(device.Http);
         Services.AddSingleton(device.Client);
         Services.AddSingleton<ILocalStore>(device.Store);
-        Services.AddSingleton(device.Http);
-        Services.AddSingleton<ThemeService>();
-        Services.AddSingleton<AppBackNavigation>();
-        Services.AddSingleton<IPairingQrCodeService, QrCoderPairingQrCodeService>();
-        Services.AddScoped<IPairingQrScanner, BrowserPairingQrScanner>();
-        Services.AddSingleton<IPlatformNotifications, NullPlatformNotifications>();
-        Services.AddSingleton<IStartupLaunchService, NullStartupLaunchService>();
-        Services.AddSingleton<ISyncCoordinator, SyncCoordinator>();
-        Services.AddSingleton<ILocalEventStore, EncryptedLocalEventStore>();
-        Services.AddSingleton<IEventVerifier, EventVerifier>();
-        Services.AddSingleton<IDeviceTrustService, DeviceTrustService>();
-        Services.AddSingleton<IEventProjector, EventProjector>();
-        Services.AddSingleton<ITombstoneService, TombstoneService>();
-        Services.AddSingleton<ISyncSecurityLog, LocalSyncSecurityLog>();
-        Services.AddSingleton<IReplicationPolicyService, ReplicationPolicyService>();
-        Services.AddSingleton<IPeerConnectionService, SignalRRelayPeerConnectionService>();
-        Services.AddSingleton<IDeviceSigningKeyStore, DeviceSigningKeyStore>();
-        Services.AddScoped<IMediaCaptureService, TempCapture>(); // TEMP
-        Services.AddScoped<IWebRtcService, TempRtc>(); // TEMP
-        Services.AddSingleton<IMediaViewer, TempViewer>(); // TEMP
     }
 
     public TestDevice Device { get; }
