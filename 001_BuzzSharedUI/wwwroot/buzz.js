@@ -638,7 +638,7 @@
         screen: null, screenSender: null, showScreen: null,
         pending: [], sdpSent: false,
         audio: null, observer: null, attachQueued: false,
-        speakTimer: null, meters: {}, speaking: undefined, silentTicks: 0, meterContext: null,
+        speakTimer: null, meters: {}, speaking: null, silentTicks: 0, meterContext: null,
         rec: null, recognition: null, transcript: []
     };
 
@@ -932,7 +932,7 @@
         rtc.meters = {};
         if (rtc.meterContext) rtc.meterContext.close().catch(function () { });
         rtc.meterContext = null;
-        rtc.speaking = undefined;
+        rtc.speaking = null;
         if (rtc.observer) rtc.observer.disconnect();
         rtc.observer = null;
         document.querySelectorAll('video.buzz-local-video, video.buzz-remote-video, video.buzz-screen-video').forEach(function (v) { v.remove(); });
