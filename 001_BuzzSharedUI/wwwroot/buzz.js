@@ -458,7 +458,6 @@
                 resolve(result);
             };
             cancel.onclick = function () {
-                if (rec) rec.recorder.onstop = null;
                 if (rec && rec.recorder.state !== 'inactive') rec.recorder.stop();
                 finish(null);
             };
