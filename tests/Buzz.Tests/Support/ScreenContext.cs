@@ -1,4 +1,5 @@
 using AngleSharp.Dom;
+using Buzz.Mobile;
 using Buzz.SharedUI.Services;
 using Bunit;
 using Microsoft.AspNetCore.Components;
@@ -9,22 +10,22 @@ namespace Buzz.Tests.Support;
 
 /// <summary>
 /// Renders screens as the app joins them: the device's real BuzzClient against the server stand-in,
-/// the real services of Buzz.SharedUI, and bUnit's JS interop in loose mode in place of the scripts.
+/// the services MauiProgram registers, and bUnit's JS interop in loose mode in place of the scripts.
 /// </summary>
 public sealed class ScreenContext : BunitContext
 {
     public ScreenContext(TestDevice device)
     {
         Device = device;
+        // Screens load from the server stand-in while the other test classes run beside them.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // The program's own registrations. The device's client and storage take the place of the
+        // process-wide ones (BUZZ_SERVER_URL, MauiStore), so two users can run in one process.
+        foreach (var service in MauiProgram.CreateMauiApp().ServiceDescriptors) Services.Add(service);
+        Services.AddSingleton(device.Http);
         Services.AddSingleton(device.Client);
         Services.AddSingleton<ILocalStore>(device.Store);
-        Services.AddSingleton<ThemeService>();
-        Services.AddSingleton<AppBackNavigation>();
-        Services.AddSingleton<IPairingQrCodeService, QrCoderPairingQrCodeService>();
-        Services.AddScoped<IPairingQrScanner, BrowserPairingQrScanner>();
-        Services.AddSingleton<IPlatformNotifications, NullPlatformNotifications>();
-        Services.AddSingleton<IStartupLaunchService, NullStartupLaunchService>();
     }
 
     public TestDevice Device { get; }
@@ -37,8 +38,15 @@ public static class ScreenExtensions
         screen.FindAll("button").Single(x => x.TextContent.Trim() == text);
 
     public static Task ClickAsync<T>(this IRenderedComponent<T> screen, string buttonText) where T : IComponent =>
-        screen.Button(buttonText).ClickAsync(new MouseEventArgs());
+        screen.InvokeAsync(() => screen.Button(buttonText).ClickAsync(new MouseEventArgs()));
 
     public static Task TypeAsync<T>(this IRenderedComponent<T> screen, string placeholder, string value) where T : IComponent =>
-        screen.Find($"input[placeholder='{placeholder}']").InputAsync(new ChangeEventArgs { Value = value });
+        screen.ActAsync($"[placeholder='{placeholder}']", x => x.InputAsync(new ChangeEventArgs { Value = value }));
+
+    /// <summary>
+    /// Finds the element and acts on it on the renderer's thread, so a render from the client's events
+    /// can't come in between and take the element's handler away.
+    /// </summary>
+    public static Task ActAsync<T>(this IRenderedComponent<T> screen, string selector, Func<IElement, Task> act) where T : IComponent =>
+        screen.InvokeAsync(() => act(screen.Find(selector)));
 }
