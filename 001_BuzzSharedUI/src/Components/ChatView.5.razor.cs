@@ -27,7 +27,11 @@ public partial class ChatView : ComponentBase, IDisposable
     /// recording, transcript, screen share, reaction, hand) is handled and returns early; only the
     /// remaining types (offer and other WebRTC negotiation) reach the WebRTC service below.
     /// </summary>
-    private async Task OnCallSignal(CallSignalEvent signal)
+    private Task OnCallSignal(CallSignalEvent signal) =>
+        // Hub events arrive off the render thread; the handling runs inside InvokeAsync.
+        InvokeAsync(() => HandleCallSignal(signal));
+
+    private async Task HandleCallSignal(CallSignalEvent signal)
     {
         // Signals for other conversations and echoes of our own signals are dropped, so a
         // participant never reacts to its own status broadcasts.
