@@ -52,6 +52,7 @@ public class ChatScreenTests(BuzzServerFixture server) : IClassFixture<BuzzServe
         var reaction = Assert.Single(await ben.Client.LoadMessagesAsync(conversationId), x => x.Type == MessageType.Reaction);
         Assert.Equal(messageId, JsonSerializer.Deserialize<ReactionPayload>(reaction.PlainText)!.MessageId);
         Assert.Contains("1", chat.Find(".reaction-chip").TextContent);
+        Assert.Single(chat.FindAll(".bubble-wrap"));
     }
 
     [Fact]
