@@ -260,18 +260,22 @@
         }
     }
 
+    // The image drawn at its own size (or size x size) over white, on a new canvas.
+    function onWhite(img, size) {
+        var canvas = element('canvas');
+        canvas.width = img.naturalWidth || size;
+        canvas.height = img.naturalHeight || size;
+        var ctx = canvas.getContext('2d');
+        ctx.fillStyle = '#ffffff';
+        ctx.fillRect(0, 0, canvas.width, canvas.height);
+        ctx.drawImage(img, 0, 0, canvas.width, canvas.height);
+        return canvas;
+    }
+
     async function svgToPng(svgMarkup) {
         var url = URL.createObjectURL(new Blob([svgMarkup], { type: 'image/svg+xml' }));
         try {
-            var img = await loadImage(url);
-            var canvas = element('canvas');
-            canvas.width = img.naturalWidth || 300;
-            canvas.height = img.naturalHeight || 300;
-            var ctx = canvas.getContext('2d');
-            ctx.fillStyle = '#ffffff';
-            ctx.fillRect(0, 0, canvas.width, canvas.height);
-            ctx.drawImage(img, 0, 0, canvas.width, canvas.height);
-            return await canvasBlob(canvas, 'image/png');
+            return await canvasBlob(onWhite(await loadImage(url), 300), 'image/png');
         } finally {
             URL.revokeObjectURL(url);
         }
@@ -534,14 +538,8 @@
                 }
                 var decode = await qrDecoder();
                 if (!decode) return null;
-                var canvas = element('canvas');
-                canvas.width = img.naturalWidth || 600;
-                canvas.height = img.naturalHeight || 600;
-                var ctx = canvas.getContext('2d');
-                ctx.fillStyle = '#ffffff';
-                ctx.fillRect(0, 0, canvas.width, canvas.height);
-                ctx.drawImage(img, 0, 0, canvas.width, canvas.height);
-                var pixels = ctx.getImageData(0, 0, canvas.width, canvas.height);
+                var canvas = onWhite(img, 600);
+                var pixels = canvas.getContext('2d').getImageData(0, 0, canvas.width, canvas.height);
                 var code = decode(pixels.data, canvas.width, canvas.height);
                 return code ? code.data : null;
             } finally {
