@@ -774,8 +774,21 @@
         }
     }
 
+    // The o= line names the peer's connection: another one means the peer left and joined again.
+    function sessionOf(sdp) {
+        var match = /^o=\S+ (\S+)/m.exec(sdp || '');
+        return match && match[1];
+    }
+
     async function acceptOffer(sdp) {
         var video = /m=video/i.test(sdp);
+        var session = sessionOf(sdp);
+        if (rtc.pc && rtc.remoteSession && rtc.remoteSession !== session) {
+            rtc.pc.close();
+            rtc.pc = rtc.screenSender = rtc.remoteScreen = null;
+            rtc.pending = [];
+        }
+        rtc.remoteSession = session;
         if (!rtc.pc) {
             rtc.video = video;
             await ensureLocalMedia(video);
@@ -920,7 +933,7 @@
         rtc.pc = null;
         stopTracks(rtc.local);
         stopTracks(rtc.screen);
-        rtc.local = rtc.remote = rtc.remoteScreen = rtc.screen = rtc.screenSender = rtc.remoteMainId = rtc.showScreen = null;
+        rtc.local = rtc.remote = rtc.remoteScreen = rtc.screen = rtc.screenSender = rtc.remoteMainId = rtc.showScreen = rtc.remoteSession = null;
         rtc.pending = [];
         rtc.sdpSent = false;
         clearInterval(rtc.speakTimer);
@@ -963,6 +976,7 @@
                     await acceptOffer(payload);
                 } else if (kind === 'answer') {
                     if (rtc.pc && rtc.pc.signalingState === 'have-local-offer') {
+                        rtc.remoteSession = sessionOf(payload);
                         await rtc.pc.setRemoteDescription({ type: 'answer', sdp: payload });
                         await flushCandidates();
                     }
@@ -985,6 +999,10 @@
         },
         end: function () {
             return serial(async function () { teardown(); });
+        },
+        // A call is running once the peer's description is in.
+        inCall: function () {
+            return !!(rtc.pc && rtc.pc.remoteDescription);
         },
         setMicrophoneEnabled: function (enabled) {
             if (rtc.local) rtc.local.getAudioTracks().forEach(function (t) { t.enabled = !!enabled; });

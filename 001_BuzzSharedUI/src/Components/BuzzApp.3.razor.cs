@@ -224,6 +224,7 @@ public partial class BuzzApp : IDisposable
     private async Task OpenChat(Guid id)
     {
         createMenuOpen = false;
+        acceptedIncomingCall = null;
         selectedConversation = id;
         highlightedConversationIds.Remove(id);
         // The chat is removed from the highlight set and marked read before the page switches, so
@@ -400,14 +401,15 @@ public partial class BuzzApp : IDisposable
         // Only one incoming call is held at a time. Further offers are dropped while one is
         // ringing.
         if (!signal.Type.Equals("offer", StringComparison.OrdinalIgnoreCase) || incomingCall is not null) return;
-        // Offers for the meet room already open are left to that room instead of showing a ringing
+        // Offers for the meet room already open, and new offers of the call running in the open chat
+        // (video switched on, a shared screen), are left to that view instead of showing a ringing
         // prompt.
-        if (IsActiveMeetOffer(signal)) return;
+        if (IsActiveMeetOffer(signal) || page is Page.Chat or Page.CommunityChat && selectedConversation == signal.ConversationId && await Js.InvokeAsync<bool>("buzzRtc.inCall")) return;
         var title = Client.Conversations.FirstOrDefault(x => x.Id == signal.ConversationId)?.Title ?? "Buzz";
         // The payload is checked for an "m=video" line to tell video calls from voice calls.
         var video = signal.Payload.Contains("m=video", StringComparison.OrdinalIgnoreCase);
         var isMeet = IsBuzzMeetsTitle(title);
-        incomingCall = new IncomingCall(signal, title, isMeet ? "BuzzMeets" : video ? "Videoanruf" : "Sprachanruf", CallerName(signal.FromUserId));
+        incomingCall = new IncomingCall(signal, title, isMeet ? "BuzzMeets" : video ? "Videoanruf" : "Sprachanruf", CallerName(signal));
         // This is a one-shot: the call accepted from the notification is answered directly without
         // ringing, and the marker is cleared.
         if (notificationAcceptedConversation == signal.ConversationId)
@@ -504,13 +506,14 @@ public partial class BuzzApp : IDisposable
         try { await Js.InvokeAsync<object?>("buzzAudio.ringStop"); } catch { }
     }
 
-    private string CallerName(Guid userId) =>
-        userId == Client.Auth?.UserId
+    private string CallerName(CallSignalEvent signal) =>
+        signal.FromUserId == Client.Auth?.UserId
             ? Client.Auth.DisplayName
-            : Client.Conversations.FirstOrDefault(x => x.Id == incomingCall?.Signal.ConversationId)?.Title ?? "Buzz";
+            : Client.Conversations.FirstOrDefault(x => x.Id == signal.ConversationId)?.Title ?? "Buzz";
     private Task BackToChats()
     {
         // Guid.Empty means no chat was selected, so the list is shown instead.
+        acceptedIncomingCall = null;
         page = selectedConversation == Guid.Empty ? Page.Chats : Page.Chat;
         return Task.CompletedTask;
     }

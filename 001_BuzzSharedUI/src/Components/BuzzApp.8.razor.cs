@@ -112,6 +112,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
     private async Task OpenCommunityConversation(Guid id)
     {
         createMenuOpen = false;
+        acceptedIncomingCall = null;
         var conversation = Client.Conversations.FirstOrDefault(x => x.Id == id)
             ?? activeCommunity?.Conversations.FirstOrDefault(x => x.Id == id);
         // A chat belonging to another community first opens that community, which reloads

@@ -376,12 +376,12 @@ public partial class ChatView : ComponentBase, IDisposable
             await StartCall(true);
         }
         if (InitialCallSignal is not null &&
-            !handledInitialCallSignal &&
+            handledInitialCallSignal != InitialCallSignal &&
             InitialCallSignal.ConversationId == ConversationId)
         {
-            // Marked handled first so the incoming offer is accepted only once even if renders
+            // Marked handled first so each accepted offer is accepted only once even if renders
             // overlap.
-            handledInitialCallSignal = true;
+            handledInitialCallSignal = InitialCallSignal;
             await HandleAcceptedIncomingOffer(InitialCallSignal);
         }
         if (screenShareAttachPending && !string.IsNullOrWhiteSpace(screenSharePresenterName))

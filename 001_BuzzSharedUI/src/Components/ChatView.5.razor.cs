@@ -157,9 +157,9 @@ public partial class ChatView : ComponentBase, IDisposable
             return;
         }
 
-        // An offer is ignored unless a call is already running or this conversation was opened
-        // from an incoming call signal; otherwise an unanswered offer would start a call silently.
-        if (signal.Type.Equals("offer", StringComparison.OrdinalIgnoreCase) && !callActive && InitialCallSignal?.ConversationId != signal.ConversationId)
+        // An offer is ignored unless a call is already running or it is the incoming call signal
+        // accepted for this view; otherwise an unanswered offer would start a call silently.
+        if (signal.Type.Equals("offer", StringComparison.OrdinalIgnoreCase) && !callActive && InitialCallSignal != signal)
         {
             return;
         }

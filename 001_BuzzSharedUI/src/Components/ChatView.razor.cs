@@ -83,7 +83,7 @@ public partial class ChatView : ComponentBase, IDisposable
     private bool screenShareAttachPending;
     private Guid? knownRemoteCallUserId;
     private bool autoStartedMeet;
-    private bool handledInitialCallSignal;
+    private CallSignalEvent? handledInitialCallSignal;
     private bool inviteOpen;
     private bool meetChatOpen;
     private bool meetChatEmojiOpen;

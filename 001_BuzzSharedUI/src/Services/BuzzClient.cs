@@ -198,7 +198,12 @@ public sealed partial class BuzzClient : IAsyncDisposable
             .WithAutomaticReconnect()
             .Build();
         connection.On<MessageAvailableEvent>(BuzzEvents.MessageAvailable, _ => DrainPendingAsync());
-        connection.On<CallSignalEvent>(BuzzEvents.CallSignal, signal => RaiseAsync(CallSignalReceived, signal));
+        connection.On<CallSignalEvent>(BuzzEvents.CallSignal, async signal =>
+        {
+            // As for messages, a call in a conversation not known yet (a meet just created) reloads the list first.
+            if (Conversations.All(x => x.Id != signal.ConversationId)) await RefreshAsync();
+            await RaiseAsync(CallSignalReceived, signal);
+        });
         connection.On<DeliveryChangedEvent>(BuzzEvents.DeliveryChanged, OnDeliveryChangedAsync);
         connection.On(BuzzEvents.ProfileChanged, RefreshAsync);
         connection.On<DeviceRevokedNotice>(BuzzEvents.DeviceRevoked, async notice =>
