@@ -331,8 +331,8 @@ public partial class BuzzApp : ComponentBase, IDisposable
                 __builder.CloseElement();
                 __builder.AddMarkupContent(603, "\n                            ");
                 __builder.OpenElement(604, "button");
-                __builder.AddAttribute(605, "class", newCommunityRoomKind == ConversationKind.Group ? "active" : "");
-                __builder.AddAttribute(606, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.Group; }));
+                __builder.AddAttribute(605, "class", newCommunityRoomKind == ConversationKind.InternalGroup ? "active" : "");
+                __builder.AddAttribute(606, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.InternalGroup; }));
                 __builder.AddContent(607, "Interne Gruppe");
                 __builder.CloseElement();
                 __builder.CloseElement();

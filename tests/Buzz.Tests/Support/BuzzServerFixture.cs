@@ -10,9 +10,12 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Buzz.Tests.Support;
 
 /// <summary>The server stand-in on a free loopback port, shared by the tests of a class.</summary>
-public sealed class BuzzServerFixture : IAsyncLifetime
+public class BuzzServerFixture : IAsyncLifetime
 {
     private WebApplication app = null!;
+
+    /// <summary>Settings the stand-in is started with, beside its address.</summary>
+    protected virtual string[] Settings => [];
 
     public Uri BaseAddress { get; private set; } = null!;
 
@@ -20,7 +23,7 @@ public sealed class BuzzServerFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        app = BuzzServerHost.Build(["--urls", "http://127.0.0.1:0"]);
+        app = BuzzServerHost.Build(["--urls", "http://127.0.0.1:0", .. Settings]);
         await app.StartAsync();
         BaseAddress = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/");
     }
