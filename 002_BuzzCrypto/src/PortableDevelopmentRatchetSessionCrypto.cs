@@ -19,6 +19,8 @@ public sealed class PortableDevelopmentRatchetSessionCrypto : IRatchetSessionCry
     private static readonly byte[] RootInfo = Encoding.UTF8.GetBytes("Buzz-Portable-Root-v1");
     private static readonly byte[] ChainInfo = Encoding.UTF8.GetBytes("Buzz-Portable-Chain-v1");
     private static readonly byte[] MessageInfo = Encoding.UTF8.GetBytes("Buzz-Portable-Message-v1");
+    // Bounds how far one envelope may move the receiving chain ahead.
+    private const uint MaxSkip = 256;
 
     public RatchetIdentity CreateIdentity()
     {
@@ -95,8 +97,15 @@ public sealed class PortableDevelopmentRatchetSessionCrypto : IRatchetSessionCry
             throw new CryptographicException("Portable development ratchet does not support DH ratchet key changes.");
         }
 
+        if (envelope.MessageNumber >= session.ReceivingMessageNumber && envelope.MessageNumber - session.ReceivingMessageNumber >= MaxSkip)
+        {
+            throw new CryptographicException("Too many skipped message keys.");
+        }
+
         var chainKey = Convert.FromBase64String(session.ReceivingChainKey);
         var messageKey = Array.Empty<byte>();
+        var savedChainKey = session.ReceivingChainKey;
+        var savedNumber = session.ReceivingMessageNumber;
 
         try
         {
@@ -131,6 +140,13 @@ public sealed class PortableDevelopmentRatchetSessionCrypto : IRatchetSessionCry
 
             DecryptPortable(messageKey, nonce, cipher, tag, plain, associatedData);
             return plain;
+        }
+        catch
+        {
+            // A forged or corrupt envelope leaves the receiving chain where it was.
+            session.ReceivingChainKey = savedChainKey;
+            session.ReceivingMessageNumber = savedNumber;
+            throw;
         }
         finally
         {

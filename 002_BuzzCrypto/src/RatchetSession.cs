@@ -14,5 +14,5 @@ public sealed class RatchetSession
     public uint SendingMessageNumber { get; set; }
     public uint ReceivingMessageNumber { get; set; }
     public uint PreviousSendingChainLength { get; set; }
-    public Dictionary<uint, string> SkippedMessageKeys { get; set; } = new();
+    public Dictionary<string, string> SkippedMessageKeys { get; set; } = new();
 }

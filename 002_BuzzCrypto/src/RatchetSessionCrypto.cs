@@ -79,28 +79,31 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
 
     /// <summary>
     /// Uses the local identity private key against the sender's ratchet public key from the first
-    /// envelope, which matches the initiator's ephemeral-to-identity exchange. The identity key
-    /// stays this side's ratchet key, since the initiator holds it as the remote ratchet key.
+    /// envelope, which matches the initiator's ephemeral-to-identity exchange.
     /// </summary>
     public RatchetSession CreateResponderSession(RatchetIdentity own, RecipientEnvelopeDto firstEnvelope)
     {
         using var localPrivate = ImportPrivate(own.PrivateKeyPkcs8);
         using var remote = ImportPublic(firstEnvelope.SenderRatchetPublicKey);
+        using var ownRatchet = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         var sharedSecret = localPrivate.DeriveKeyMaterial(remote.PublicKey);
         var rootKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, sharedSecret, 32, null, RootInfo);
         // Labels are deliberately crossed relative to the initiator: "initiator-send" becomes this
         // side's receiving chain.
         var receivingChain = HKDF.DeriveKey(HashAlgorithmName.SHA256, rootKey, 32, null, Encoding.UTF8.GetBytes("initiator-send"));
-        var sendingChain = HKDF.DeriveKey(HashAlgorithmName.SHA256, rootKey, 32, null, Encoding.UTF8.GetBytes("initiator-receive"));
+        // The sending chain comes from a DH step with the fresh ratchet key, the step the initiator
+        // mirrors when that key first reaches it: new root key (first 32 bytes), chain key (last 32).
+        var dhSend = ownRatchet.DeriveKeyMaterial(remote.PublicKey);
+        var sendingChain = HKDF.DeriveKey(HashAlgorithmName.SHA256, dhSend, 64, rootKey, RootInfo);
         try
         {
             return new RatchetSession
             {
-                RootKey = Convert.ToBase64String(rootKey),
-                SendingChainKey = Convert.ToBase64String(sendingChain),
+                RootKey = Convert.ToBase64String(sendingChain[..32]),
+                SendingChainKey = Convert.ToBase64String(sendingChain[32..]),
                 ReceivingChainKey = Convert.ToBase64String(receivingChain),
-                OwnRatchetPrivateKey = own.PrivateKeyPkcs8,
-                OwnRatchetPublicKey = own.PublicKeySpki,
+                OwnRatchetPrivateKey = Convert.ToBase64String(ownRatchet.ExportPkcs8PrivateKey()),
+                OwnRatchetPublicKey = Convert.ToBase64String(ownRatchet.ExportSubjectPublicKeyInfo()),
                 RemoteRatchetPublicKey = firstEnvelope.SenderRatchetPublicKey,
             };
         }
@@ -108,6 +111,7 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
         {
             CryptographicOperations.ZeroMemory(sharedSecret);
             CryptographicOperations.ZeroMemory(rootKey);
+            CryptographicOperations.ZeroMemory(dhSend);
             CryptographicOperations.ZeroMemory(sendingChain);
             CryptographicOperations.ZeroMemory(receivingChain);
         }
@@ -174,23 +178,27 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
         var savedSendingNumber = session.SendingMessageNumber;
         var savedReceivingNumber = session.ReceivingMessageNumber;
         var savedPreviousSendingLength = session.PreviousSendingChainLength;
-        var storedSkipped = new List<(uint Number, string? Previous)>();
+        var storedSkipped = new List<(string Id, string? Previous)>();
+        var skippedId = SkippedKeyId(envelope.SenderRatchetPublicKey, envelope.MessageNumber);
+        var late = session.SkippedMessageKeys.ContainsKey(skippedId);
         string? takenSkipped = null;
 
         try
         {
-            // A different sender key means the peer has ratcheted; the DH step resets both
-            // counters to zero before message numbers are compared.
-            if (!string.Equals(session.RemoteRatchetPublicKey, envelope.SenderRatchetPublicKey, StringComparison.Ordinal))
+            // A different sender key means the peer has ratcheted, unless a key of that earlier
+            // chain was stored for this message. The rest of the current receiving chain, up to the
+            // length the peer gives, is stored before the DH step resets both counters to zero.
+            if (!late && !string.Equals(session.RemoteRatchetPublicKey, envelope.SenderRatchetPublicKey, StringComparison.Ordinal))
             {
+                StoreSkippedKeys(envelope.PreviousChainLength);
                 PerformDhRatchet(own, session, envelope.SenderRatchetPublicKey, envelope.PreviousChainLength);
             }
 
-            // An older number can only be decrypted from a stored skipped key, which is removed so
-            // that message cannot be decrypted twice.
-            if (envelope.MessageNumber < session.ReceivingMessageNumber)
+            // An older number, or one of an earlier chain, can only be decrypted from a stored
+            // skipped key, which is removed so that message cannot be decrypted twice.
+            if (late || envelope.MessageNumber < session.ReceivingMessageNumber)
             {
-                if (!session.SkippedMessageKeys.Remove(envelope.MessageNumber, out var skippedKeyBase64))
+                if (!session.SkippedMessageKeys.Remove(skippedId, out var skippedKeyBase64))
                 {
                     throw new CryptographicException("Message key no longer available.");
                 }
@@ -207,27 +215,32 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
                 }
             }
 
-            // Derives and stores keys for every gap number so late messages remain decryptable;
-            // e.g. receiving at 2 with an envelope of 5 stores keys 2, 3 and 4.
-            while (session.ReceivingMessageNumber < envelope.MessageNumber)
-            {
-                if (session.SkippedMessageKeys.Count >= MaxSkippedKeys)
-                {
-                    throw new CryptographicException("Too many skipped message keys.");
-                }
+            StoreSkippedKeys(envelope.MessageNumber);
 
-                var receivingChain = Convert.FromBase64String(session.ReceivingChainKey);
-                var (nextReceivingChain, skippedKey) = AdvanceChain(receivingChain, session.ReceivingMessageNumber);
-                session.ReceivingChainKey = Convert.ToBase64String(nextReceivingChain);
-                // Records any earlier value for this slot so the rollback can restore exactly what
-                // was there instead of just deleting it.
-                storedSkipped.Add((
-                    session.ReceivingMessageNumber,
-                    session.SkippedMessageKeys.TryGetValue(session.ReceivingMessageNumber, out var previousSkipped) ? previousSkipped : null));
-                session.SkippedMessageKeys[session.ReceivingMessageNumber] = Convert.ToBase64String(skippedKey);
-                session.ReceivingMessageNumber++;
-                CryptographicOperations.ZeroMemory(receivingChain);
-                CryptographicOperations.ZeroMemory(skippedKey);
+            // Derives and stores keys, under the chain's sender key, for every gap number of the
+            // receiving chain so late messages remain decryptable; e.g. receiving at 2 with an
+            // envelope of 5 stores keys 2, 3 and 4.
+            void StoreSkippedKeys(uint until)
+            {
+                while (session.ReceivingMessageNumber < until)
+                {
+                    if (session.SkippedMessageKeys.Count >= MaxSkippedKeys)
+                    {
+                        throw new CryptographicException("Too many skipped message keys.");
+                    }
+
+                    var receivingChain = Convert.FromBase64String(session.ReceivingChainKey);
+                    var (nextReceivingChain, skippedKey) = AdvanceChain(receivingChain, session.ReceivingMessageNumber);
+                    session.ReceivingChainKey = Convert.ToBase64String(nextReceivingChain);
+                    var id = SkippedKeyId(session.RemoteRatchetPublicKey, session.ReceivingMessageNumber);
+                    // Records any earlier value for this slot so the rollback can restore exactly what
+                    // was there instead of just deleting it.
+                    storedSkipped.Add((id, session.SkippedMessageKeys.TryGetValue(id, out var previousSkipped) ? previousSkipped : null));
+                    session.SkippedMessageKeys[id] = Convert.ToBase64String(skippedKey);
+                    session.ReceivingMessageNumber++;
+                    CryptographicOperations.ZeroMemory(receivingChain);
+                    CryptographicOperations.ZeroMemory(skippedKey);
+                }
             }
 
             // The chain advances past the message even though decryption below may still fail; the
@@ -254,14 +267,14 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
             // new ones.
             for (var i = storedSkipped.Count - 1; i >= 0; i--)
             {
-                var (number, previous) = storedSkipped[i];
+                var (id, previous) = storedSkipped[i];
                 if (previous is null)
                 {
-                    session.SkippedMessageKeys.Remove(number);
+                    session.SkippedMessageKeys.Remove(id);
                 }
                 else
                 {
-                    session.SkippedMessageKeys[number] = previous;
+                    session.SkippedMessageKeys[id] = previous;
                 }
             }
 
@@ -269,7 +282,7 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
             // lose that key.
             if (takenSkipped is not null)
             {
-                session.SkippedMessageKeys[envelope.MessageNumber] = takenSkipped;
+                session.SkippedMessageKeys[skippedId] = takenSkipped;
             }
 
             session.RootKey = savedRootKey;
@@ -299,6 +312,10 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
             HKDF.DeriveKey(HashAlgorithmName.SHA256, chainKey, 32, null, chainInfo),
             HKDF.DeriveKey(HashAlgorithmName.SHA256, chainKey, 32, null, messageInfo));
     }
+
+    /// <summary>A skipped key belongs to one chain, named by its sender ratchet key, and one number.</summary>
+    private static string SkippedKeyId(string senderRatchetPublicKey, uint messageNumber) =>
+        senderRatchetPublicKey + ":" + messageNumber.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Associated data is rebuilt from envelope fields; any field altered in transit makes Decrypt

@@ -53,6 +53,43 @@ public class RatchetSessionCryptoTests
     }
 
     [Fact]
+    public void Messages_delayed_across_a_ratchet_still_open()
+    {
+        var aliceSession = crypto.CreateInitiatorSession(alice, bob.PublicKeySpki);
+        var a0 = Seal(bobDevice, aliceSession, "a0");
+        var a1 = Seal(bobDevice, aliceSession, "a1");
+        var bobSession = crypto.CreateResponderSession(bob, a0);
+        Assert.Equal("a0", Open(bob, bobSession, a0));
+
+        // Bob's reply carries a new ratchet key; Alice ratchets, and so does Bob on her next chain.
+        var b0 = Seal(aliceDevice, bobSession, "b0");
+        Assert.Equal("b0", Open(alice, aliceSession, b0));
+        var next = Enumerable.Range(2, 3).Select(i => Seal(bobDevice, aliceSession, $"a{i}")).ToList();
+
+        // a4 arrives first, then a1 of the old chain, whose number 1 the new chain also skipped.
+        Assert.Equal("a4", Open(bob, bobSession, next[2]));
+        Assert.Equal("a1", Open(bob, bobSession, a1));
+        Assert.Equal("a3", Open(bob, bobSession, next[1]));
+        Assert.Equal("a2", Open(bob, bobSession, next[0]));
+        Assert.Equal("b1", Open(alice, aliceSession, Seal(aliceDevice, bobSession, "b1")));
+    }
+
+    [Fact]
+    public void Portable_development_ratchet_keeps_its_chain_after_a_forged_envelope()
+    {
+        var portable = new PortableDevelopmentRatchetSessionCrypto();
+        var (own, peer) = (portable.CreateIdentity(), portable.CreateIdentity());
+        var sending = portable.CreateInitiatorSession(own, peer.PublicKeySpki);
+        var envelopes = Enumerable.Range(0, 2).Select(i => portable.Encrypt(bobDevice, sending, Encoding.UTF8.GetBytes($"m{i}"))).ToList();
+        var receiving = portable.CreateResponderSession(peer, envelopes[0]);
+
+        Assert.ThrowsAny<CryptographicException>(() => portable.Decrypt(peer, receiving, envelopes[1] with { MessageNumber = 5 }));
+        Assert.ThrowsAny<CryptographicException>(() => portable.Decrypt(peer, receiving, envelopes[1] with { MessageNumber = uint.MaxValue }));
+        Assert.Equal("m0", Encoding.UTF8.GetString(portable.Decrypt(peer, receiving, envelopes[0])));
+        Assert.Equal("m1", Encoding.UTF8.GetString(portable.Decrypt(peer, receiving, envelopes[1])));
+    }
+
+    [Fact]
     public void Tampered_or_misaddressed_envelopes_are_rejected_and_leave_the_session_intact()
     {
         var aliceSession = crypto.CreateInitiatorSession(alice, bob.PublicKeySpki);
