@@ -98,7 +98,7 @@ public partial class ChatView : ComponentBase, IDisposable
 
                 // Trailing punctuation such as a closing bracket or full stop is removed so a link
                 // at the end of a sentence does not swallow it; the link text shows the trimmed
-                // form, and the removed characters are not written back out.
+                // form, and the removed characters follow it as plain text.
                 var candidate = match.Value.TrimEnd('.', ',', '!', '?', ':', ';', ')', ']', '}');
                 // Only absolute http and https URIs become anchors; a match that fails to parse is
                 // written back verbatim as plain text.
@@ -113,11 +113,11 @@ public partial class ChatView : ComponentBase, IDisposable
                     builder.AddContent(sequence++, candidate);
                     builder.CloseElement();
                 }
-                else builder.AddContent(sequence++, match.Value);
+                else builder.AddContent(sequence++, candidate);
 
-                // Advances past the full regex match, not the trimmed candidate, so the text that
-                // follows resumes after the raw match.
-                lastIndex = match.Index + match.Length;
+                // Advances past the trimmed candidate only, so the text that follows resumes with
+                // the removed punctuation.
+                lastIndex = match.Index + candidate.Length;
             }
             // The final sequence number is reused here on purpose; no frame follows it in this
             // builder, so it cannot collide.
@@ -303,7 +303,12 @@ public partial class ChatView : ComponentBase, IDisposable
             await Js.InvokeAsync<object>("buzzAudio.sent");
             _ = SendMediaDeckInBackground(tempMessageId, copies, type);
         }
-        catch (Exception ex) { chatError = ex.Message; }
+        catch (Exception ex)
+        {
+            // The items after a failed one were not read yet; their streams are released here.
+            foreach (var media in mediaItems) if (media.Content is not null) await media.Content.DisposeAsync();
+            chatError = ex.Message;
+        }
     }
 
     [JSInvokable]

@@ -56,6 +56,22 @@ public class ChatScreenTests(BuzzServerFixture server) : IClassFixture<BuzzServe
     }
 
     [Fact]
+    public async Task A_link_at_the_end_of_a_sentence_keeps_the_punctuation_after_it()
+    {
+        await using var anna = await server.SignedInUserAsync("Anna");
+        await using var ben = await server.SignedInUserAsync("Ben");
+        var conversationId = await ben.Client.CreateConversationAsync(anna.Client.Auth!.UserId);
+        var annaArrival = MessageTests.Arrival(anna.Client);
+        await ben.Client.SendTextAsync(conversationId, "Siehe https://example.com/a. Danke (https://example.com/b)");
+        await annaArrival;
+        await using var screen = new ScreenContext(anna);
+        var chat = screen.Render<ChatView>(x => x.Add(c => c.ConversationId, conversationId));
+
+        chat.WaitForAssertion(() => Assert.Equal("Siehe https://example.com/a. Danke (https://example.com/b)", chat.Find(".bubble-wrap.theirs .text-message").TextContent));
+        Assert.Equal(["https://example.com/a", "https://example.com/b"], chat.FindAll("a.chat-link").Select(x => x.GetAttribute("href")));
+    }
+
+    [Fact]
     public async Task A_group_created_from_the_create_menu_is_shared_with_the_ticked_contact()
     {
         await using var anna = await server.SignedInUserAsync("Anna");
