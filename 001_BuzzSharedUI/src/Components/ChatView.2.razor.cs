@@ -94,7 +94,7 @@ public partial class ChatView : ComponentBase, IDisposable
         {
             return "emoji-kiss-arrive";
         }
-        if (emoji.Label.Contains("Herz", StringComparison.OrdinalIgnoreCase))
+        if (emoji.Label.Contains("Herz", StringComparison.OrdinalIgnoreCase) && emoji.Label != "Brennendes Herz")
         {
             return "emoji-heart-pulse";
         }
@@ -418,6 +418,12 @@ public partial class ChatView : ComponentBase, IDisposable
             scrollToBottom = true;
             focusComposer = true;
         }
+        catch (Exception ex) when (expectedVersion is not null)
+        {
+            // The versioned load runs unawaited when a conversation opens, so its failure is shown
+            // here; an unversioned load leaves the error to its caller.
+            if (expectedVersion.Value == loadVersion) chatError = ex.Message;
+        }
         finally
         {
             if (expectedVersion is null || expectedVersion.Value == loadVersion)
@@ -483,6 +489,8 @@ public partial class ChatView : ComponentBase, IDisposable
 
     private async Task LoadOlder()
     {
+        // A result that arrives after another conversation was opened is dropped, as in Load.
+        var version = loadVersion;
         try
         {
             chatLoading = true;
@@ -490,13 +498,19 @@ public partial class ChatView : ComponentBase, IDisposable
             // Older messages are loaded by refetching a larger newest-N window, not by fetching a
             // separate page.
             messageTake += 30;
-            messages = await Client.LoadMessagesAsync(ConversationId, messageTake);
+            var olderMessages = await Client.LoadMessagesAsync(ConversationId, messageTake);
+            if (version != loadVersion) return;
+            messages = olderMessages;
+            queuePreviewLoad = true;
             keepScrollPositionAfterPreview = true;
         }
         finally
         {
-            chatLoading = false;
-            StateHasChanged();
+            if (version == loadVersion)
+            {
+                chatLoading = false;
+                StateHasChanged();
+            }
         }
     }
 
