@@ -345,12 +345,17 @@ public partial class ChatView : ComponentBase, IDisposable
     private IEnumerable<ReactionGroup> ReactionGroups(Guid messageId)
     {
         // Poll votes share the reaction message type, so they are excluded by prefix here;
-        // otherwise they would show up as emoji chips. Counts include every matching reaction
-        // message, while the author list is deduplicated by display name.
+        // otherwise they would show up as emoji chips. Only each author's latest reaction per
+        // emoji counts, so a later removal takes it back and a repeat counts once; the author list
+        // is deduplicated by display name.
         return messages
             .Where(x => x.Type == MessageType.Reaction)
             .Select(x => new { Payload = TryReadReaction(x.PlainText), Message = x })
-            .Where(x => x.Payload is not null && x.Payload.MessageId == messageId && !x.Payload.Remove && !x.Payload.Emoji.StartsWith(ChatPollVotePrefix, StringComparison.Ordinal))
+            .Where(x => x.Payload is not null && x.Payload.MessageId == messageId && !x.Payload.Emoji.StartsWith(ChatPollVotePrefix, StringComparison.Ordinal))
+            .OrderBy(x => x.Message.CreatedUtc)
+            .GroupBy(x => (x.Message.SenderUserId, x.Payload!.Emoji))
+            .Select(x => x.Last())
+            .Where(x => !x.Payload!.Remove)
             .GroupBy(x => x.Payload!.Emoji)
             .Select(x => new ReactionGroup(x.Key, x.Count(), x.Select(y => ReactionAuthorName(y.Message)).Distinct().ToList()));
     }
