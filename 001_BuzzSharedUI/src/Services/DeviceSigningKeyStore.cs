@@ -34,10 +34,11 @@ public sealed class DeviceSigningKeyStore : IDeviceSigningKeyStore
         catch (PlatformNotSupportedException)
         {
             var portableKey = await GetOrCreatePortableKeyAsync();
+            // The portable key is a secret HMAC key without a public half, so no key material is given out.
             return new DevicePublicKey(
                 Guid.Empty,
                 PortableAlgorithm,
-                portableKey,
+                [],
                 Convert.ToHexString(SHA256.HashData(portableKey)),
                 DateTimeOffset.UtcNow,
                 null);
