@@ -69,19 +69,28 @@ public sealed class SignalRRelayPeerConnectionService(HttpClient http, ILocalSto
             }
         });
         // The handler is registered before starting so no frame arriving right after connect is
-        // missed.
-        await hub.StartAsync(cancellationToken);
-        // Presence is announced only after the connection is up; the token is captured once and
-        // reused on automatic reconnects.
-        await hub.InvokeAsync("AnnouncePresence",
-            new HashSet<SyncFeature>
-            {
-                SyncFeature.Pairing,
-                SyncFeature.Metadata,
-                SyncFeature.RatchetMessages,
-                SyncFeature.GroupControl,
-                SyncFeature.SenderKeys
-            }, 1, cancellationToken);
+        // missed. A failed start or announcement disposes the connection, which has no owner yet.
+        try
+        {
+            await hub.StartAsync(cancellationToken);
+            // Presence is announced only after the connection is up; the token is captured once and
+            // reused on automatic reconnects.
+            await hub.InvokeAsync("AnnouncePresence",
+                new HashSet<SyncFeature>
+                {
+                    SyncFeature.Pairing,
+                    SyncFeature.Metadata,
+                    SyncFeature.RatchetMessages,
+                    SyncFeature.GroupControl,
+                    SyncFeature.SenderKeys
+                }, 1, cancellationToken);
+        }
+        catch
+        {
+            await hub.DisposeAsync();
+            throw;
+        }
+
         return hub;
     }
 
