@@ -222,7 +222,8 @@ public sealed class SyncCoordinator : ISyncCoordinator
 
     /// <summary>
     /// Takes batches until SyncCompleted or, when devices is given, until that many devices have
-    /// sent their last batch.
+    /// sent their last batch. A batch with an event that fails verification is refused and the
+    /// sync fails.
     /// </summary>
     private async Task<int> ReceiveEventBatchesAsync(
         IPeerConnection peer,
@@ -261,7 +262,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
                             verification.ErrorCode,
                             verification.ErrorMessage),
                         cancellationToken);
-                    return received;
+                    throw new InvalidOperationException(verification.ErrorMessage ?? $"Sync event rejected: {verification.ErrorCode}");
                 }
 
                 await eventStore.AppendAsync(item, cancellationToken);

@@ -34,10 +34,10 @@ public class SyncTests(BuzzServerFixture server) : IClassFixture<BuzzServerFixtu
     }
 
     [Fact]
-    public async Task Events_of_unknown_or_revoked_devices_are_rejected_and_logged_and_a_replayed_event_is_applied_once()
+    public async Task Events_of_unknown_or_revoked_devices_are_rejected_and_logged_a_sync_bringing_one_fails_and_a_replayed_event_is_applied_once()
     {
         await using var first = await server.SignedInUserAsync("Hilde");
-        var (_, events) = await JoinSyncAsync(first);
+        var (sync, events) = await JoinSyncAsync(first);
         await using var stranger = await server.SignedInUserAsync("Ines");
         await using var second = server.NewDevice();
         await second.Client.InitializeAsync();
@@ -46,6 +46,12 @@ public class SyncTests(BuzzServerFixture server) : IClassFixture<BuzzServerFixtu
         await second.Client.ConfirmDeviceRecoveryAsync(first.Email, server.LastCode(first.Email));
         var strangerEvent = await NewEventAsync(stranger, SyncEventType.ReactionAdded);
         var revokedEvent = await NewEventAsync(second, SyncEventType.ReactionAdded);
+        await using var third = server.NewDevice();
+        var (_, thirdEvents) = await JoinSyncAsync(third);
+        await third.Client.LoginAsync(first.Email, "passwort123");
+        await first.Client.ApprovePairingSessionAsync(third.Client.PairingPayload!);
+        Assert.True(await third.Client.CompletePairingAsync());
+        await thirdEvents.AppendAsync(revokedEvent, CancellationToken.None);
         await first.Client.RevokeDeviceAsync(second.Client.Auth!.DeviceId);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => events.AppendAsync(strangerEvent, CancellationToken.None));
@@ -53,6 +59,8 @@ public class SyncTests(BuzzServerFixture server) : IClassFixture<BuzzServerFixtu
         var log = JsonSerializer.Deserialize<List<SyncSecurityLogEntry>>((await first.Store.GetAsync("buzz.sync.securitylog"))!)!;
         Assert.Contains(log, x => x.EventId == strangerEvent.EventId && x.ErrorCode == SyncErrorCode.DeviceNotTrusted);
         Assert.Contains(log, x => x.EventId == revokedEvent.EventId && x.ErrorCode == SyncErrorCode.DeviceRevoked);
+        // The third device took the event before the revocation; a sync that brings it fails.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => sync.SynchronizeAsync(third.Client.Auth!.DeviceId, CancellationToken.None));
 
         // The reaction is added, removed, and added again by a replay of the first event: it stays removed.
         var added = await NewEventAsync(first, SyncEventType.ReactionAdded);
