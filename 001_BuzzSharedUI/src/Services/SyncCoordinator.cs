@@ -13,6 +13,8 @@ public sealed class SyncCoordinator : ISyncCoordinator
     private IReplicationPolicyService policyService;
     private IPeerConnectionService peerConnections;
     private ISyncEventFactory eventFactory;
+    private IDeviceSigningKeyStore signingKeys;
+    private IDeviceTrustService trust;
     private IAsyncDisposable? listener;
 
     /// <summary>
@@ -25,7 +27,9 @@ public sealed class SyncCoordinator : ISyncCoordinator
         IEventVerifier verifier,
         IReplicationPolicyService policyService,
         IPeerConnectionService peerConnections,
-        ISyncEventFactory eventFactory)
+        ISyncEventFactory eventFactory,
+        IDeviceSigningKeyStore signingKeys,
+        IDeviceTrustService trust)
     {
         this.client = client;
         this.eventStore = eventStore;
@@ -33,6 +37,8 @@ public sealed class SyncCoordinator : ISyncCoordinator
         this.policyService = policyService;
         this.peerConnections = peerConnections;
         this.eventFactory = eventFactory;
+        this.signingKeys = signingKeys;
+        this.trust = trust;
         client.LocalSyncEvent += RecordAsync;
         client.SessionChanged += ListenAsync;
     }
@@ -66,7 +72,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
             cancellationToken);
 
         var remoteEnvelope = await peer.ReceiveAsync(cancellationToken);
-        var remote = ReadPayload<VersionVectorResponse>(remoteEnvelope, SyncProtocolMessageType.VersionVectorResponse);
+        var remote = await ReadPayloadAsync<VersionVectorResponse>(remoteEnvelope, SyncProtocolMessageType.VersionVectorResponse, cancellationToken);
         var localPolicy = await policyService.GetLocalPolicyAsync(cancellationToken);
 
         var sent = await SendMissingEventsAsync(
@@ -116,7 +122,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
     {
         var auth = client.Auth ?? throw new InvalidOperationException("Sync requires an authenticated local device.");
         var (sessionId, remoteDeviceId) = (opening.SessionId, opening.SourceDeviceId);
-        var remote = ReadPayload<VersionVectorResponse>(opening, SyncProtocolMessageType.VersionVectorResponse);
+        var remote = await ReadPayloadAsync<VersionVectorResponse>(opening, SyncProtocolMessageType.VersionVectorResponse, cancellationToken);
         await using var peer = await peerConnections.ConnectAsync(remoteDeviceId, cancellationToken);
 
         var localVector = await eventStore.GetVersionVectorAsync(cancellationToken);
@@ -156,7 +162,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
             SyncProtocolMessageType.SyncCompleted,
             new SyncCompleted(sessionId, sent, received, 0, 0, DateTimeOffset.UtcNow),
             cancellationToken);
-        ReadPayload<SyncCompleted>(await peer.ReceiveAsync(cancellationToken), SyncProtocolMessageType.SyncCompleted);
+        await ReadPayloadAsync<SyncCompleted>(await peer.ReceiveAsync(cancellationToken), SyncProtocolMessageType.SyncCompleted, cancellationToken);
     }
 
     private async Task<int> SendMissingEventsAsync(
@@ -201,7 +207,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
 
                 await SendAsync(peer, sessionId, localDeviceId, remoteDeviceId, SyncProtocolMessageType.EventBatch, batch, cancellationToken);
                 var ackEnvelope = await peer.ReceiveAsync(cancellationToken);
-                var ack = ReadPayload<EventBatchAck>(ackEnvelope, SyncProtocolMessageType.EventBatchAck);
+                var ack = await ReadPayloadAsync<EventBatchAck>(ackEnvelope, SyncProtocolMessageType.EventBatchAck, cancellationToken);
                 if (!ack.Accepted)
                 {
                     throw new InvalidOperationException(ack.ErrorMessage ?? $"Event batch rejected: {ack.ErrorCode}");
@@ -242,7 +248,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
                 break;
             }
 
-            var batch = ReadPayload<EventBatch>(envelope, SyncProtocolMessageType.EventBatch);
+            var batch = await ReadPayloadAsync<EventBatch>(envelope, SyncProtocolMessageType.EventBatch, cancellationToken);
             foreach (var item in batch.Events)
             {
                 var verification = await verifier.VerifyAsync(item, cancellationToken);
@@ -287,7 +293,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
         return received;
     }
 
-    private static async Task SendAsync<TPayload>(
+    private async Task SendAsync<TPayload>(
         IPeerConnection peer,
         Guid sessionId,
         Guid sourceDeviceId,
@@ -299,7 +305,9 @@ public sealed class SyncCoordinator : ISyncCoordinator
         var plaintext = JsonSerializer.SerializeToUtf8Bytes(payload, JsonOptions);
 
         var nonce = RandomNumberGenerator.GetBytes(12);
-        var tag = SHA256.HashData(nonce.Concat(plaintext).ToArray());
+        // The tag is this device's signature of nonce and payload, checked by the peer against the
+        // device's signing key in the account's device list.
+        var tag = await signingKeys.SignAsync(nonce.Concat(plaintext).ToArray(), cancellationToken);
 
         var envelope = new SyncProtocolEnvelope(
             sessionId,
@@ -314,15 +322,18 @@ public sealed class SyncCoordinator : ISyncCoordinator
         await peer.SendAsync(envelope, cancellationToken);
     }
 
-    private static TPayload ReadPayload<TPayload>(SyncProtocolEnvelope envelope, SyncProtocolMessageType expectedType)
+    private async Task<TPayload> ReadPayloadAsync<TPayload>(SyncProtocolEnvelope envelope, SyncProtocolMessageType expectedType, CancellationToken cancellationToken)
     {
         if (envelope.MessageType != expectedType)
         {
             throw new InvalidOperationException($"Expected {expectedType}, received {envelope.MessageType}.");
         }
 
-        var expectedTag = SHA256.HashData(envelope.Nonce.Concat(envelope.Payload).ToArray());
-        if (!CryptographicOperations.FixedTimeEquals(expectedTag, envelope.AuthenticationTag))
+        var publicKey = await trust.GetPublicKeyAsync(envelope.SourceDeviceId, cancellationToken)
+            ?? throw new CryptographicException("Sync protocol envelope authentication failed.");
+        using var ecdsa = ECDsa.Create();
+        ecdsa.ImportSubjectPublicKeyInfo(publicKey.KeyMaterial, out _);
+        if (!ecdsa.VerifyData(envelope.Nonce.Concat(envelope.Payload).ToArray(), envelope.AuthenticationTag, HashAlgorithmName.SHA256))
         {
             throw new CryptographicException("Sync protocol envelope authentication failed.");
         }

@@ -72,12 +72,13 @@ public class SyncTests(BuzzServerFixture server) : IClassFixture<BuzzServerFixtu
     /// <summary>The device's sync classes, joined as the program joins them; the session starts (again) after them.</summary>
     private static async Task<(SyncCoordinator Coordinator, EncryptedLocalEventStore Events)> JoinSyncAsync(TestDevice device)
     {
-        var verifier = new EventVerifier(new DeviceTrustService(device.Client));
+        var (trust, signingKeys) = (new DeviceTrustService(device.Client), new DeviceSigningKeyStore(device.Store));
+        var verifier = new EventVerifier(trust);
         var events = new EncryptedLocalEventStore(device.Store, verifier,
             new EventProjector(device.Store, new TombstoneService(device.Store, device.Client)), new LocalSyncSecurityLog(device.Store));
         var coordinator = new SyncCoordinator(device.Client, events, verifier, new ReplicationPolicyService(device.Store, device.Client),
             new SignalRRelayPeerConnectionService(device.Http, device.Store, device.Client),
-            new SyncEventFactory(device.Store, device.Client, new DeviceSigningKeyStore(device.Store)));
+            new SyncEventFactory(device.Store, device.Client, signingKeys), signingKeys, trust);
         await device.Client.InitializeAsync();
         return (coordinator, events);
     }
