@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -43,7 +44,7 @@ public sealed class EncryptedWorkspaceService
             Array.Empty<EventAttachmentDto>(),
             DateTimeOffset.UtcNow);
         await _localStore.SaveAsync(snapshot);
-        await AppendAsync(snapshot, WorkspaceControlKind.EventCreated, eventData);
+        await AppendAsync(snapshot, WorkspaceControlKind.EventCreated, snapshot.Event);
         return workspaceId;
     }
 
@@ -77,7 +78,10 @@ public sealed class EncryptedWorkspaceService
             LocalWorkspaceSnapshot snapshot = await _localStore.GetAsync(descriptor.WorkspaceId);
             var controlMessages = await _http.GetFromJsonAsync<List<WorkspaceControlMessageDto>>($"api/workspaces/encrypted/{descriptor.WorkspaceId}/controls") ?? new List<WorkspaceControlMessageDto>();
             foreach (WorkspaceControlMessageDto controlMessage in controlMessages) {
-                RatchetSession session = await _sessions.GetAsync(Guid.Empty);
+                // One inbound session per sender device, found by the key its sending session
+                // advertises; that key stays the same, since nothing is sent back on it.
+                Guid sessionKey = InboundSessionKey(controlMessage.Envelope);
+                RatchetSession session = await _sessions.GetAsync(sessionKey);
                 if (session == null) {
                     session = _ratchet.CreateResponderSession(_client.Identity, controlMessage.Envelope);
                 }
@@ -87,7 +91,7 @@ public sealed class EncryptedWorkspaceService
                     snapshot = Apply(snapshot, descriptor, control);
                 }
 
-                await _sessions.SaveAsync(Guid.Empty, session);
+                await _sessions.SaveAsync(sessionKey, session);
                 await _http.PostAsJsonAsync(
                     $"api/workspaces/encrypted/{descriptor.WorkspaceId}/controls/{controlMessage.MessageId}/ack",
                     new DeliveryAckRequest(controlMessage.MessageId, _client.Auth.DeviceId, DateTimeOffset.UtcNow));
@@ -98,6 +102,9 @@ public sealed class EncryptedWorkspaceService
         }
         return await _localStore.GetAllAsync();
     }
+
+    private static Guid InboundSessionKey(RecipientEnvelopeDto envelope) =>
+        new(SHA256.HashData(Encoding.UTF8.GetBytes("workspace-in:" + envelope.SenderRatchetPublicKey)).AsSpan(0, 16));
 
     private static LocalWorkspaceSnapshot Apply(LocalWorkspaceSnapshot snapshot, EncryptedWorkspaceDescriptorDto descriptor, WorkspaceControlEnvelope control) {
         switch (control.Kind) {
