@@ -14,9 +14,9 @@ namespace Buzz.SharedUI.Services;
 // Sessions: one outbound session per remote device (this side initiates) and one inbound session
 // per sender device (this side responds), so both sides may start at once. Their store keys are
 // derived from the device id ("out:"/"in:"), apart from those of EncryptedWorkspaceService (the raw
-// device id, and one derived from the sender's ratchet key). The initiator does not mix in its own identity key: the recipient
-// cannot tell the sender cryptographically and relies on the server's SenderDeviceId; the safety
-// number is the check out of band. Plaintext is kept only on the devices.
+// device id, and one derived from the sender's ratchet key). The initiator does not mix in its own
+// identity key: the recipient cannot tell the sender cryptographically and relies on the server's
+// SenderDeviceId; the safety number is the check out of band. Plaintext is kept only on the devices.
 public sealed partial class BuzzClient
 {
     /// <summary>How often a queued envelope is tried before a note takes its place and the queue moves on.</summary>
