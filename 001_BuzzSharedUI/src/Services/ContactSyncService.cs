@@ -49,8 +49,10 @@ public sealed class ContactSyncService
         }
 
         // Grouping on LocalId plus BuzzUserId keeps one row per matched user, and collapses all
-        // unmatched numbers of a contact into one row, since their user id is null.
+        // unmatched numbers of a contact into one row, since their user id is null; a contact with
+        // a matched number gets no unmatched row.
         return result
+            .Where(x => x.IsOnBuzz || !result.Any(y => y.LocalId == x.LocalId && y.IsOnBuzz))
             .GroupBy(x => new { x.LocalId, x.BuzzUserId })
             .Select(x => x.First())
             .OrderByDescending(x => x.IsOnBuzz)

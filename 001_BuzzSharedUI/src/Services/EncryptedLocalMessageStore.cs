@@ -9,6 +9,7 @@ public sealed class EncryptedLocalMessageStore : ILocalMessageStore
     private readonly ILocalStore _store;
     private const string KeyName = "buzz.localhistory.masterkey";
     private const string IndexName = "buzz.localhistory.index";
+    private static readonly SemaphoreSlim KeyGate = new(1, 1);
 
     public EncryptedLocalMessageStore(ILocalStore store) => _store = store;
 
@@ -164,11 +165,20 @@ public sealed class EncryptedLocalMessageStore : ILocalMessageStore
     /// </summary>
     private async Task<byte[]> GetOrCreateKeyAsync()
     {
-        var existing = await _store.GetAsync(KeyName);
-        if (!string.IsNullOrWhiteSpace(existing)) return Convert.FromBase64String(existing);
-        var key = RandomNumberGenerator.GetBytes(32);
-        await _store.SetAsync(KeyName, Convert.ToBase64String(key));
-        return key;
+        // Serialised, so two first uses at once cannot each create and store a key of their own.
+        await KeyGate.WaitAsync();
+        try
+        {
+            var existing = await _store.GetAsync(KeyName);
+            if (!string.IsNullOrWhiteSpace(existing)) return Convert.FromBase64String(existing);
+            var key = RandomNumberGenerator.GetBytes(32);
+            await _store.SetAsync(KeyName, Convert.ToBase64String(key));
+            return key;
+        }
+        finally
+        {
+            KeyGate.Release();
+        }
     }
 
     private async Task<List<LocalIndexEntry>> LoadIndexAsync()
