@@ -104,8 +104,10 @@ public partial class SecurityView
     {
         scannedPairingPayload = null;
         // Clear the previous result before parsing, so a failed or null parse leaves Approve and
-        // Reject disabled instead of acting on an older payload.
+        // Reject disabled instead of acting on an older payload. The review box is shared with the
+        // manual code, so "Code bestätigen" no longer acts on a device found by code.
         pendingPairing = null;
+        manualPairingSession = null;
         pairingMessage = "";
         try
         {
@@ -158,8 +160,9 @@ public partial class SecurityView
         {
             manualPairingSession = await Client.GetPairingSessionByManualCodeAsync(code);
             // The review box is shared with the QR flow, so a manual lookup replaces any scanned
-            // device shown there.
+            // device shown there, and the QR actions no longer act on that device.
             pendingPairing = manualPairingSession;
+            scannedPairingPayload = null;
             pairingMessage = "Gerät anhand von Name und Fingerprint prüfen, dann Code bestätigen.";
         }
         catch
