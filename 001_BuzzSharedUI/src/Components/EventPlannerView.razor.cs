@@ -274,8 +274,9 @@ public class EventPlannerView : ComponentBase
             // selected and the form would never show.
             selected = null;
             creating = true;
+            return;
         }
-        // This runs on every parameter update, so with OpenEventId set the matching event is
+        // This runs on every other parameter update, so with OpenEventId set the matching event is
         // selected again even after CloseWorkspace cleared it. Before OnInitializedAsync has
         // loaded events, the lookup finds nothing and selected stays null.
         SelectOpenEvent();

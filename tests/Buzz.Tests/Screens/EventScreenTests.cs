@@ -1,3 +1,4 @@
+using Buzz.Contracts;
 using Buzz.SharedUI.Components;
 using Buzz.Tests.Support;
 using Bunit;
@@ -29,5 +30,21 @@ public class EventScreenTests(BuzzServerFixture server) : IClassFixture<BuzzServ
         Assert.Equal("Sommerfest", planner.Find(".event-workspace h1").TextContent);
         Assert.Contains("Ort: Stadtpark", planner.Find(".event-overview-card").TextContent);
         planner.WaitForAssertion(() => Assert.Contains("Ben", planner.FindAll(".event-member-strip span").Select(x => x.TextContent)));
+    }
+
+    [Fact]
+    public async Task A_new_create_request_shows_the_form_in_place_of_the_open_event()
+    {
+        await using var anna = await server.SignedInUserAsync("Anna");
+        await anna.Client.CreateEventAsync(new("Sommerfest", null, null, DateTimeOffset.Now.AddDays(1), null, [], true, null, CommunityEventInviteMode.SelectedMembers));
+        var eventId = Assert.Single(await anna.Client.GetEventsAsync()).Id;
+        await using var screen = new ScreenContext(anna);
+        var planner = screen.Render<EventPlannerView>(x => x.Add(c => c.OpenEventId, eventId));
+        planner.WaitForElement(".event-workspace");
+
+        planner.Render(x => x.Add(c => c.CreateRequestId, 1));
+
+        Assert.Empty(planner.FindAll(".event-workspace"));
+        Assert.Single(planner.FindAll("input[placeholder='Titel']"));
     }
 }
