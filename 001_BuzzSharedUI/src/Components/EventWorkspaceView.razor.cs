@@ -14,6 +14,7 @@ public partial class EventWorkspaceView : ComponentBase, IDisposable
 
     private Tab tab;
     private Timer? timer;
+    private bool disposed;
     private DateTimeOffset now = DateTimeOffset.Now;
     private List<EventTaskDto> tasks = new();
     private List<EventPollDto> polls = new();
@@ -40,6 +41,8 @@ public partial class EventWorkspaceView : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         participants = await Client.GetEventParticipantsAsync(Event.Id);
+        // Leaving while the participants load disposes the view first; no timer is started then.
+        if (disposed) return;
         // The first tick fires immediately, then every second. The callback runs on a thread-pool
         // thread, so rendering must be marshalled through InvokeAsync.
         timer = new Timer(_ =>
@@ -207,7 +210,11 @@ public partial class EventWorkspaceView : ComponentBase, IDisposable
         };
     }
 
-    public void Dispose() => timer?.Dispose();
+    public void Dispose()
+    {
+        disposed = true;
+        timer?.Dispose();
+    }
 
     private enum Tab
     {
