@@ -230,7 +230,7 @@ public class MeetList : ComponentBase
                 builder.AddMarkupContent(75, "\n                    ");
                 builder.OpenElement(76, "button");
                 builder.AddAttribute(77, "class", "secondary");
-                builder.AddAttribute(78, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SendExternalMailInvite(createdConversationId, inviteLink, manualTitle)));
+                builder.AddAttribute(78, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SendExternalMailInvite(createdConversationId, inviteLink, manualTitle, externalEmail)));
                 builder.AddContent(79, "Einladung per Mail");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -492,7 +492,7 @@ public class MeetList : ComponentBase
                 builder.AddMarkupContent(228, "\n                    ");
                 builder.OpenElement(229, "button");
                 builder.AddAttribute(230, "class", "secondary");
-                builder.AddAttribute(231, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SendExternalMailInvite(activeConversationId, activeInviteLink, activeTitle)));
+                builder.AddAttribute(231, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SendExternalMailInvite(activeConversationId, activeInviteLink, activeTitle, activeExternalEmail)));
                 builder.AddContent(232, "Einladung per Mail");
                 builder.CloseElement();
                 builder.CloseElement();
@@ -577,6 +577,11 @@ public class MeetList : ComponentBase
 
         handledCreateRequestId = CreateRequestId;
         creatingManual = true;
+        // A new request starts a new meet, so the meet created by an earlier one is let go.
+        createdConversationId = null;
+        manualTitle = "";
+        inviteLink = "";
+        qrSvg = "";
     }
 
     private async Task CreateManual()
@@ -713,9 +718,9 @@ public class MeetList : ComponentBase
         }
     }
 
-    private async Task SendExternalMailInvite(Guid? conversationId, string link, string title)
+    private async Task SendExternalMailInvite(Guid? conversationId, string link, string title, string email)
     {
-        if (string.IsNullOrWhiteSpace(externalEmail) && string.IsNullOrWhiteSpace(activeExternalEmail))
+        if (string.IsNullOrWhiteSpace(email))
         {
             mailMessage = "Bitte eine E-Mail-Adresse eingeben.";
             activeMessage = "Bitte eine E-Mail-Adresse eingeben.";
@@ -729,10 +734,8 @@ public class MeetList : ComponentBase
             await CreateManual();
         }
 
-        // An address typed in the active invite card takes precedence over the create-form
-        // address. Both inputs feed the same send method, and the empty check above passes if
-        // either one is filled.
-        var address = string.IsNullOrWhiteSpace(activeExternalEmail) ? externalEmail.Trim() : activeExternalEmail.Trim();
+        // The address is the one typed in the card whose send button was clicked.
+        var address = email.Trim();
         // An empty link argument falls back to inviteLink, which CreateManual may have just
         // filled. The captured argument could not reflect that.
         var invite = string.IsNullOrWhiteSpace(link) ? inviteLink : link;

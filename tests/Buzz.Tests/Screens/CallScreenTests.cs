@@ -2,6 +2,7 @@ using Buzz.Contracts;
 using Buzz.SharedUI.Components;
 using Buzz.Tests.Support;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 
 namespace Buzz.Tests.Screens;
@@ -65,5 +66,24 @@ public class CallScreenTests(BuzzServerFixture server) : IClassFixture<BuzzServe
         await chat.ClickAsync("Auflegen");
 
         chat.WaitForAssertion(() => Assert.Equal("Audioanruf Verpasst", string.Join(" ", chat.FindAll(".call-history strong, .call-history span").Take(2).Select(x => x.TextContent))));
+    }
+
+    [Fact]
+    public async Task A_second_create_request_in_the_meet_list_creates_a_new_meet()
+    {
+        await using var anna = await server.SignedInUserAsync("Anna");
+        await using var screen = new ScreenContext(anna);
+        var meets = screen.Render<MeetList>(x => x.Add(c => c.CreateRequestId, 1));
+        await meets.ActAsync("input[placeholder='Titel']", x => x.ChangeAsync(new ChangeEventArgs { Value = "Planung" }));
+        await meets.ClickAsync("Anlegen");
+        var firstLink = meets.Find(".copy-row input").GetAttribute("value");
+
+        meets.Render(x => x.Add(c => c.CreateRequestId, 2));
+
+        Assert.Equal("", meets.Find("input[placeholder='Titel']").GetAttribute("value"));
+        await meets.ActAsync("input[placeholder='Titel']", x => x.ChangeAsync(new ChangeEventArgs { Value = "Rückblick" }));
+        await meets.ClickAsync("Anlegen");
+        Assert.NotEqual(firstLink, meets.Find(".copy-row input").GetAttribute("value"));
+        Assert.Equal(new[] { "BuzzMeets: Planung", "BuzzMeets: Rückblick" }, anna.Client.Conversations.Select(x => x.Title).Order());
     }
 }
