@@ -27,7 +27,7 @@ public class ProfileView : ComponentBase
     private string currentEmail = "", newEmail = "", emailChangePassword = "", currentEmailCode = "", newEmailCode = "";
     private Guid? emailChangeId;
     private bool accountBusy;
-    private string Initial => (Client.Profile?.DisplayName ?? "?")[..1].ToUpperInvariant();
+    private string Initial => (string.IsNullOrEmpty(Client.Profile?.DisplayName) ? "?" : Client.Profile.DisplayName[..1]).ToUpperInvariant();
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -24,4 +24,17 @@ public class ProfileScreenTests(BuzzServerFixture server) : IClassFixture<BuzzSe
         Assert.Equal(("Anna Berg", "Im Urlaub"), (seen?.DisplayName, seen?.StatusText));
         Assert.Equal("Anna Berg", anna.Client.Auth.DisplayName);
     }
+
+    [Fact]
+    public async Task A_profile_with_an_empty_name_shows_a_placeholder_initial()
+    {
+        await using var anna = await server.SignedInUserAsync("Anna");
+        lock (server.State.Sync) server.State.Users[anna.Client.Auth!.UserId].DisplayName = "";
+        await anna.Client.RefreshAsync();
+        await using var screen = new ScreenContext(anna);
+
+        var profile = screen.Render<ProfileView>();
+
+        Assert.Equal("?", profile.Find(".avatar.profile").TextContent);
+    }
 }
