@@ -416,6 +416,7 @@ public partial class BuzzApp : IDisposable
         {
             notificationAcceptedConversation = null;
             await AcceptIncomingCall();
+            await InvokeAsync(StateHasChanged);
             return;
         }
         await Js.InvokeAsync<object?>("buzzAudio.ringStart");
