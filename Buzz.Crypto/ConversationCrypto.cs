@@ -1,6 +1,4 @@
-using System.Buffers.Binary;
 using System.Security.Cryptography;
-using System.Text;
 using Buzz.Contracts;
 
 namespace Buzz.Crypto;
@@ -10,7 +8,7 @@ namespace Buzz.Crypto;
 /// Production clients must use RatchetSessionCrypto.
 /// </summary>
 [Obsolete("Use RatchetSessionCrypto. Legacy envelope retained only for migration compatibility.")]
-public sealed class ConversationCrypto() : IConversationCrypto
+public sealed class ConversationCrypto : IConversationCrypto
 {
     /// <summary>
     /// HKDF info label binds derived keys to this envelope format; changing it makes existing

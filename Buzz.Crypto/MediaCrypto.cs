@@ -165,7 +165,7 @@ public static class MediaCrypto
         var aad = new byte[8 + 4 + 13];
         BinaryPrimitives.WriteInt64BigEndian(aad.AsSpan(0, 8), chunkIndex);
         BinaryPrimitives.WriteInt32BigEndian(aad.AsSpan(8, 4), plaintextLength);
-        "Buzz-Media-v2"u8.CopyTo(aad.AsSpan(GcmNonceSize));
+        "Buzz-Media-v2"u8.CopyTo(aad.AsSpan(8 + 4));
         return aad;
     }
 

@@ -94,13 +94,13 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
         // The sending chain comes from a DH step with the fresh ratchet key, the step the initiator
         // mirrors when that key first reaches it: new root key (first 32 bytes), chain key (last 32).
         var dhSend = ownRatchet.DeriveKeyMaterial(remote.PublicKey);
-        var sendingChain = HKDF.DeriveKey(HashAlgorithmName.SHA256, dhSend, 64, rootKey, RootInfo);
+        var newRootForSend = HKDF.DeriveKey(HashAlgorithmName.SHA256, dhSend, 64, rootKey, RootInfo);
         try
         {
             return new RatchetSession
             {
-                RootKey = Convert.ToBase64String(sendingChain[..32]),
-                SendingChainKey = Convert.ToBase64String(sendingChain[32..]),
+                RootKey = Convert.ToBase64String(newRootForSend[..32]),
+                SendingChainKey = Convert.ToBase64String(newRootForSend[32..]),
                 ReceivingChainKey = Convert.ToBase64String(receivingChain),
                 OwnRatchetPrivateKey = Convert.ToBase64String(ownRatchet.ExportPkcs8PrivateKey()),
                 OwnRatchetPublicKey = Convert.ToBase64String(ownRatchet.ExportSubjectPublicKeyInfo()),
@@ -112,7 +112,7 @@ public sealed class RatchetSessionCrypto : IRatchetSessionCrypto
             CryptographicOperations.ZeroMemory(sharedSecret);
             CryptographicOperations.ZeroMemory(rootKey);
             CryptographicOperations.ZeroMemory(dhSend);
-            CryptographicOperations.ZeroMemory(sendingChain);
+            CryptographicOperations.ZeroMemory(newRootForSend);
             CryptographicOperations.ZeroMemory(receivingChain);
         }
     }
