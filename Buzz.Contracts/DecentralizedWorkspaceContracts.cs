@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Numerics;
 
 namespace Buzz.Contracts;
 

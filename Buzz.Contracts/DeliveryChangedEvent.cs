@@ -1,5 +1,3 @@
-using Buzz.Contracts;
-
 namespace Buzz.Contracts;
 
 /// <summary>

@@ -1,8 +1,4 @@
 using System;
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Numerics;
 
 namespace Buzz.Contracts;
 
