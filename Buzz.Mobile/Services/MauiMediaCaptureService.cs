@@ -20,7 +20,6 @@ public sealed class MauiMediaCaptureService(IAudioManager audioManager, IJSRunti
     /// stays false and Stop returns null.
     /// </summary>
     private bool browserVoiceRecording;
-    private DateTimeOffset started;
 
     public bool SupportsNativeCapture => true;
     public bool IsVoiceRecording => recorder?.IsRecording == true || browserVoiceRecording;
@@ -71,7 +70,7 @@ public sealed class MauiMediaCaptureService(IAudioManager audioManager, IJSRunti
         return media;
     }
 
-    private static async Task<CapturedMedia?> FromFileResult(Task<Microsoft.Maui.Storage.FileResult?> operation, CancellationToken ct)
+    private static async Task<CapturedMedia?> FromFileResult(Task<FileResult?> operation, CancellationToken ct)
     {
         var result = await operation.WaitAsync(ct);
         if (result is null)

@@ -1,8 +1,3 @@
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Xaml;
-using Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS;
-using WinRT;
-
 namespace Buzz.Mobile.WinUI;
 
 public static class Program
