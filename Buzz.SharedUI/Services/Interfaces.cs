@@ -1,6 +1,5 @@
 using Buzz.Contracts;
 using Buzz.Crypto;
-using System.Net.Http.Json;
 
 namespace Buzz.SharedUI.Services;
 

@@ -1,8 +1,5 @@
 using Microsoft.JSInterop;
 using QRCoder;
-using System;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Buzz.SharedUI.Services;
 

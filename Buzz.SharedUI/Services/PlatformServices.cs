@@ -1,6 +1,3 @@
-using System;
-using System.Threading.Tasks;
-
 namespace Buzz.SharedUI.Services;
 
 // Back navigation bubbles up from every pushed page. The app shell registers a
