@@ -8,7 +8,7 @@ public sealed class DeviceSigningKeyStore : IDeviceSigningKeyStore
     private const string PrivateKeyName = "buzz.sync.signing.privatekey";
     private const string PortablePrivateKeyName = "buzz.sync.signing.portablekey";
     private const string PortableAlgorithm = "HMAC-SHA256-PORTABLE-DEVELOPMENT";
-    private ILocalStore store;
+    private readonly ILocalStore store;
 
     public DeviceSigningKeyStore(ILocalStore store)
     {

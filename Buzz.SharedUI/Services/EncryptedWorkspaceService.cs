@@ -9,11 +9,11 @@ namespace Buzz.SharedUI.Services;
 
 public sealed class EncryptedWorkspaceService
 {
-    private HttpClient _http;
-    private BuzzClient _client;
-    private IRatchetSessionCrypto _ratchet;
-    private IRatchetSessionStore _sessions;
-    private IEncryptedWorkspaceStore _localStore;
+    private readonly HttpClient _http;
+    private readonly BuzzClient _client;
+    private readonly IRatchetSessionCrypto _ratchet;
+    private readonly IRatchetSessionStore _sessions;
+    private readonly IEncryptedWorkspaceStore _localStore;
 
     public EncryptedWorkspaceService(HttpClient http, BuzzClient client, IRatchetSessionCrypto ratchet, IRatchetSessionStore sessions, IEncryptedWorkspaceStore localStore) {
         _http = http;

@@ -7,14 +7,14 @@ namespace Buzz.SharedUI.Services;
 public sealed class SyncCoordinator : ISyncCoordinator
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
-    private BuzzClient client;
-    private ILocalEventStore eventStore;
-    private IEventVerifier verifier;
-    private IReplicationPolicyService policyService;
-    private IPeerConnectionService peerConnections;
-    private ISyncEventFactory eventFactory;
-    private IDeviceSigningKeyStore signingKeys;
-    private IDeviceTrustService trust;
+    private readonly BuzzClient client;
+    private readonly ILocalEventStore eventStore;
+    private readonly IEventVerifier verifier;
+    private readonly IReplicationPolicyService policyService;
+    private readonly IPeerConnectionService peerConnections;
+    private readonly ISyncEventFactory eventFactory;
+    private readonly IDeviceSigningKeyStore signingKeys;
+    private readonly IDeviceTrustService trust;
     private IAsyncDisposable? listener;
 
     /// <summary>

@@ -8,9 +8,9 @@ public sealed class SyncEventFactory : ISyncEventFactory
 {
     private const string ClockKey = "buzz.sync.localclock";
     private static readonly SemaphoreSlim Gate = new(1, 1);
-    private ILocalStore store;
-    private BuzzClient client;
-    private IDeviceSigningKeyStore signingKeys;
+    private readonly ILocalStore store;
+    private readonly BuzzClient client;
+    private readonly IDeviceSigningKeyStore signingKeys;
 
     public SyncEventFactory(ILocalStore store, BuzzClient client, IDeviceSigningKeyStore signingKeys)
     {
