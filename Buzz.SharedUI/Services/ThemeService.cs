@@ -109,7 +109,7 @@ public sealed class ThemeService(ILocalStore store)
 
         // Fail closed to the brand palette when persisted data is too short to hold a #rrggbb value.
         if (cleaned.Length < 6)
-            return ((byte)0xF2, (byte)0xA9, (byte)0x00);
+            return (0xF2, 0xA9, 0x00);
 
         // Non-hex characters make Convert.ToByte throw; characters past the sixth, such as alpha,
         // are ignored.
