@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Buzz.Contracts;
 
 namespace Buzz.SharedUI.Services;
@@ -27,7 +28,7 @@ public static class SyncEventSigning
             syncEvent.SchemaVersion);
         // Default serializer options keep property declaration order and encode PayloadHash as
         // base64, so signer and verifier must share this exact record shape.
-        return global::System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(body);
+        return JsonSerializer.SerializeToUtf8Bytes(body);
     }
 
     private sealed record SyncEventSigningBody(
