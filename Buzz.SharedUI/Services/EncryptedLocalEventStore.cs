@@ -138,10 +138,10 @@ public sealed class EncryptedLocalEventStore : ILocalEventStore
         foreach (var id in candidates)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var event_ = await LoadEventAsync(id);
+            var stored = await LoadEventAsync(id);
             // An event that is in the index but has no stored record is skipped, so the result can
             // hold fewer items than the limit.
-            if (event_ is not null) result.Add(event_);
+            if (stored is not null) result.Add(stored);
         }
 
         return result;
