@@ -70,13 +70,13 @@ public sealed class EncryptedWorkspaceService
 
         var descriptors = await _http.GetFromJsonAsync<List<EncryptedWorkspaceDescriptorDto>>("api/workspaces/encrypted") ?? new List<EncryptedWorkspaceDescriptorDto>();
         foreach (EncryptedWorkspaceDescriptorDto descriptor in descriptors) {
-            LocalWorkspaceSnapshot snapshot = await _localStore.GetAsync(descriptor.WorkspaceId);
+            LocalWorkspaceSnapshot? snapshot = await _localStore.GetAsync(descriptor.WorkspaceId);
             var controlMessages = await _http.GetFromJsonAsync<List<WorkspaceControlMessageDto>>($"api/workspaces/encrypted/{descriptor.WorkspaceId}/controls") ?? new List<WorkspaceControlMessageDto>();
             foreach (WorkspaceControlMessageDto controlMessage in controlMessages) {
                 // One inbound session per sender device, found by the key its sending session
                 // advertises; that key stays the same, since nothing is sent back on it.
                 Guid sessionKey = InboundSessionKey(controlMessage.Envelope);
-                RatchetSession session = await _sessions.GetAsync(sessionKey);
+                RatchetSession? session = await _sessions.GetAsync(sessionKey);
                 if (session == null) {
                     session = _ratchet.CreateResponderSession(_client.Identity, controlMessage.Envelope);
                 }
@@ -101,7 +101,7 @@ public sealed class EncryptedWorkspaceService
     private static Guid InboundSessionKey(RecipientEnvelopeDto envelope) =>
         new(SHA256.HashData(Encoding.UTF8.GetBytes("workspace-in:" + envelope.SenderRatchetPublicKey)).AsSpan(0, 16));
 
-    private static LocalWorkspaceSnapshot Apply(LocalWorkspaceSnapshot snapshot, EncryptedWorkspaceDescriptorDto descriptor, WorkspaceControlEnvelope control) {
+    private static LocalWorkspaceSnapshot? Apply(LocalWorkspaceSnapshot? snapshot, EncryptedWorkspaceDescriptorDto descriptor, WorkspaceControlEnvelope control) {
         switch (control.Kind) {
             case WorkspaceControlKind.EventCreated:
             case WorkspaceControlKind.EventUpdated:
