@@ -46,7 +46,7 @@ public sealed partial class BuzzClient
     }
 
     /// <summary>The events the user created, was invited to, or that belong to one of their communities.</summary>
-    /// <summary>A device still waiting for approval sees no events yet.</summary>
+    /// <remarks>A device still waiting for approval sees no events yet.</remarks>
     public async Task<IReadOnlyList<EventDto>> GetEventsAsync() => PairingRequired ? [] : await GetAsync<List<EventDto>>("api/events");
 
     /// <summary>Creates the event; its chat, when asked for, appears after the refresh.</summary>
