@@ -136,8 +136,8 @@ public interface IRatchetSessionStore
     Task ClearAsync();
 }
 /// <summary>
-/// Local message records; LoadConversationAsync pages with take and skip, 100 records from the
-/// start by default.
+/// Local message records; LoadConversationAsync pages back from the newest with take and skip, 100
+/// records by default.
 /// </summary>
 public interface ILocalMessageStore
 {
