@@ -68,7 +68,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
             localDeviceId,
             remoteDeviceId,
             SyncProtocolMessageType.VersionVectorResponse,
-            new VersionVectorResponse(client.Auth!.UserId, null, localVector),
+            new VersionVectorResponse(auth.UserId, null, localVector),
             cancellationToken);
 
         var remoteEnvelope = await peer.ReceiveAsync(cancellationToken);
