@@ -1,8 +1,6 @@
 using System.Text.Json;
-using System.Net.Http;
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
-using Buzz.Crypto;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;

@@ -1,7 +1,6 @@
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
 using Microsoft.JSInterop;
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components;

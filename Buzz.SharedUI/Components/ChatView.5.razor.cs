@@ -1,14 +1,8 @@
-using System.Threading.Channels;
-using System.Net.Http;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.AspNetCore.Http;
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
-using Buzz.Crypto;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using QRCoder;
 
 namespace Buzz.SharedUI.Components;
 

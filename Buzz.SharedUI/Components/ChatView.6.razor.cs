@@ -1,10 +1,5 @@
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
-using Microsoft.AspNetCore.Components.Forms;
-using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.JSInterop;
-using System.Net.Mime;
-using System.Text.Json;
 
 namespace Buzz.SharedUI.Components;
 

@@ -1,8 +1,4 @@
-using System.Net.Http.Json;
-using System.Security.Cryptography;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Forms;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;

@@ -1,6 +1,3 @@
-using System.IO;
-using System.Net.Http;
-using System.Net.Http.Json;
 using Buzz.Contracts;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -1,8 +1,6 @@
 using Buzz.Contracts;
-using Buzz.SharedUI;
 using Buzz.SharedUI.Services;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using System.Text.Json;
 
 namespace Buzz.SharedUI.Components;
