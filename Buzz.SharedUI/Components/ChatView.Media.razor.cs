@@ -17,7 +17,7 @@ public partial class ChatView : ComponentBase, IDisposable
         return message.Type switch
         {
             MessageType.Image => "Bild",
-            MessageType.Audio => "Sprachnachricht",
+            MessageType.Voice => "Sprachnachricht",
             MessageType.Video => "Video",
             MessageType.File => "Datei",
             MessageType.Poll => TryReadChatPoll(message.PlainText) is { } poll ? $"Abstimmung: {poll.Question}" : "Abstimmung",
@@ -242,7 +242,7 @@ public partial class ChatView : ComponentBase, IDisposable
             // An optimistic placeholder is added with state Pending; the background send later
             // replaces it or marks it Failed.
             messages.Add(new LocalMessageRecord(tempMessageId, ConversationId, Client.Auth.UserId, type, null,
-                DateTimeOffset.UtcNow, JsonSerializer.Serialize(previewPayload), LocalMessageDirection.Outbound, LocalDeliveryState.Pending));
+                DateTimeOffset.UtcNow, JsonSerializer.Serialize(previewPayload), LocalMessageDirection.Outgoing, LocalDeliveryState.Pending));
             scrollToBottom = true;
             StateHasChanged();
             await Js.InvokeAsync<object>("buzzAudio.sent");
@@ -296,7 +296,7 @@ public partial class ChatView : ComponentBase, IDisposable
             }
             var deck = new MediaDeckPayload(payloads);
             messages.Add(new LocalMessageRecord(tempMessageId, ConversationId, Client.Auth.UserId, type, null,
-                DateTimeOffset.UtcNow, JsonSerializer.Serialize(deck), LocalMessageDirection.Outbound, LocalDeliveryState.Pending));
+                DateTimeOffset.UtcNow, JsonSerializer.Serialize(deck), LocalMessageDirection.Outgoing, LocalDeliveryState.Pending));
             scrollToBottom = true;
             StateHasChanged();
             await Js.InvokeAsync<object>("buzzAudio.sent");
