@@ -136,8 +136,8 @@ public class EventPlannerView : ComponentBase
                 builder.AddMarkupContent(61, "\n                    ");
 
                 builder.OpenElement(62, "button");
-                builder.AddAttribute(63, "class", inviteMode == CommunityEventInviteMode.AskAll ? "active" : "");
-                builder.AddAttribute(64, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => inviteMode = CommunityEventInviteMode.AskAll));
+                builder.AddAttribute(63, "class", inviteMode == CommunityEventInviteMode.AskAllMembers ? "active" : "");
+                builder.AddAttribute(64, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => inviteMode = CommunityEventInviteMode.AskAllMembers));
                 builder.AddContent(65, "Frage an alle");
                 builder.CloseElement();
 
@@ -199,7 +199,7 @@ public class EventPlannerView : ComponentBase
             builder.AddAttribute(97, "class", "primary");
             builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Create));
             // Only the ask-all mode inside a group turns creation into a question.
-            builder.AddContent(99, CommunityId.HasValue && inviteMode == CommunityEventInviteMode.AskAll ? "Frage senden" : "Event verschlüsselt erstellen");
+            builder.AddContent(99, CommunityId.HasValue && inviteMode == CommunityEventInviteMode.AskAllMembers ? "Frage senden" : "Event verschlüsselt erstellen");
             builder.CloseElement();
             builder.AddMarkupContent(100, "\n            ");
 
@@ -354,10 +354,10 @@ public class EventPlannerView : ComponentBase
     /// </summary>
     static string LifecycleLabel(BuzzEventLifecycleStatus status) => status switch
     {
-        BuzzEventLifecycleStatus.Scheduled => "Geplant",
+        BuzzEventLifecycleStatus.Planned => "Geplant",
         BuzzEventLifecycleStatus.Upcoming => "Bevorstehend",
-        BuzzEventLifecycleStatus.Active => "Läuft",
-        BuzzEventLifecycleStatus.Completed => "Beendet",
+        BuzzEventLifecycleStatus.Running => "Läuft",
+        BuzzEventLifecycleStatus.Ended => "Beendet",
         BuzzEventLifecycleStatus.Archived => "Archiviert",
         BuzzEventLifecycleStatus.Cancelled => "Abgesagt",
         _ => status.ToString()

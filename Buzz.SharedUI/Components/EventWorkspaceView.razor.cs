@@ -117,7 +117,7 @@ public partial class EventWorkspaceView : ComponentBase, IDisposable
             task.Description,
             task.AssignedUserId,
             task.DueUtc,
-            EventTaskStatus.Completed));
+            EventTaskStatus.Done));
         await OpenTasks();
     }
 
@@ -188,9 +188,9 @@ public partial class EventWorkspaceView : ComponentBase, IDisposable
     {
         return status switch
         {
-            BuzzEventLifecycleStatus.Scheduled => "Geplant",
+            BuzzEventLifecycleStatus.Planned => "Geplant",
             BuzzEventLifecycleStatus.Upcoming => "Bevorstehend",
-            BuzzEventLifecycleStatus.Ongoing => "Läuft",
+            BuzzEventLifecycleStatus.Running => "Läuft",
             BuzzEventLifecycleStatus.Ended => "Beendet",
             BuzzEventLifecycleStatus.Archived => "Archiviert",
             BuzzEventLifecycleStatus.Cancelled => "Abgesagt",
@@ -204,7 +204,7 @@ public partial class EventWorkspaceView : ComponentBase, IDisposable
         {
             EventTaskStatus.Open => "Offen",
             EventTaskStatus.InProgress => "In Arbeit",
-            EventTaskStatus.Completed => "Erledigt",
+            EventTaskStatus.Done => "Erledigt",
             EventTaskStatus.Cancelled => "Abgebrochen",
             _ => status.ToString()
         };
