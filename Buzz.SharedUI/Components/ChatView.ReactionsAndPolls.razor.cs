@@ -91,8 +91,8 @@ public partial class ChatView : ComponentBase, IDisposable
 
     private async Task SendMeetChatMessage()
     {
-        // Blocking is checked here for the in-call chat only; the other send paths shown do not
-        // check it.
+        // Blocking is checked here and in Send; polls, GIFs and stickers are sent without this
+        // check.
         if (Client.IsConversationBlocked(ConversationId))
         {
             chatError = "Dieser Kontakt ist blockiert.";

@@ -107,7 +107,7 @@ public partial class MeetCalendarView
 	private static DateTime StartOfWeek(DateTime value)
 	{
 		// Maps DayOfWeek (Sunday = 0) to a Monday-based offset: Monday gives 0 and Sunday gives 6,
-		// so weeks always start on Monday. Example: a Wednesday gives (3 + 6) % 7 = 3 days back.
+		// so weeks always start on Monday. Example: a Wednesday gives (3 + 6) % 7 = 2 days back.
 		var offset = ((int)value.DayOfWeek + 6) % 7;
 		return value.Date.AddDays(-offset);
 	}
