@@ -115,7 +115,7 @@ public partial class ChatView : ComponentBase, IDisposable
     /// At least one page even with no remote participants; 10 per page, e.g. 23 remote participants
     /// give 3 pages.
     /// </summary>
-    private int MeetPageCount => Math.Max(1, (int)Math.Ceiling(Math.Max(1, RemoteMeetParticipants.Count) / 10d));
+    private int MeetPageCount => Math.Max(1, (int)Math.Ceiling(Math.Max(1, RemoteMeetParticipants.Count) / (double)MeetPageSize));
     /// <summary>
     /// A video call with more than two participants is shown as a meeting even outside MeetMode.
     /// </summary>
