@@ -64,7 +64,7 @@ public partial class ChatView : ComponentBase, IDisposable
                     builder.OpenElement(8, "button");
                     builder.AddAttribute(9, "class", "text-more");
                     builder.AddEventStopPropagationAttribute(10, "onclick", true);
-                    builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ToggleTextExpanded(message.MessageId)));
+                    builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleTextExpanded(message.MessageId)));
                     builder.AddContent(12, expandedTextMessages.Contains(message.MessageId) ? "Weniger" : "Mehr");
                     builder.CloseElement();
                 }

@@ -13,7 +13,7 @@ public partial class ChatView
     {
         // Abs makes events before and after the reference time compare equally, so 10 minutes
         // early and 10 minutes late both give 10.
-        return System.Math.Abs((meetEvent.StartsUtc - (callStartedUtc ?? meetClockUtc)).TotalMinutes);
+        return Math.Abs((meetEvent.StartsUtc - (callStartedUtc ?? meetClockUtc)).TotalMinutes);
     }
     private List<LocalMessageRecord> messages = [];
     private string Title = "Chat";
