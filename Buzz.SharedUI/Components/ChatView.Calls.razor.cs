@@ -408,7 +408,7 @@ public partial class ChatView : ComponentBase, IDisposable
             var members = await Client.GetGroupMembersAsync(ConversationId);
             var memberIds = members.Where(x => x.UserId != Client.Auth?.UserId).Select(x => x.UserId);
             // Title example: "BuzzMeets: Team 05.03. 14:30", using local time.
-            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {Title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Concat(contacts.Select(x => x.UserId)).Distinct().ToList(), kind: ConversationKind.Private);
+            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Concat(contacts.Select(x => x.UserId)).Distinct().ToList(), kind: ConversationKind.Private);
             await EndCallCore(sendSignal: true, stayInMeet: false);
             await OnOpenMeet.InvokeAsync(meetId);
             return;
@@ -445,7 +445,7 @@ public partial class ChatView : ComponentBase, IDisposable
         {
             var members = await Client.GetGroupMembersAsync(ConversationId);
             var memberIds = members.Where(x => x.UserId != Client.Auth?.UserId).Select(x => x.UserId);
-            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {Title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Append(contact.UserId).Distinct().ToList(), kind: ConversationKind.Private);
+            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Append(contact.UserId).Distinct().ToList(), kind: ConversationKind.Private);
             await EndCallCore(sendSignal: true, stayInMeet: false);
             await OnOpenMeet.InvokeAsync(meetId);
             return;

@@ -25,7 +25,7 @@ public partial class ChatView : ComponentBase, IDisposable
         new Uri(new Uri(Nav.BaseUri), $"join-conversation/{ConversationId}").ToString();
     private string ConversationInviteQr => Qr.CreateSvg(ConversationInviteLink);
     private string HeaderTitle => CurrentConversation?.CommunityId is { } communityId
-        ? CommunityName(communityId) : Title;
+        ? CommunityName(communityId) : title;
     private string HeaderInitial => string.IsNullOrWhiteSpace(HeaderTitle) ? "?" : HeaderTitle[..1].ToUpperInvariant();
     private string ConversationSubtitle => CurrentConversation?.Kind switch
     {
@@ -248,7 +248,7 @@ public partial class ChatView : ComponentBase, IDisposable
     protected override Task OnParametersSetAsync()
     {
         var conversation = Client.Conversations.FirstOrDefault(x => x.Id == ConversationId);
-        Title = conversation?.Title ?? "Chat";
+        title = conversation?.Title ?? "Chat";
         var communityAvatar = conversation?.CommunityId is { } communityId
             ? Client.Communities.FirstOrDefault(x => x.Id == communityId)?.AvatarMediaId
             : null;

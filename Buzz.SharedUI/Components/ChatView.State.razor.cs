@@ -16,7 +16,7 @@ public partial class ChatView
         return Math.Abs((meetEvent.StartsUtc - (callStartedUtc ?? meetClockUtc)).TotalMinutes);
     }
     private List<LocalMessageRecord> messages = [];
-    private string Title = "Chat";
+    private string title = "Chat";
     private string chatError = "";
 
     private sealed record ReactionGroup(string Emoji, int Count, IReadOnlyList<string> Names);
