@@ -1,7 +1,6 @@
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
 using Microsoft.JSInterop;
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components;
@@ -18,7 +17,7 @@ public partial class ChatView : ComponentBase, IDisposable
         return message.Type switch
         {
             MessageType.Image => "Bild",
-            MessageType.Audio => "Sprachnachricht",
+            MessageType.Voice => "Sprachnachricht",
             MessageType.Video => "Video",
             MessageType.File => "Datei",
             MessageType.Poll => TryReadChatPoll(message.PlainText) is { } poll ? $"Abstimmung: {poll.Question}" : "Abstimmung",
@@ -65,7 +64,7 @@ public partial class ChatView : ComponentBase, IDisposable
                     builder.OpenElement(8, "button");
                     builder.AddAttribute(9, "class", "text-more");
                     builder.AddEventStopPropagationAttribute(10, "onclick", true);
-                    builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ToggleTextExpanded(message.MessageId)));
+                    builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleTextExpanded(message.MessageId)));
                     builder.AddContent(12, expandedTextMessages.Contains(message.MessageId) ? "Weniger" : "Mehr");
                     builder.CloseElement();
                 }
@@ -243,7 +242,7 @@ public partial class ChatView : ComponentBase, IDisposable
             // An optimistic placeholder is added with state Pending; the background send later
             // replaces it or marks it Failed.
             messages.Add(new LocalMessageRecord(tempMessageId, ConversationId, Client.Auth.UserId, type, null,
-                DateTimeOffset.UtcNow, JsonSerializer.Serialize(previewPayload), LocalMessageDirection.Outbound, LocalDeliveryState.Pending));
+                DateTimeOffset.UtcNow, JsonSerializer.Serialize(previewPayload), LocalMessageDirection.Outgoing, LocalDeliveryState.Pending));
             scrollToBottom = true;
             StateHasChanged();
             await Js.InvokeAsync<object>("buzzAudio.sent");
@@ -297,7 +296,7 @@ public partial class ChatView : ComponentBase, IDisposable
             }
             var deck = new MediaDeckPayload(payloads);
             messages.Add(new LocalMessageRecord(tempMessageId, ConversationId, Client.Auth.UserId, type, null,
-                DateTimeOffset.UtcNow, JsonSerializer.Serialize(deck), LocalMessageDirection.Outbound, LocalDeliveryState.Pending));
+                DateTimeOffset.UtcNow, JsonSerializer.Serialize(deck), LocalMessageDirection.Outgoing, LocalDeliveryState.Pending));
             scrollToBottom = true;
             StateHasChanged();
             await Js.InvokeAsync<object>("buzzAudio.sent");

@@ -25,7 +25,7 @@ public partial class ChatView : ComponentBase, IDisposable
         new Uri(new Uri(Nav.BaseUri), $"join-conversation/{ConversationId}").ToString();
     private string ConversationInviteQr => Qr.CreateSvg(ConversationInviteLink);
     private string HeaderTitle => CurrentConversation?.CommunityId is { } communityId
-        ? CommunityName(communityId) : Title;
+        ? CommunityName(communityId) : title;
     private string HeaderInitial => string.IsNullOrWhiteSpace(HeaderTitle) ? "?" : HeaderTitle[..1].ToUpperInvariant();
     private string ConversationSubtitle => CurrentConversation?.Kind switch
     {
@@ -115,7 +115,7 @@ public partial class ChatView : ComponentBase, IDisposable
     /// At least one page even with no remote participants; 10 per page, e.g. 23 remote participants
     /// give 3 pages.
     /// </summary>
-    private int MeetPageCount => Math.Max(1, (int)Math.Ceiling(Math.Max(1, RemoteMeetParticipants.Count) / 10d));
+    private int MeetPageCount => Math.Max(1, (int)Math.Ceiling(Math.Max(1, RemoteMeetParticipants.Count) / (double)MeetPageSize));
     /// <summary>
     /// A video call with more than two participants is shown as a meeting even outside MeetMode.
     /// </summary>
@@ -248,7 +248,7 @@ public partial class ChatView : ComponentBase, IDisposable
     protected override Task OnParametersSetAsync()
     {
         var conversation = Client.Conversations.FirstOrDefault(x => x.Id == ConversationId);
-        Title = conversation?.Title ?? "Chat";
+        title = conversation?.Title ?? "Chat";
         var communityAvatar = conversation?.CommunityId is { } communityId
             ? Client.Communities.FirstOrDefault(x => x.Id == communityId)?.AvatarMediaId
             : null;

@@ -1,14 +1,8 @@
-using System.Threading.Channels;
-using System.Net.Http;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.AspNetCore.Http;
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
-using Buzz.Crypto;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using QRCoder;
 
 namespace Buzz.SharedUI.Components;
 
@@ -414,7 +408,7 @@ public partial class ChatView : ComponentBase, IDisposable
             var members = await Client.GetGroupMembersAsync(ConversationId);
             var memberIds = members.Where(x => x.UserId != Client.Auth?.UserId).Select(x => x.UserId);
             // Title example: "BuzzMeets: Team 05.03. 14:30", using local time.
-            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {Title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Concat(contacts.Select(x => x.UserId)).Distinct().ToList(), kind: ConversationKind.Private);
+            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Concat(contacts.Select(x => x.UserId)).Distinct().ToList(), kind: ConversationKind.Private);
             await EndCallCore(sendSignal: true, stayInMeet: false);
             await OnOpenMeet.InvokeAsync(meetId);
             return;
@@ -451,7 +445,7 @@ public partial class ChatView : ComponentBase, IDisposable
         {
             var members = await Client.GetGroupMembersAsync(ConversationId);
             var memberIds = members.Where(x => x.UserId != Client.Auth?.UserId).Select(x => x.UserId);
-            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {Title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Append(contact.UserId).Distinct().ToList(), kind: ConversationKind.Private);
+            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Append(contact.UserId).Distinct().ToList(), kind: ConversationKind.Private);
             await EndCallCore(sendSignal: true, stayInMeet: false);
             await OnOpenMeet.InvokeAsync(meetId);
             return;

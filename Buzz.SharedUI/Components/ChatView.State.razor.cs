@@ -1,10 +1,5 @@
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
-using Microsoft.AspNetCore.Components.Forms;
-using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.JSInterop;
-using System.Net.Mime;
-using System.Text.Json;
 
 namespace Buzz.SharedUI.Components;
 
@@ -18,10 +13,10 @@ public partial class ChatView
     {
         // Abs makes events before and after the reference time compare equally, so 10 minutes
         // early and 10 minutes late both give 10.
-        return System.Math.Abs((meetEvent.StartsUtc - (callStartedUtc ?? meetClockUtc)).TotalMinutes);
+        return Math.Abs((meetEvent.StartsUtc - (callStartedUtc ?? meetClockUtc)).TotalMinutes);
     }
     private List<LocalMessageRecord> messages = [];
-    private string Title = "Chat";
+    private string title = "Chat";
     private string chatError = "";
 
     private sealed record ReactionGroup(string Emoji, int Count, IReadOnlyList<string> Names);
