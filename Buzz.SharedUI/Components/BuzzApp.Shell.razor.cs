@@ -271,31 +271,31 @@ public partial class BuzzApp : ComponentBase, IDisposable
             __builder.OpenElement(121, "button");
             // The Chats button stays highlighted while a single chat is open, because Chat is
             // treated as part of the Chats section.
-            __builder.AddAttribute(122, "class", (page is BuzzApp.Page.Chats or BuzzApp.Page.Chat) ? "active" : "");
+            __builder.AddAttribute(122, "class", (page is Page.Chats or Page.Chat) ? "active" : "");
             __builder.AddAttribute(123, "title", "Chats");
             __builder.AddAttribute(124, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                page = BuzzApp.Page.Chats;
+                page = Page.Chats;
             }));
             __builder.AddMarkupContent(125, "<span class=\"line-icon chats\"></span>");
             __builder.CloseElement();
             __builder.AddMarkupContent(126, "\n                ");
             __builder.OpenElement(127, "button");
-            __builder.AddAttribute(128, "class", (page == BuzzApp.Page.Contacts) ? "active" : "");
+            __builder.AddAttribute(128, "class", (page == Page.Contacts) ? "active" : "");
             __builder.AddAttribute(129, "title", "Kontakte");
             __builder.AddAttribute(130, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                page = BuzzApp.Page.Contacts;
+                page = Page.Contacts;
             }));
             __builder.AddMarkupContent(131, "<span class=\"line-icon contacts\"></span>");
             __builder.CloseElement();
             __builder.AddMarkupContent(132, "\n                ");
             __builder.OpenElement(133, "button");
-            __builder.AddAttribute(134, "class", (page == BuzzApp.Page.Events) ? "active" : "");
+            __builder.AddAttribute(134, "class", (page == Page.Events) ? "active" : "");
             __builder.AddAttribute(135, "title", "Events");
             __builder.AddAttribute(136, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                page = BuzzApp.Page.Events;
+                page = Page.Events;
             }));
             __builder.AddMarkupContent(137, "<span class=\"line-icon events\"></span>");
             __builder.CloseElement();
@@ -303,17 +303,17 @@ public partial class BuzzApp : ComponentBase, IDisposable
             __builder.OpenElement(139, "button");
             // The meet button is active on both the meet overview and the meet room, but not on
             // MeetChat, which shows the meet workspace without highlighting this entry.
-            __builder.AddAttribute(140, "class", (page == BuzzApp.Page.Meet || page == BuzzApp.Page.MeetRoom) ? "active" : "");
+            __builder.AddAttribute(140, "class", (page == Page.Meet || page == Page.MeetRoom) ? "active" : "");
             __builder.AddAttribute(141, "title", "BuzzMeets");
             __builder.AddAttribute(142, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                page = BuzzApp.Page.Meet;
+                page = Page.Meet;
             }));
             __builder.AddMarkupContent(143, "<span class=\"line-icon meet\"></span>");
             __builder.CloseElement();
             __builder.AddMarkupContent(144, "\n                ");
             __builder.OpenElement(145, "button");
-            __builder.AddAttribute(146, "class", (page == BuzzApp.Page.Communities) ? "active" : "");
+            __builder.AddAttribute(146, "class", (page == Page.Communities) ? "active" : "");
             __builder.AddAttribute(147, "title", "Communities");
             // Communities is opened through a method rather than by setting page, because more
             // state may need resetting before the page changes.
@@ -364,7 +364,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
             __builder.CloseElement();
             __builder.AddMarkupContent(179, "\n                <span class=\"rail-spacer\"></span>\n                ");
             __builder.OpenElement(180, "button");
-            __builder.AddAttribute(181, "class", (page == BuzzApp.Page.News) ? "active" : "");
+            __builder.AddAttribute(181, "class", (page == Page.News) ? "active" : "");
             __builder.AddAttribute(182, "title", "Mitteilungen");
             __builder.AddAttribute(183, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenNews));
             __builder.AddMarkupContent(184, "<span class=\"line-icon news\"></span>");
@@ -382,11 +382,11 @@ public partial class BuzzApp : ComponentBase, IDisposable
             __builder.OpenElement(189, "button");
             // The security button always carries security-nav-button, and the active class is
             // added in front of it when that page is selected.
-            __builder.AddAttribute(190, "class", ((page == BuzzApp.Page.Security) ? "active" : "") + " security-nav-button");
+            __builder.AddAttribute(190, "class", ((page == Page.Security) ? "active" : "") + " security-nav-button");
             __builder.AddAttribute(191, "title", "Sicherheit");
             __builder.AddAttribute(192, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                page = BuzzApp.Page.Security;
+                page = Page.Security;
             }));
             __builder.AddMarkupContent(193, "<span class=\"line-icon security\"></span>");
             // The badge is shown only for a positive count. A count of zero or less hides it.
@@ -401,21 +401,21 @@ public partial class BuzzApp : ComponentBase, IDisposable
             __builder.CloseElement();
             __builder.AddMarkupContent(198, "\n                ");
             __builder.OpenElement(199, "button");
-            __builder.AddAttribute(200, "class", (page == BuzzApp.Page.Profile) ? "active" : "");
+            __builder.AddAttribute(200, "class", (page == Page.Profile) ? "active" : "");
             __builder.AddAttribute(201, "title", "Profil");
             __builder.AddAttribute(202, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                page = BuzzApp.Page.Profile;
+                page = Page.Profile;
             }));
             __builder.AddMarkupContent(203, "<span class=\"line-icon profile\"></span>");
             __builder.CloseElement();
             __builder.AddMarkupContent(204, "\n                ");
             __builder.OpenElement(205, "button");
-            __builder.AddAttribute(206, "class", (page == BuzzApp.Page.Theme) ? "active" : "");
+            __builder.AddAttribute(206, "class", (page == Page.Theme) ? "active" : "");
             __builder.AddAttribute(207, "title", "Theme");
             __builder.AddAttribute(208, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
             {
-                page = BuzzApp.Page.Theme;
+                page = Page.Theme;
             }));
             __builder.AddMarkupContent(209, "<span class=\"line-icon theme\"></span>");
             __builder.CloseElement();
@@ -424,12 +424,12 @@ public partial class BuzzApp : ComponentBase, IDisposable
             if (Client.IsNativeClient && !Client.IsWindowsClient)
             {
                 __builder.OpenElement(210, "button");
-                __builder.AddAttribute(211, "class", "mobile-settings-nav " + ((page == BuzzApp.Page.MobileSettings) ? "active" : ""));
+                __builder.AddAttribute(211, "class", "mobile-settings-nav " + ((page == Page.MobileSettings) ? "active" : ""));
                 __builder.AddAttribute(212, "title", "Einstellungen");
                 __builder.AddAttribute(213, "aria-label", "Einstellungen");
                 __builder.AddAttribute(214, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                 {
-                    page = BuzzApp.Page.MobileSettings;
+                    page = Page.MobileSettings;
                 }));
                 __builder.AddMarkupContent(215, "<span class=\"settings-gear\" aria-hidden=\"true\">&#9881;</span>");
                 __builder.CloseElement();
@@ -440,31 +440,31 @@ public partial class BuzzApp : ComponentBase, IDisposable
             __builder.AddAttribute(218, "class", "conversation-pane");
             // The conversation pane always shows a list for the current section. Any page not
             // named here, such as Contacts, Security or News, falls back to the chat list.
-            if (page == BuzzApp.Page.NewChat)
+            if (page == Page.NewChat)
             {
                 __builder.OpenComponent<NewChatView>(219);
                 __builder.AddComponentParameter(220, "OnBack", EventCallback.Factory.Create(this, BackToChats));
                 __builder.AddComponentParameter(221, "OnCreated", EventCallback.Factory.Create<Guid>(this, OpenChat));
                 __builder.CloseComponent();
             }
-            else if (page == BuzzApp.Page.NewGroup)
+            else if (page == Page.NewGroup)
             {
                 __builder.OpenComponent<GroupChatView>(222);
                 __builder.AddComponentParameter(223, "OnBack", EventCallback.Factory.Create(this, BackToChats));
                 __builder.AddComponentParameter(224, "OnCreated", EventCallback.Factory.Create<Guid>(this, OpenChat));
                 __builder.CloseComponent();
             }
-            else if (page == BuzzApp.Page.Events)
+            else if (page == Page.Events)
             {
                 // EventSideList returns a render fragment, and it is rendered in place rather than
                 // as a child component.
                 __builder.AddContent(225, EventSideList());
             }
-            else if (page is BuzzApp.Page.Communities or BuzzApp.Page.CommunityChat)
+            else if (page is Page.Communities or Page.CommunityChat)
             {
                 __builder.AddContent(226, CommunitySideList());
             }
-            else if (page == BuzzApp.Page.Meet || page == BuzzApp.Page.MeetRoom)
+            else if (page == Page.Meet || page == Page.MeetRoom)
             {
                 __builder.OpenComponent<MeetList>(227);
                 // The meet list gets the selected meet conversation, which is tracked apart from
@@ -488,7 +488,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                 __builder.AddComponentParameter(236, "OnOpenChat", EventCallback.Factory.Create<Guid>(this, OpenChat));
                 __builder.AddComponentParameter(237, "OnNewChat", EventCallback.Factory.Create(this, () =>
                 {
-                    page = BuzzApp.Page.NewChat;
+                    page = Page.NewChat;
                 }));
                 __builder.CloseComponent();
             }
@@ -500,19 +500,19 @@ public partial class BuzzApp : ComponentBase, IDisposable
             // the workspace empty.
             switch (page)
             {
-                case BuzzApp.Page.Chats:
+                case Page.Chats:
                 // NewChat and NewGroup show their forms in the side pane, while the workspace
                 // shows the empty-chat state.
-                case BuzzApp.Page.NewChat:
-                case BuzzApp.Page.NewGroup:
+                case Page.NewChat:
+                case Page.NewGroup:
                     __builder.AddContent(241, EmptyChatState());
                     break;
-                case BuzzApp.Page.Chat:
+                case Page.Chat:
                     __builder.OpenComponent<ChatView>(242);
                     __builder.AddComponentParameter(243, "ConversationId", selectedConversation);
                     __builder.AddComponentParameter(244, "OnBack", EventCallback.Factory.Create(this, () =>
                     {
-                        page = BuzzApp.Page.Chats;
+                        page = Page.Chats;
                     }));
                     __builder.AddComponentParameter(245, "OnOpenMeet", EventCallback.Factory.Create<Guid>(this, OpenMeet));
                     __builder.AddComponentParameter(246, "OnOpenCommunity", EventCallback.Factory.Create<Guid>(this, OpenCommunity));
@@ -521,15 +521,15 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.AddComponentParameter(247, "InitialCallSignal", acceptedIncomingCall);
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.Contacts:
+                case Page.Contacts:
                     __builder.OpenComponent<ContactsView>(248);
                     __builder.AddComponentParameter(249, "OnOpenChat", EventCallback.Factory.Create<Guid>(this, OpenChat));
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.Communities:
+                case Page.Communities:
                     __builder.AddContent(250, CommunitiesView());
                     break;
-                case BuzzApp.Page.CommunityChat:
+                case Page.CommunityChat:
                     __builder.OpenComponent<ChatView>(251);
                     __builder.AddComponentParameter(252, "ConversationId", selectedConversation);
                     // A community chat returns through BackToCommunity, which goes back to the
@@ -540,7 +540,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.AddComponentParameter(256, "InitialCallSignal", acceptedIncomingCall);
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.Events:
+                case Page.Events:
                     __builder.OpenComponent<EventPlannerView>(257);
                     // Event creation, the event to open and the community filter are all driven by
                     // shell fields, so the create menu and the side list can steer the planner.
@@ -554,15 +554,15 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.AddComponentParameter(263, "OnEventsChanged", EventCallback.Factory.Create(this, RefreshSideEvents));
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.NewCommunity:
+                case Page.NewCommunity:
                     __builder.AddContent(264, CommunityCreateState());
                     break;
-                case BuzzApp.Page.Meet:
+                case Page.Meet:
                     __builder.OpenComponent<MeetCalendarView>(265);
                     __builder.AddComponentParameter(266, "OnStartMeet", EventCallback.Factory.Create<Guid>(this, OpenMeet));
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.MeetChat:
+                case Page.MeetChat:
                     __builder.OpenComponent<ChatView>(267);
                     __builder.AddComponentParameter(268, "ConversationId", selectedMeetConversation);
                     __builder.AddComponentParameter(269, "MeetMode", value: true);
@@ -574,7 +574,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.SetKey(selectedMeetConversation);
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.MeetRoom:
+                case Page.MeetRoom:
                     __builder.OpenComponent<ChatView>(273);
                     __builder.AddComponentParameter(274, "ConversationId", selectedMeetConversation);
                     __builder.AddComponentParameter(275, "MeetMode", value: true);
@@ -588,23 +588,23 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.SetKey(selectedMeetConversation);
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.Security:
+                case Page.Security:
                     __builder.OpenComponent<SecurityView>(279);
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.Profile:
+                case Page.Profile:
                     __builder.OpenComponent<ProfileView>(280);
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.Theme:
+                case Page.Theme:
                     __builder.OpenComponent<ThemeSettingsPanel>(281);
                     __builder.AddComponentParameter(282, "OnClose", EventCallback.Factory.Create(this, () =>
                     {
-                        page = BuzzApp.Page.Chats;
+                        page = Page.Chats;
                     }));
                     __builder.CloseComponent();
                     break;
-                case BuzzApp.Page.MobileSettings:
+                case Page.MobileSettings:
                     __builder.OpenElement(283, "section");
                     __builder.AddAttribute(284, "class", "content mobile-settings-page");
                     // This page repeats the main sections as a list, for native non-Windows
@@ -615,7 +615,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.OpenElement(288, "button");
                     __builder.AddAttribute(289, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {
-                        page = BuzzApp.Page.Contacts;
+                        page = Page.Contacts;
                     }));
                     __builder.AddMarkupContent(290, "<span class=\"line-icon contacts\"></span>");
                     __builder.AddMarkupContent(291, "<span><strong>Kontakte</strong><small>Personen und Einladungen</small></span>");
@@ -624,7 +624,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.OpenElement(293, "button");
                     __builder.AddAttribute(294, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {
-                        page = BuzzApp.Page.Events;
+                        page = Page.Events;
                     }));
                     __builder.AddMarkupContent(295, "<span class=\"line-icon events\"></span>");
                     __builder.AddMarkupContent(296, "<span><strong>Events</strong><small>Planung und Termine</small></span>");
@@ -633,7 +633,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.OpenElement(298, "button");
                     __builder.AddAttribute(299, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {
-                        page = BuzzApp.Page.Meet;
+                        page = Page.Meet;
                     }));
                     __builder.AddMarkupContent(300, "<span class=\"line-icon meet\"></span>");
                     __builder.AddMarkupContent(301, "<span><strong>BuzzMeets</strong><small>Meetings und Räume</small></span>");
@@ -654,7 +654,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.OpenElement(313, "button");
                     __builder.AddAttribute(314, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {
-                        page = BuzzApp.Page.Security;
+                        page = Page.Security;
                     }));
                     __builder.AddMarkupContent(315, "<span class=\"line-icon security\"></span>");
                     __builder.AddMarkupContent(316, "<span><strong>Sicherheit</strong><small>Geräte und Verschlüsselung</small></span>");
@@ -663,7 +663,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.OpenElement(318, "button");
                     __builder.AddAttribute(319, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {
-                        page = BuzzApp.Page.Profile;
+                        page = Page.Profile;
                     }));
                     __builder.AddMarkupContent(320, "<span class=\"line-icon profile\"></span>");
                     __builder.AddMarkupContent(321, "<span><strong>Profil</strong><small>Kontodaten bearbeiten</small></span>");
@@ -672,7 +672,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.OpenElement(323, "button");
                     __builder.AddAttribute(324, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {
-                        page = BuzzApp.Page.Theme;
+                        page = Page.Theme;
                     }));
                     __builder.AddMarkupContent(325, "<span class=\"line-icon theme\"></span>");
                     __builder.AddMarkupContent(326, "<span><strong>Darstellung</strong><small>Theme und Design</small></span>");
@@ -680,7 +680,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                     __builder.CloseElement();
                     __builder.CloseElement();
                     break;
-                case BuzzApp.Page.News:
+                case Page.News:
                     __builder.AddContent(327, NewsView());
                     break;
             }
