@@ -469,7 +469,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
                 __builder.OpenComponent<MeetList>(227);
                 // The meet list gets the selected meet conversation, which is tracked apart from
                 // the normal selected conversation.
-                __builder.AddComponentParameter(228, "SelectedConversationId", (Guid?)selectedMeetConversation);
+                __builder.AddComponentParameter(228, "SelectedConversationId", selectedMeetConversation);
                 // CreateRequestId is a request token. Changing its value is what signals the list
                 // to start a new meet, so reusing the same value has no effect.
                 __builder.AddComponentParameter(229, "CreateRequestId", meetCreateRequestId);
@@ -481,7 +481,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
             else
             {
                 __builder.OpenComponent<ChatList>(233);
-                __builder.AddComponentParameter(234, "SelectedConversationId", (Guid?)selectedConversation);
+                __builder.AddComponentParameter(234, "SelectedConversationId", selectedConversation);
                 // Highlighted ids are passed as the same collection reference on every render, so
                 // the chat list sees the shell's current set.
                 __builder.AddComponentParameter(235, "HighlightedConversationIds", highlightedConversationIds);
