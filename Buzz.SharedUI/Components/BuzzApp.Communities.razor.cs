@@ -27,7 +27,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
     private readonly Dictionary<Guid, string> communityAvatarSources = new();
     private string communityEditMessage = "";
     private string newCommunityRoomTitle = "";
-    private ConversationKind newCommunityRoomKind = ConversationKind.ChannelRoom;
+    private ConversationKind newCommunityRoomKind = ConversationKind.CommunityChannel;
     private HashSet<Guid> selectedCommunityRoomMembers = [];
     private Dictionary<Guid, string> selectedCommunityRoomMemberNames = [];
     private string communityMessage = "";
@@ -255,7 +255,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
 
     private ConversationDto? DefaultCommunityConversation()
         => activeCommunity?.Conversations
-            .OrderBy(x => x.Kind == ConversationKind.ChannelRoom ? 0 : 1)
+            .OrderBy(x => x.Kind == ConversationKind.CommunityChannel ? 0 : 1)
             .ThenBy(x => x.Title)
             .FirstOrDefault();
 
@@ -443,10 +443,10 @@ public partial class BuzzApp : ComponentBase, IDisposable
 
     private static string ConversationKindLabel(ConversationKind kind) => kind switch
     {
-        ConversationKind.ChannelRoom => "Channel",
-        ConversationKind.InternalGroup => "Interne Gruppe",
-        ConversationKind.MeetRoom => "BuzzMeet",
-        ConversationKind.GroupChat => "Gruppe",
+        ConversationKind.CommunityChannel => "Channel",
+        ConversationKind.CommunityGroup => "Interne Gruppe",
+        ConversationKind.BuzzMeet => "BuzzMeet",
+        ConversationKind.Group => "Gruppe",
         _ => "Chat"
     };
 

@@ -325,14 +325,14 @@ public partial class BuzzApp : ComponentBase, IDisposable
                 __builder.OpenElement(599, "button");
                 // These two buttons act as a tab switch. Whichever kind is selected gets the
                 // active class, and clicking one sets newCommunityRoomKind directly.
-                __builder.AddAttribute(600, "class", newCommunityRoomKind == ConversationKind.Channel ? "active" : "");
-                __builder.AddAttribute(601, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.Channel; }));
+                __builder.AddAttribute(600, "class", newCommunityRoomKind == ConversationKind.CommunityChannel ? "active" : "");
+                __builder.AddAttribute(601, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.CommunityChannel; }));
                 __builder.AddContent(602, "Channel");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(603, "\n                            ");
                 __builder.OpenElement(604, "button");
-                __builder.AddAttribute(605, "class", newCommunityRoomKind == ConversationKind.InternalGroup ? "active" : "");
-                __builder.AddAttribute(606, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.InternalGroup; }));
+                __builder.AddAttribute(605, "class", newCommunityRoomKind == ConversationKind.CommunityGroup ? "active" : "");
+                __builder.AddAttribute(606, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.CommunityGroup; }));
                 __builder.AddContent(607, "Interne Gruppe");
                 __builder.CloseElement();
                 __builder.CloseElement();

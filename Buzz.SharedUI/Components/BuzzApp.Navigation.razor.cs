@@ -356,7 +356,7 @@ public partial class BuzzApp : IDisposable
         // Uses local time. For example, a source titled "Team" gives "BuzzMeets: Team 05.03.
         // 14:30".
         var title = $"BuzzMeets: {sourceTitle} {DateTime.Now:dd.MM. HH:mm}";
-        return await Client.CreateGroupConversationAsync(title, ids, "Sofort gestartetes BuzzMeet", kind: ConversationKind.Meet);
+        return await Client.CreateGroupConversationAsync(title, ids, "Sofort gestartetes BuzzMeet", kind: ConversationKind.BuzzMeet);
     }
 
     private static bool IsBuzzMeetsTitle(string title) => title.StartsWith("BuzzMeets", StringComparison.OrdinalIgnoreCase);

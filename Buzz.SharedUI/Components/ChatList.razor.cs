@@ -186,8 +186,8 @@ public partial class ChatList
         if (conversation.Title.StartsWith("BuzzMeets", StringComparison.OrdinalIgnoreCase)) return "BuzzMeet";
         return conversation.Kind switch
         {
-            ConversationKind.PublicChannel => "Channel",
-            ConversationKind.CommunityCircle => "Community-Gruppe",
+            ConversationKind.CommunityChannel => "Channel",
+            ConversationKind.CommunityGroup => "Community-Gruppe",
             ConversationKind.BuzzMeet => "BuzzMeet",
             _ => "Gruppe"
         };
