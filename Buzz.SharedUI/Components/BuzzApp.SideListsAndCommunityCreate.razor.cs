@@ -1,7 +1,3 @@
-#pragma warning disable IDE0010
-#pragma warning disable IDE0044
-#pragma warning disable IDE0073
-#pragma warning disable CA1416
 using Buzz.Contracts;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
