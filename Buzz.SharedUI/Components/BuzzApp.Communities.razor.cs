@@ -46,7 +46,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
     // account's other devices from the start of the session.
     [Inject] private ISyncCoordinator SyncCoordinator { get; set; } = default!;
 
-    private sealed partial record IncomingCall(CallSignalEvent Signal, string Title, string Kind, string CallerName);
+    private sealed record IncomingCall(CallSignalEvent Signal, string Title, string Kind, string CallerName);
 
     private RenderFragment InviteShareCard(string title, string link, string qrSvg, string message) => builder =>
     {
