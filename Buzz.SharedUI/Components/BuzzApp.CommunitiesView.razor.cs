@@ -474,7 +474,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
             {
                 __builder.OpenElement(669, "div");
                 __builder.AddAttribute(670, "class", "participant-row");
-                if (member.ProfileImageId is { } profileMediaId2 && communityAvatarSources.TryGetValue(profileMediaId2, out var memberAvatarSource))
+                if (member.ProfileImageId is { } profileMediaId && communityAvatarSources.TryGetValue(profileMediaId, out var memberAvatarSource))
                 {
                     __builder.OpenElement(671, "img");
                     __builder.AddAttribute(672, "class", "avatar small avatar-image");
