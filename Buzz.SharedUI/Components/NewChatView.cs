@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 
 namespace Buzz.SharedUI.Components;
 
@@ -16,19 +19,16 @@ public class NewChatView : ComponentBase
 
     private string query = "";
     private List<PublicProfileDto> users = new();
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
-__builder.OpenElement(0, "section");
+        __builder.OpenElement(0, "section");
         __builder.AddAttribute(1, "class", "content chat-list-panel");
         __builder.OpenElement(2, "div");
         __builder.AddAttribute(3, "class", "page-head");
         __builder.OpenElement(4, "button");
         __builder.AddAttribute(5, "class", "icon-button dark");
         __builder.AddAttribute(6, "title", "Zurück");
-        __builder.AddAttribute(7, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(
-                    this,
-                    OnBack
-) );
+        __builder.AddAttribute(7, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnBack));
         __builder.AddMarkupContent(8, "←");
         __builder.CloseElement();
         __builder.AddMarkupContent(9, "\n        ");
@@ -37,20 +37,15 @@ __builder.OpenElement(0, "section");
         __builder.AddMarkupContent(11, "\n\n    ");
         __builder.OpenElement(12, "form");
         __builder.AddAttribute(13, "class", "search");
-        __builder.AddAttribute(14, "onsubmit", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.EventArgs>(
-                    this,
-                    Search
-));
+        __builder.AddAttribute(14, "onsubmit", EventCallback.Factory.Create<EventArgs>(this, Search));
         // Suppresses the browser's own form submit, so pressing Enter or the Suchen button only
         // runs Search instead of reloading the page.
-        Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventPreventDefaultAttribute(__builder, 15, "onsubmit", true);
+        __builder.AddEventPreventDefaultAttribute(15, "onsubmit", true);
         __builder.AddMarkupContent(16, "<span>⌕</span>\n        ");
         __builder.OpenElement(17, "input");
         __builder.AddAttribute(18, "placeholder", "Name oder E-Mail");
-        __builder.AddAttribute(19, "value", global::Microsoft.AspNetCore.Components.BindConverter.FormatValue(
-            query
-              , global::System.Globalization.CultureInfo.InvariantCulture));
-        __builder.AddAttribute(20, "oninput", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.ChangeEventArgs>(this, global::Microsoft.AspNetCore.Components.EventCallbackFactoryBinderExtensions.CreateBinder(global::Microsoft.AspNetCore.Components.EventCallback.Factory, this, __value => query = __value, query, global::System.Globalization.CultureInfo.InvariantCulture)));
+        __builder.AddAttribute(19, "value", BindConverter.FormatValue(query, CultureInfo.InvariantCulture));
+        __builder.AddAttribute(20, "oninput", EventCallback.Factory.CreateBinder(this, __value => query = __value, query, CultureInfo.InvariantCulture));
         // Tells the renderer the oninput binder updates "value", so the browser's typed text is
         // not overwritten by a stale render.
         __builder.SetUpdatesAttributeName("value");
@@ -67,7 +62,7 @@ __builder.OpenElement(0, "section");
             __builder.AddAttribute(24, "class", "chat");
             // Each handler captures its own u, so a click creates a conversation with the user
             // shown in that row.
-            __builder.AddAttribute(25, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Create(u.UserId)));
+            __builder.AddAttribute(25, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Create(u.UserId)));
             __builder.OpenElement(26, "div");
             __builder.AddAttribute(27, "class", "avatar");
             __builder.AddContent(28, Initial(u.DisplayName));
