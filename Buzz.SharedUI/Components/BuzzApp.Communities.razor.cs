@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
 using Microsoft.AspNetCore.Components;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Buzz.Contracts;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 
 namespace Buzz.SharedUI.Components;

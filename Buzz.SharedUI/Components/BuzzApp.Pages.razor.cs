@@ -1,9 +1,6 @@
-using Buzz.Contracts;
 using Buzz.SharedUI.Services;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using QRCoder;
 
 namespace Buzz.SharedUI.Components;
 

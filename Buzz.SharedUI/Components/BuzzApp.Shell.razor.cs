@@ -1,8 +1,6 @@
 using Buzz.Contracts;
-using Buzz.Crypto;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using Microsoft.JSInterop;
 using System.Text.Json;
 
 namespace Buzz.SharedUI.Components;

@@ -1,8 +1,6 @@
 using System.Threading;
 using Buzz.Contracts;
-using Buzz.Crypto;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Forms;
 
 namespace Buzz.SharedUI.Components;
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 
 namespace Buzz.SharedUI.Components;
 
