@@ -1,5 +1,6 @@
 using Buzz.Contracts;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using System.Text.Json;
 
@@ -13,7 +14,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
     /// then the signed-in shell. The incoming-call overlay is checked separately afterwards, so it
     /// can sit on top of whichever branch is showing.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenElement(0, "div");
         // The class list always holds the theme mode in lower case, followed by three slots that
