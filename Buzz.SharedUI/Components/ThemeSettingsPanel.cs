@@ -51,7 +51,7 @@ public class ThemeSettingsPanel : ComponentBase
         b.OpenElement(20, "div");
         b.AddAttribute(21, "class", "settings-card");
         b.AddMarkupContent(22, "<h2>Dein Dark Mode</h2>");
-        ColorInput(b, 23, "Hintergrund ", draft.DarkBackground, Bg);
+        ColorInput(b, 23, "Hintergrund ", draft.DarkBackground, Background);
         ColorInput(b, 24, "Flächen ", draft.DarkSurface, Surface);
         ColorInput(b, 25, "Erhöhte Flächen ", draft.DarkElevated, Elevated);
         ColorInput(b, 26, "Buzz Akzent ", draft.Accent, Accent);
@@ -122,7 +122,7 @@ public class ThemeSettingsPanel : ComponentBase
     /// A null input value keeps the previous colour. The new record replaces draft and is stored at
     /// once, on every input event.
     /// </summary>
-    private async Task Bg(ChangeEventArgs e) { draft = draft with {DarkBackground=e.Value?.ToString() ?? draft.DarkBackground}; await Theme.SaveAsync(draft); }
+    private async Task Background(ChangeEventArgs e) { draft = draft with {DarkBackground=e.Value?.ToString() ?? draft.DarkBackground}; await Theme.SaveAsync(draft); }
     private async Task Surface(ChangeEventArgs e) { draft = draft with {DarkSurface=e.Value?.ToString() ?? draft.DarkSurface}; await Theme.SaveAsync(draft); }
     private async Task Elevated(ChangeEventArgs e) { draft = draft with {DarkElevated=e.Value?.ToString() ?? draft.DarkElevated}; await Theme.SaveAsync(draft); }
     private async Task Accent(ChangeEventArgs e) { draft = draft with {Accent=e.Value?.ToString() ?? draft.Accent}; await Theme.SaveAsync(draft); }
