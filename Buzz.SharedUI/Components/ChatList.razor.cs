@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Buzz.Contracts;
 using Buzz.SharedUI.Services;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 
 namespace Buzz.SharedUI.Components;
 
@@ -186,8 +185,8 @@ public partial class ChatList
         if (conversation.Title.StartsWith("BuzzMeets", StringComparison.OrdinalIgnoreCase)) return "BuzzMeet";
         return conversation.Kind switch
         {
-            ConversationKind.PublicChannel => "Channel",
-            ConversationKind.CommunityCircle => "Community-Gruppe",
+            ConversationKind.CommunityChannel => "Channel",
+            ConversationKind.CommunityGroup => "Community-Gruppe",
             ConversationKind.BuzzMeet => "BuzzMeet",
             _ => "Gruppe"
         };

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Buzz.Contracts;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 
 namespace Buzz.SharedUI.Components;
@@ -325,14 +324,14 @@ public partial class BuzzApp : ComponentBase, IDisposable
                 __builder.OpenElement(599, "button");
                 // These two buttons act as a tab switch. Whichever kind is selected gets the
                 // active class, and clicking one sets newCommunityRoomKind directly.
-                __builder.AddAttribute(600, "class", newCommunityRoomKind == ConversationKind.Channel ? "active" : "");
-                __builder.AddAttribute(601, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.Channel; }));
+                __builder.AddAttribute(600, "class", newCommunityRoomKind == ConversationKind.CommunityChannel ? "active" : "");
+                __builder.AddAttribute(601, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.CommunityChannel; }));
                 __builder.AddContent(602, "Channel");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(603, "\n                            ");
                 __builder.OpenElement(604, "button");
-                __builder.AddAttribute(605, "class", newCommunityRoomKind == ConversationKind.InternalGroup ? "active" : "");
-                __builder.AddAttribute(606, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.InternalGroup; }));
+                __builder.AddAttribute(605, "class", newCommunityRoomKind == ConversationKind.CommunityGroup ? "active" : "");
+                __builder.AddAttribute(606, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { newCommunityRoomKind = ConversationKind.CommunityGroup; }));
                 __builder.AddContent(607, "Interne Gruppe");
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -474,7 +473,7 @@ public partial class BuzzApp : ComponentBase, IDisposable
             {
                 __builder.OpenElement(669, "div");
                 __builder.AddAttribute(670, "class", "participant-row");
-                if (member.ProfileImageId is { } profileMediaId2 && communityAvatarSources.TryGetValue(profileMediaId2, out var memberAvatarSource))
+                if (member.ProfileImageId is { } profileMediaId && communityAvatarSources.TryGetValue(profileMediaId, out var memberAvatarSource))
                 {
                     __builder.OpenElement(671, "img");
                     __builder.AddAttribute(672, "class", "avatar small avatar-image");
