@@ -11,22 +11,14 @@ public enum BuzzEventLifecycleStatus : short
     Running = 2,
     Ended = 3,
     Archived = 4,
-    Cancelled = 5,
-    Draft = Planned,
-    Scheduled = Planned,
-    Visible = Upcoming,
-    Live = Running,
-    Ongoing = Running,
-    Active = Running,
-    Completed = Ended
+    Cancelled = 5
 }
 
 public enum CommunityEventInviteMode : short
 {
     SelectedMembers = 0,
     AllMembers = 1,
-    AskAllMembers = 2,
-    AskAll = AskAllMembers
+    AskAllMembers = 2
 }
 
 public enum EventResponseStatus : short
@@ -42,8 +34,7 @@ public enum EventTaskStatus : short
     Open = 0,
     InProgress = 1,
     Done = 2,
-    Cancelled = 3,
-    Completed = Done
+    Cancelled = 3
 }
 
 /// <summary>
@@ -66,7 +57,6 @@ public enum WorkspaceControlKind : short
     PollVoted = 21,
     PollClosed = 22,
     ReminderSettingsChanged = 30,
-    RemindersUpdated = ReminderSettingsChanged,
     AttachmentAdded = 40
 }
 

@@ -24,15 +24,5 @@ public enum ConversationKind : short
     Group = 1,
     CommunityChannel = 2,
     CommunityGroup = 3,
-    BuzzMeet = 4,
-    Channel = CommunityChannel,
-    ChannelRoom = CommunityChannel,
-    PublicChannel = CommunityChannel,
-    InternalGroup = CommunityGroup,
-    CommunityCircle = CommunityGroup,
-    GroupChat = Group,
-    Meet = BuzzMeet,
-    MeetRoom = BuzzMeet,
-    VideoCall = BuzzMeet,
-    Private = BuzzMeet
+    BuzzMeet = 4
 }

@@ -9,15 +9,13 @@ public enum LocalDeliveryState : short
     Local = 0,
     Sent = 1,
     Delivered = 2,
-    Failed = 3,
-    Pending = Local
+    Failed = 3
 }
 
 public enum LocalMessageDirection : short
 {
     Incoming = 1,
-    Outgoing = 2,
-    Outbound = Outgoing
+    Outgoing = 2
 }
 
 public enum MessageType : short
@@ -32,12 +30,7 @@ public enum MessageType : short
     Poll = 8,
     Gif = 9,
     Sticker = 10,
-    KeyRotation = 11,
-    Audio = Voice,
-    ChatPoll = Poll,
-    Notice = System,
-    Call = System,
-    CallHistory = System
+    KeyRotation = 11
 }
 
 /// <summary>

@@ -23,12 +23,7 @@ public enum SyncErrorCode : short
     PartialReplicationByPolicy = 16,
     ConcurrentEdit = 17,
     MissingPublicKey = 18,
-    MalformedSnapshot = 19,
-    DeviceNotTrusted = UnknownDevice,
-    DeviceRevoked = RevokedDevice,
-    DeviceKeyMissing = MissingPublicKey,
-    ForkedSourceDetected = SequenceConflict,
-    InvalidSyncSignature = InvalidSignature
+    MalformedSnapshot = 19
 }
 
 /// <summary>
@@ -45,9 +40,6 @@ public enum SyncEventType : short
     ReactionAdded = 6,
     ReactionRemoved = 7,
     MessageMarkedUnread = 8,
-    MessageSent = MessageCreated,
-    MessageUpdated = MessageEdited,
-    MessageMarkedRead = MessageRead,
     ConversationCreated = 20,
     ConversationMuted = 21,
     ConversationArchived = 22,
@@ -62,7 +54,6 @@ public enum SyncEventType : short
     DeviceMetadataChanged = 82,
     AttachmentAdded = 100,
     AttachmentRemoved = 101,
-    MediaAttached = AttachmentAdded,
     ProfileChanged = 120,
     BlockAdded = 140,
     BlockRemoved = 141,
@@ -86,8 +77,7 @@ public enum SyncFeature : short
     Metadata = 9,
     RatchetMessages = 10,
     GroupControl = 11,
-    SenderKeys = 12,
-    Pairing = PairingQr
+    SenderKeys = 12
 }
 
 public enum SyncItemReplicationState : short

@@ -451,9 +451,9 @@ public partial class BuzzApp : ComponentBase, IDisposable
 
     private static string LifecycleLabel(BuzzEventLifecycleStatus status) => status switch
     {
-        BuzzEventLifecycleStatus.Draft => "Geplant",
-        BuzzEventLifecycleStatus.Visible => "Bevorstehend",
-        BuzzEventLifecycleStatus.Live => "Läuft",
+        BuzzEventLifecycleStatus.Planned => "Geplant",
+        BuzzEventLifecycleStatus.Upcoming => "Bevorstehend",
+        BuzzEventLifecycleStatus.Running => "Läuft",
         BuzzEventLifecycleStatus.Ended => "Beendet",
         BuzzEventLifecycleStatus.Archived => "Archiviert",
         BuzzEventLifecycleStatus.Cancelled => "Abgesagt",

@@ -61,7 +61,7 @@ public partial class ChatList
         {
             MessageType.Text => TrimPreview(message.PlainText),
             MessageType.Image => "Bild",
-            MessageType.Audio => VoicePreview(message.PlainText),
+            MessageType.Voice => VoicePreview(message.PlainText),
             MessageType.Video => "Video",
             MessageType.File => FilePreview(message.PlainText),
             MessageType.Poll => PollPreview(message.PlainText),

@@ -300,7 +300,7 @@ public partial class ChatView : ComponentBase, IDisposable
         if (media is not null)
         {
             await Client.SendMediaAsync(ConversationId, media, MessageType.File);
-            await Client.SendTextAsync(ConversationId, "BuzzMeets-Aufnahme: 7 Tage downloadbar, danach wird der Download entfernt. Der Chat bleibt erhalten.", type: MessageType.Notice);
+            await Client.SendTextAsync(ConversationId, "BuzzMeets-Aufnahme: 7 Tage downloadbar, danach wird der Download entfernt. Der Chat bleibt erhalten.", type: MessageType.System);
             await Load();
         }
     }
@@ -334,7 +334,7 @@ public partial class ChatView : ComponentBase, IDisposable
             string.IsNullOrWhiteSpace(transcript)
                 ? "BuzzMeets-Protokoll: keine Transkription verfügbar."
                 : $"BuzzMeets-Protokoll (7 Tage downloadbar, Chat bleibt erhalten):\n{transcript}",
-            type: MessageType.Notice);
+            type: MessageType.System);
         await Load();
     }
 
@@ -408,7 +408,7 @@ public partial class ChatView : ComponentBase, IDisposable
             var members = await Client.GetGroupMembersAsync(ConversationId);
             var memberIds = members.Where(x => x.UserId != Client.Auth?.UserId).Select(x => x.UserId);
             // Title example: "BuzzMeets: Team 05.03. 14:30", using local time.
-            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Concat(contacts.Select(x => x.UserId)).Distinct().ToList(), kind: ConversationKind.Private);
+            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Concat(contacts.Select(x => x.UserId)).Distinct().ToList(), kind: ConversationKind.BuzzMeet);
             await EndCallCore(sendSignal: true, stayInMeet: false);
             await OnOpenMeet.InvokeAsync(meetId);
             return;
@@ -445,7 +445,7 @@ public partial class ChatView : ComponentBase, IDisposable
         {
             var members = await Client.GetGroupMembersAsync(ConversationId);
             var memberIds = members.Where(x => x.UserId != Client.Auth?.UserId).Select(x => x.UserId);
-            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Append(contact.UserId).Distinct().ToList(), kind: ConversationKind.Private);
+            var meetId = await Client.CreateGroupConversationAsync($"BuzzMeets: {title} {DateTime.Now:dd.MM. HH:mm}", memberIds.Append(contact.UserId).Distinct().ToList(), kind: ConversationKind.BuzzMeet);
             await EndCallCore(sendSignal: true, stayInMeet: false);
             await OnOpenMeet.InvokeAsync(meetId);
             return;

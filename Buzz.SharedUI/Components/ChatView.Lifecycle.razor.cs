@@ -152,7 +152,7 @@ public partial class ChatView : ComponentBase, IDisposable
         }
     }
     private IReadOnlyList<LocalMessageRecord> MeetChatMessages =>
-        messages.Where(x => x.Type != MessageType.Call).TakeLast(40).ToList();
+        messages.Where(x => x.Type != MessageType.System).TakeLast(40).ToList();
     private string MeetGridClass => VisibleMeetParticipants.Count switch
     {
         <= 1 => "single",

@@ -23,7 +23,7 @@ public partial class ChatView : ComponentBase, IDisposable
             MessageType.Poll => TryReadChatPoll(message.PlainText) is { } poll ? $"Abstimmung: {poll.Question}" : "Abstimmung",
             MessageType.Gif => TryReadGif(message.PlainText) is { } gif ? $"GIF: {gif.Title}" : "GIF",
             MessageType.Sticker => TryReadSticker(message.PlainText) is { } sticker ? $"Sticker: {sticker.Label}" : "Sticker",
-            MessageType.CallHistory => TryReadCallHistory(message.PlainText) is { } call
+            MessageType.System => TryReadCallHistory(message.PlainText) is { } call
                 ? $"{(call.BuzzMeets ? "BuzzMeets" : call.Video ? "Videoanruf" : "Audioanruf")} {FormatCallDuration(call.DurationSeconds)}"
                 : message.PlainText,
             _ => message.PlainText
@@ -239,10 +239,10 @@ public partial class ChatView : ComponentBase, IDisposable
             // A single-item message keys its preview with Guid.Empty, which matches the MediaId in
             // the placeholder payload built above.
             mediaSources[MediaSourceKey(tempMessageId, Guid.Empty)] = new MediaPreviewSource(previewSource, mimeType, media.FileName);
-            // An optimistic placeholder is added with state Pending; the background send later
+            // An optimistic placeholder is added with state Local; the background send later
             // replaces it or marks it Failed.
             messages.Add(new LocalMessageRecord(tempMessageId, ConversationId, Client.Auth.UserId, type, null,
-                DateTimeOffset.UtcNow, JsonSerializer.Serialize(previewPayload), LocalMessageDirection.Outgoing, LocalDeliveryState.Pending));
+                DateTimeOffset.UtcNow, JsonSerializer.Serialize(previewPayload), LocalMessageDirection.Outgoing, LocalDeliveryState.Local));
             scrollToBottom = true;
             StateHasChanged();
             await Js.InvokeAsync<object>("buzzAudio.sent");
@@ -296,7 +296,7 @@ public partial class ChatView : ComponentBase, IDisposable
             }
             var deck = new MediaDeckPayload(payloads);
             messages.Add(new LocalMessageRecord(tempMessageId, ConversationId, Client.Auth.UserId, type, null,
-                DateTimeOffset.UtcNow, JsonSerializer.Serialize(deck), LocalMessageDirection.Outgoing, LocalDeliveryState.Pending));
+                DateTimeOffset.UtcNow, JsonSerializer.Serialize(deck), LocalMessageDirection.Outgoing, LocalDeliveryState.Local));
             scrollToBottom = true;
             StateHasChanged();
             await Js.InvokeAsync<object>("buzzAudio.sent");

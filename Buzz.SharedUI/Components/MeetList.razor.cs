@@ -599,7 +599,7 @@ public class MeetList : ComponentBase
             var id = await Client.CreateGroupConversationAsync(
                 title,
                 selectedParticipants.Select(x => x.UserId).Distinct().ToList(),
-                kind: ConversationKind.VideoCall);
+                kind: ConversationKind.BuzzMeet);
             createdConversationId = id;
             // The invite points at the guest route under the app base URI. Guests can therefore
             // join without an account using only the conversation id.
@@ -671,7 +671,7 @@ public class MeetList : ComponentBase
             .Distinct()
             .ToList();
         var title = $"{conversation.Title} Wiederholung {DateTime.Now:dd.MM. HH:mm}";
-        var newId = await Client.CreateGroupConversationAsync(title, memberIds, kind: ConversationKind.VideoCall);
+        var newId = await Client.CreateGroupConversationAsync(title, memberIds, kind: ConversationKind.BuzzMeet);
         activeConversationId = newId;
         activeTitle = title;
         activeInviteLink = InviteLink(newId);

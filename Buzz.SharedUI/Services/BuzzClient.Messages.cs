@@ -68,7 +68,7 @@ public sealed partial class BuzzClient
         RaiseChanged();
         try { using var _ = await SendAsync(HttpMethod.Post, $"api/conversations/{conversationId}/read"); }
         catch (HttpRequestException) { }
-        if (unread) await RecordAsync(SyncEventType.MessageMarkedRead, conversationId, null);
+        if (unread) await RecordAsync(SyncEventType.MessageRead, conversationId, null);
     }
 
     /// <summary>Archiving is kept on this device only.</summary>
@@ -168,7 +168,7 @@ public sealed partial class BuzzClient
             await localMessages.SaveAsync(new LocalMessageRecord(sent.MessageId, conversationId, auth.UserId, type, replyToMessageId,
                 sent.CreatedUtc, text, LocalMessageDirection.Outgoing, LocalDeliveryState.Sent));
             RaiseChanged();
-            await RecordAsync(SyncEventType.MessageSent, conversationId, sent.MessageId);
+            await RecordAsync(SyncEventType.MessageCreated, conversationId, sent.MessageId);
             return sent.MessageId;
         }
         finally
@@ -371,7 +371,7 @@ public sealed partial class BuzzClient
     {
         var payload = await UploadEncryptedAsync(media);
         await SendTextAsync(conversationId, JsonSerializer.Serialize(payload), type: type, mediaObjectIds: [payload.MediaId]);
-        await RecordAsync(SyncEventType.MediaAttached, conversationId, payload.MediaId);
+        await RecordAsync(SyncEventType.AttachmentAdded, conversationId, payload.MediaId);
     }
 
     public async Task SendMediaDeckAsync(Guid conversationId, IReadOnlyList<CapturedMedia> media, MessageType type)
@@ -379,7 +379,7 @@ public sealed partial class BuzzClient
         var items = new List<MediaMessagePayload>();
         foreach (var item in media) items.Add(await UploadEncryptedAsync(item));
         await SendTextAsync(conversationId, JsonSerializer.Serialize(new MediaDeckPayload(items)), type: type, mediaObjectIds: items.Select(x => x.MediaId).ToList());
-        foreach (var item in items) await RecordAsync(SyncEventType.MediaAttached, conversationId, item.MediaId);
+        foreach (var item in items) await RecordAsync(SyncEventType.AttachmentAdded, conversationId, item.MediaId);
     }
 
     private async Task<MediaMessagePayload> UploadEncryptedAsync(CapturedMedia media)

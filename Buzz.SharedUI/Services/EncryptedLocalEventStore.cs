@@ -51,7 +51,7 @@ public sealed class EncryptedLocalEventStore : ILocalEventStore
             {
                 await _securityLog.RecordAsync(new SyncSecurityLogEntry(
                     DateTimeOffset.UtcNow,
-                    SyncErrorCode.ForkedSourceDetected,
+                    SyncErrorCode.SequenceConflict,
                     syncEvent.DeviceId,
                     syncEvent.EventId,
                     "Same DeviceId and DeviceSequenceNumber with a different EventId."), cancellationToken);
@@ -63,7 +63,7 @@ public sealed class EncryptedLocalEventStore : ILocalEventStore
             {
                 await _securityLog.RecordAsync(new SyncSecurityLogEntry(
                     DateTimeOffset.UtcNow,
-                    verification.ErrorCode ?? SyncErrorCode.InvalidSyncSignature,
+                    verification.ErrorCode ?? SyncErrorCode.InvalidSignature,
                     syncEvent.DeviceId,
                     syncEvent.EventId,
                     verification.ErrorMessage ?? "Sync event verification failed."), cancellationToken);

@@ -166,7 +166,7 @@ public sealed class EncryptedWorkspaceService
                 var polls = snapshot.Polls.Where(x => x.Id != poll.Id).Append(poll).ToList();
                 return snapshot with { Polls = polls, UpdatedUtc = control.CreatedUtc };
             }
-            case WorkspaceControlKind.RemindersUpdated:
+            case WorkspaceControlKind.ReminderSettingsChanged:
             {
                 if (snapshot == null) {
                     return null;
@@ -188,7 +188,7 @@ public sealed class EncryptedWorkspaceService
             }
             case WorkspaceControlKind.EventCompleted:
                 if (snapshot != null) {
-                    return snapshot with { Event = snapshot.Event with { LifecycleStatus = BuzzEventLifecycleStatus.Completed }, UpdatedUtc = control.CreatedUtc };
+                    return snapshot with { Event = snapshot.Event with { LifecycleStatus = BuzzEventLifecycleStatus.Ended }, UpdatedUtc = control.CreatedUtc };
                 }
 
                 return null;

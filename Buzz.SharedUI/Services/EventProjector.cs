@@ -26,7 +26,7 @@ public sealed class EventProjector : IEventProjector
         }
 
         // Tombstones are registered before the switch so the deletion check for a later
-        // MessageSent sees this event.
+        // MessageCreated sees this event.
         if (syncEvent.IsTombstone && syncEvent.EntityId is not null)
         {
             await tombstones.RegisterAsync(syncEvent, cancellationToken);
@@ -39,7 +39,7 @@ public sealed class EventProjector : IEventProjector
                 // always beats any edit.
                 projection.Messages[syncEvent.EntityId.Value] = MaterializedMessage.Tombstoned(syncEvent.EntityId.Value, syncEvent.EventId, syncEvent.LamportTimestamp);
                 break;
-            case SyncEventType.MessageSent when syncEvent.EntityId is not null:
+            case SyncEventType.MessageCreated when syncEvent.EntityId is not null:
                 if (!await tombstones.IsDeletedAsync(syncEvent.EntityId.Value, cancellationToken))
                 {
                     // TryAdd keeps the first send; a duplicate send for the same message is
@@ -47,7 +47,7 @@ public sealed class EventProjector : IEventProjector
                     projection.Messages.TryAdd(syncEvent.EntityId.Value, MaterializedMessage.Active(syncEvent.EntityId.Value, syncEvent.ConversationId, syncEvent.EventId, syncEvent.LamportTimestamp));
                 }
                 break;
-            case SyncEventType.MessageUpdated when syncEvent.EntityId is not null:
+            case SyncEventType.MessageEdited when syncEvent.EntityId is not null:
                 // Edits apply only to a known, undeleted message whose last mutation they beat; an
                 // edit arriving before its send is dropped.
                 if (!await tombstones.IsDeletedAsync(syncEvent.EntityId.Value, cancellationToken) &&

@@ -31,21 +31,21 @@ public sealed class EventVerifier : IEventVerifier
         }
 
         // Trust is checked before revocation, so a device that is both untrusted and revoked
-        // reports DeviceNotTrusted.
+        // reports UnknownDevice.
         if (!await trust.IsTrustedAsync(syncEvent.DeviceId, cancellationToken))
         {
-            return new EventVerificationResult(false, SyncErrorCode.DeviceNotTrusted, "Device is not trusted for this account.");
+            return new EventVerificationResult(false, SyncErrorCode.UnknownDevice, "Device is not trusted for this account.");
         }
 
         if (await trust.IsRevokedAsync(syncEvent.DeviceId, cancellationToken))
         {
-            return new EventVerificationResult(false, SyncErrorCode.DeviceRevoked, "Revoked devices cannot publish sync events.");
+            return new EventVerificationResult(false, SyncErrorCode.RevokedDevice, "Revoked devices cannot publish sync events.");
         }
 
         var publicKey = await trust.GetPublicKeyAsync(syncEvent.DeviceId, cancellationToken);
         if (publicKey is null)
         {
-            return new EventVerificationResult(false, SyncErrorCode.DeviceKeyMissing, "Missing device signing public key.");
+            return new EventVerificationResult(false, SyncErrorCode.MissingPublicKey, "Missing device signing public key.");
         }
 
         if (syncEvent.Signature.Length == 0)

@@ -48,13 +48,13 @@ public sealed class ReplicationPolicyService(ILocalStore store, BuzzClient clien
             return Task.FromResult(false);
 
         if (!policy.SyncReadState &&
-            syncEvent.EventType is SyncEventType.MessageMarkedRead or SyncEventType.MessageMarkedUnread)
+            syncEvent.EventType is SyncEventType.MessageRead or SyncEventType.MessageMarkedUnread)
             return Task.FromResult(false);
 
         if (!policy.SyncArchivedState && syncEvent.EventType == SyncEventType.ConversationArchived)
             return Task.FromResult(false);
 
-        if (!policy.DownloadMedia && syncEvent.EventType == SyncEventType.MediaAttached)
+        if (!policy.DownloadMedia && syncEvent.EventType == SyncEventType.AttachmentAdded)
             return Task.FromResult(false);
 
         return Task.FromResult(true);

@@ -78,7 +78,7 @@ public sealed class SignalRRelayPeerConnectionService(HttpClient http, ILocalSto
             await hub.InvokeAsync("AnnouncePresence",
                 new HashSet<SyncFeature>
                 {
-                    SyncFeature.Pairing,
+                    SyncFeature.PairingQr,
                     SyncFeature.Metadata,
                     SyncFeature.RatchetMessages,
                     SyncFeature.GroupControl,

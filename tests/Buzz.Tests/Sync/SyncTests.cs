@@ -57,8 +57,8 @@ public class SyncTests(BuzzServerFixture server) : IClassFixture<BuzzServerFixtu
         await Assert.ThrowsAsync<InvalidOperationException>(() => events.AppendAsync(strangerEvent, CancellationToken.None));
         await Assert.ThrowsAsync<InvalidOperationException>(() => events.AppendAsync(revokedEvent, CancellationToken.None));
         var log = JsonSerializer.Deserialize<List<SyncSecurityLogEntry>>((await first.Store.GetAsync("buzz.sync.securitylog"))!)!;
-        Assert.Contains(log, x => x.EventId == strangerEvent.EventId && x.ErrorCode == SyncErrorCode.DeviceNotTrusted);
-        Assert.Contains(log, x => x.EventId == revokedEvent.EventId && x.ErrorCode == SyncErrorCode.DeviceRevoked);
+        Assert.Contains(log, x => x.EventId == strangerEvent.EventId && x.ErrorCode == SyncErrorCode.UnknownDevice);
+        Assert.Contains(log, x => x.EventId == revokedEvent.EventId && x.ErrorCode == SyncErrorCode.RevokedDevice);
         // The third device took the event before the revocation; a sync that brings it fails.
         await Assert.ThrowsAsync<InvalidOperationException>(() => sync.SynchronizeAsync(third.Client.Auth!.DeviceId, CancellationToken.None));
 
